@@ -1,0 +1,10 @@
+using System.Security.Cryptography;
+using System.Management;
+using CalvaRa.MainProgram;
+
+namespace CalvaRa.Security
+{
+    partial class Secu
+    {
+    }
+}

@@ -1,0 +1,164 @@
+using System;
+using System.Collections.Generic;
+using CalvaRa.Types;
+using CalvaRa.WCFContracts;
+using System.Threading;
+
+namespace CalvaRa
+{
+    class TaskManager
+    {
+        private static int TaskGroupNumber = 0;
+        private static int TyeCallNumber = 0;
+
+        private static Dictionary<TaskGroup, List<int>> TyeNumsFromGroup = new Dictionary<TaskGroup, List<int>>();
+        private static Dictionary<int, TaskGroup> GroupFromTyeNum = new Dictionary<int, TaskGroup>();
+        private static Dictionary<int, TaskGroup> TaskList = new Dictionary<int, TaskGroup>();
+        private static Dictionary<int, TaskCaller> CallerFromTyeNum = new Dictionary<int, TaskCaller>();
+
+        public static CalvaRaCallBack callback = null;
+
+        public static TaskGroup NewTaskGroup(string name)
+        {
+            int number = TaskGroupNumber++;
+            TaskGroup tg = new TaskGroup(number, name);
+            lock (TaskList)
+            {
+                TaskList.Add(number, tg);
+            }
+            tg.Status = 0;
+            new Thread(TaskManager.SendUpdate).Start();
+            return tg;
+        }
+
+        public static TaskGroup GetTaskGroup(int number)
+        {
+            TaskGroup tg;
+            if (TaskList.TryGetValue(number, out tg))
+            {
+                return tg;
+            }
+            return null;
+        }
+
+        public static void Call(int TyeNum)
+        {
+            new Thread(TaskManager.CallThread).Start(TyeNum);
+        }
+
+        private static void CallThread(object TyeNumO)
+        {
+            int TyeNum = (int)TyeNumO;
+            TaskCaller tc;
+            TaskGroup tg;
+            if (GroupFromTyeNum.TryGetValue(TyeNum, out tg))
+            {
+                tg.Status = 2;
+                if (CallerFromTyeNum.TryGetValue(TyeNum, out tc))
+                {
+                    tc.MakeCall();
+                }
+                List<int> toRemove;
+                if (TyeNumsFromGroup.TryGetValue(tg, out toRemove))
+                {
+                    foreach (int i in toRemove)
+                    {
+                        CallerFromTyeNum.Remove(i);
+                        GroupFromTyeNum.Remove(i);
+                    }
+                    TyeNumsFromGroup.Remove(tg);
+                }
+            }
+         }
+
+        public static void AddTaskCaller(TaskGroup group, TaskCaller caller)
+        {
+            TyeCallNumber++;
+            caller.TyesNumber = TyeCallNumber;
+            GroupFromTyeNum[caller.TyesNumber] = group;
+            CallerFromTyeNum[caller.TyesNumber] = caller;
+            List<int> nums;
+            if (TyeNumsFromGroup.TryGetValue(group, out nums))
+            {
+                nums.Add(caller.TyesNumber);
+            }
+            else
+            {
+                TyeNumsFromGroup[group] = new List<int>();
+                TyeNumsFromGroup[group].Add(caller.TyesNumber);
+            }
+        }
+
+        public static void SendUpdate()
+        {
+            if (callback == null)
+            {
+                return;
+            }
+            Thread.Sleep(1000 * 2);
+            List<int> toRemove = new List<int>();
+            
+            lock (TaskList){
+                foreach (TaskGroup g in TaskList.Values)
+	            {
+                    if (g.Status == 2)
+                    {
+                        toRemove.Add(g.Number);
+                    }
+	            }
+                foreach(int r in toRemove)
+                {
+                    TaskList.Remove(r);
+                }
+                toRemove.Clear();
+                if (TaskList.Count > 0)
+                {
+                    TaskGroup[] tgs = new TaskGroup[TaskList.Values.Count];
+                    TaskList.Values.CopyTo(tgs, 0);
+
+                    try
+                    {
+                        foreach (TaskGroup g in tgs)
+                        {
+                            foreach (Task t in g.TaskList.Values)
+                            {
+                            }
+                        }
+                        foreach (TaskGroup g in tgs)
+                        {
+                            if (g.Status == -1)
+                            {
+                                toRemove.Add(g.Number);
+                            }
+                        }
+                        try
+                        {
+                            callback.TaskUpdate(tgs);
+                        }
+                        catch (Exception)
+                        {
+                        }
+                        foreach (int r in toRemove)
+                        {
+                            TaskList.Remove(r);
+                        }
+                    }
+                    catch { }
+                }
+                else
+                {
+                    try
+                    {
+                        callback.TaskUpdate(null);
+                    }
+                    catch (Exception)
+                    {
+                    }
+                    return;
+                }
+
+                new Thread(TaskManager.SendUpdate).Start();
+            }
+        }
+    }
+}
