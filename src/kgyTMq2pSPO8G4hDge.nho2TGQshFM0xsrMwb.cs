@@ -70,6 +70,25 @@ namespace CalvaRa
             return nextLetterVersion;
         }
 
+        /// <summary>
+        /// The version a version was made from: "5" from "4", "3.2" from "3.1",
+        /// "3.1" and "3a.1" from "3". Null for "0".
+        /// </summary>
+        public static string PreviousVersion(string version)
+        {
+            int lastDot = version.LastIndexOf(dot[0]);
+            int number = Convert.ToInt32(version.Substring(lastDot + 1));
+            if (lastDot >= 0 && number == 1)
+            {
+                return version.Substring(0, lastDot).TrimEnd("abcdefghijklmnopqrstuvwxyz".ToCharArray());
+            }
+            if (number == 0)
+            {
+                return null;
+            }
+            return version.Substring(0, lastDot + 1) + (number - 1);
+        }
+
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public static bool DirectNext(string begin, string next, char delim)
         {

@@ -7,7 +7,6 @@ using System.Management;
 using ZetaLongPaths;
 using CalvaRa.Types;
 using CalvaRa.Utilities;
-using CalvaRaGuiTest1;
 using CalvaRa.Security;
 using System.Threading;
 

@@ -11,7 +11,6 @@ using System.Threading;
 using CalvaRa.Types;
 using CalvaRa.Utilities;
 using ZetaLongPaths;
-using CalvaRaGuiTest1;
 namespace CalvaRa
 {
 	internal class Writer
@@ -27,7 +26,7 @@ namespace CalvaRa
 				streamWriter.Write(Convert.ToString(1));
 				streamWriter.Write('*');
 				streamWriter.Write(SP.LocationOfMGPropertiesFile);
-				using (List<string>.Enumerator enumerator = SP.MonitorLocations.GetEnumerator())
+				using (IEnumerator<string> enumerator = SP.MonitorLocations.GetEnumerator())
 				{
 					while (enumerator.MoveNext())
 					{
@@ -97,7 +96,7 @@ namespace CalvaRa
 		public static void writeVersion(StoreParameters SP, CurrentStatusInfo csInfo, FolderUnitList fldrUntLst, VersionInfo version, DateTime rtg)
 		{
 			List<string> list = new List<string>();
-			using (FolderUnitList.Enumerator enumerator = fldrUntLst.GetEnumerator())
+			using (IEnumerator<FolderUnit> enumerator = fldrUntLst.GetEnumerator())
 			{
 				while (enumerator.MoveNext())
 				{
@@ -152,7 +151,7 @@ namespace CalvaRa
 					if (!flag)
 					{
 						Util.debug("Writer", changeInstruction.folderUnit.externalLocation + " " + changeInstruction.change + " not in full write");
-						using (List<FolderUnit>.Enumerator enumerator3 = SP.LastFullWrite.GetEnumerator())
+						using (IEnumerator<FolderUnit> enumerator3 = SP.LastFullWrite.GetEnumerator())
 						{
 							while (enumerator3.MoveNext())
 							{
@@ -388,7 +387,7 @@ namespace CalvaRa
 					if (folderUnit.type == 60)
 					{
 						stringBuilder.Append('>');
-						if (DeCostaNumbers.calcRow(version.versionName) > 7)
+						if (TalveNixNumbers.calcRow(version.versionName) > 7)
 						{
 							long num = vfd.Ticks - version.date.Ticks;
 							num = Math.Abs(num);
@@ -448,7 +447,7 @@ namespace CalvaRa
 					if (changeInstruction.folderUnit.type == 60)
 					{
 						stringBuilder.Append('>');
-						if (DeCostaNumbers.calcRow(version.versionName) > 7)
+						if (TalveNixNumbers.calcRow(version.versionName) > 7)
 						{
 							long num = vfd.Ticks - version.date.Ticks;
 							num = Math.Abs(num);

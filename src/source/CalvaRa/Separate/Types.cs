@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.ServiceModel;
 using System.Runtime.Serialization;
 using CalvaRa.Utilities;
-using CalvaRa.MainProgram;
 
 namespace CalvaRa.Types
 {
@@ -211,6 +210,15 @@ namespace CalvaRa.Types
         public const int NONE = 0;
         public const int COULD_NOT_COPY_ON_CREATE = 1;
         public const int FILE_NOT_PRESENT_FOR_PROCESSING = 2;
+        public const int IS_OK = NONE;
+        public const int BAD_PATH = 3;
+        public const int NO_PERMISSIONS = 4;
+        public const int IS_A_FILE = 60;
+        public const int IS_A_FOLDER = 34;
+        public const int FOLDER_FILE = IS_A_FILE;
+        public const int FOLDER_FOLDER = IS_A_FOLDER;
+        public const int FOLDER = IS_A_FOLDER;
+        public const int IS_THE_SAME = Util.MATCH;
 
 
         [DataMember(Name = "type")]

@@ -14,6 +14,10 @@ namespace CalvaRa.Types
         public const int COMPLETE = 2;
         public const int FAILED = -1;
         public const int PERSISTANT_FAIL = -2;
+        public const int OK = COMPLETE;
+        public const int ERROR = FAILED;
+        public const int ATTENTION = PERSISTANT_FAIL;
+        public const int TASK_IGNORE = FAILED;
 
         int TaskNumber;
         int ThisTaskNumber;
@@ -40,7 +44,7 @@ namespace CalvaRa.Types
             TaskName = name;
         }
 
-        public int AddTask(string action, string detail, int percent, string error)
+        public int AddTask(string action, string detail = "", int percent = -1, string error = null)
         {
             Task grp = new Task();
             grp.Action = action;

@@ -491,14 +491,14 @@ namespace CalvaRa.Utilities
                     return false;
                 }
 
-                nfu = CalvaRa.Utilities.Namer.change(folder, ChangeType.First, tver, tSP, tcsi, type, null, false);
+                nfu = Namer.change(folder, ChangeType.First, tver, tSP, tcsi, type, null, false);
                 if (ZlpIOHelper.FileExists(folder))
                 {
                     ZetaLongPaths.Native.FileAttributes FileAttr = ZlpIOHelper.GetFileAttributes(folder);
                     if (FileAttr != ZetaLongPaths.Native.FileAttributes.Directory)
                     {
                         int TaskNumber = t.AddTask("Copying " + nfu.externalLocation, "Started", (int)ProgressType.Null, null);
-                        if (!CalvaRa.Utilities.Util.Copy(nfu.externalLocation, nfu.internalLocation, t, TaskNumber))
+                        if (!Util.Copy(nfu.externalLocation, nfu.internalLocation, t, TaskNumber))
                         {
                             t.Status = TaskGroup.ERROR;
                             return false;
@@ -541,10 +541,10 @@ namespace CalvaRa.Utilities
                                             {
                                                 continue;
                                             }
-                                            nfu = CalvaRa.Utilities.Namer.change(record, ChangeType.First, tver, tSP, tcsi, FolderUnit.FOLDER_FILE, null, false); //file
+                                            nfu = Namer.change(record, ChangeType.First, tver, tSP, tcsi, FolderUnit.FOLDER_FILE, null, false); //file
                                             int TaskNumber = t.AddTask("Copying " + nfu.externalLocation, "Started", (int)ProgressType.Null, null);
 
-                                            if (!CalvaRa.Utilities.Util.Copy(nfu.externalLocation, nfu.internalLocation, t, TaskNumber))
+                                            if (!Util.Copy(nfu.externalLocation, nfu.internalLocation, t, TaskNumber))
                                             {
                                                 t.Status = TaskGroup.ERROR;
 
@@ -573,7 +573,7 @@ namespace CalvaRa.Utilities
                                             {
                                                 continue;
                                             }
-                                            fu = CalvaRa.Utilities.Namer.change(record, ChangeType.First, tver, tSP, tcsi, FolderUnit.FOLDER_FOLDER, null, false); //Folder
+                                            fu = Namer.change(record, ChangeType.First, tver, tSP, tcsi, FolderUnit.FOLDER_FOLDER, null, false); //Folder
                                             cIns = new ChangeInstruction(fu, ChangeType.Add);
                                             lock (tSP.Changes)
                                             {
