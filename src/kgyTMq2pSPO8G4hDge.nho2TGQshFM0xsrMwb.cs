@@ -618,10 +618,10 @@ namespace CalvaRa
                     ZlpIOHelper.CreateDirectory(StoreParams.LocationToStoreFiles + System.IO.Path.DirectorySeparatorChar + System.Convert.ToString(place));
                 }
 
-                string file = StoreParams.LocationToStoreFiles + "\\" + System.Convert.ToString(place);
+                string file = StoreParams.LocationToStoreFiles + System.IO.Path.DirectorySeparatorChar + System.Convert.ToString(place);
 
                 // append persumet structure
-                int iKeyIndex = fu.externalLocation.LastIndexOf('\\');
+                int iKeyIndex = fu.externalLocation.LastIndexOf(System.IO.Path.DirectorySeparatorChar);
                 string blockName = fu.externalLocation.Substring(iKeyIndex);
                 blockName = file + blockName + "." + fu.version;
 

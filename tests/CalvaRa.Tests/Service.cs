@@ -65,14 +65,17 @@ namespace CalvaRa.Tests
         public void Start()
         {
             string dir = AppDomain.CurrentDomain.BaseDirectory;
-            ProcessStartInfo info = new ProcessStartInfo("mono", "\"" + Path.Combine(dir, "CalvaRa.exe") + "\"");
+            ProcessStartInfo info = new ProcessStartInfo("mono", "--debug \"" + Path.Combine(dir, "CalvaRa.exe") + "\"");
             info.WorkingDirectory = dir;
             info.UseShellExecute = false;
             info.RedirectStandardInput = true;
             info.RedirectStandardOutput = true;
+            info.RedirectStandardError = true;
             Process = Process.Start(info);
-            Process.OutputDataReceived += (s, e) => { };
+            Process.OutputDataReceived += (s, e) => Log(e.Data);
+            Process.ErrorDataReceived += (s, e) => Log(e.Data);
             Process.BeginOutputReadLine();
+            Process.BeginErrorReadLine();
             for (int i = 0; ; i++)
             {
                 try
@@ -86,6 +89,11 @@ namespace CalvaRa.Tests
                     Thread.Sleep(250);
                 }
             }
+        }
+
+        static void Log(string line)
+        {
+            lock (DataRoot) File.AppendAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "service.log"), line + "\n");
         }
 
         public FolderTackContract Connect()
