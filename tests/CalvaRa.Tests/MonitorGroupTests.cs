@@ -33,6 +33,7 @@ namespace CalvaRa.Tests
             string name = "g" + Path.GetFileName(folder);
             Assert.Equal(name, service.Client.NewMonitorGroup(name, new List<string> { folder }, null));
             Service.WaitFor(() => service.Client.ready(name) == ReadyStates.READY);
+            Assert.Equal(new[] { "0" }, service.Client.GetMonitorGroupVersions(name));
             return name;
         }
 
@@ -45,7 +46,6 @@ namespace CalvaRa.Tests
             Assert.True(service.Client.MonitorGroupExist(name));
             Assert.Contains(name, service.Client.GetListOfMonitorGroup());
             Assert.Equal(new[] { folder }, service.Client.GetLocationsInMonitorGroup(name));
-            Assert.Equal(new[] { "0" }, service.Client.GetMonitorGroupVersions(name));
             Assert.Equal("0", service.Client.GetCurrentVersion(name));
             Assert.True(File.Exists(Path.Combine(root, name + ".hdr")) || Directory.GetFiles(root).Length >= 4);
             string[] stored = Directory.GetFiles(root, "*", SearchOption.AllDirectories);
