@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Threading;
 using CalvaRa.Types;
 using Xunit;
 
@@ -47,7 +49,11 @@ namespace CalvaRa.Tests
             Assert.Contains(name, service.Client.GetListOfMonitorGroup());
             Assert.Equal(new[] { folder }, service.Client.GetLocationsInMonitorGroup(name));
             Assert.Equal("0", service.Client.GetCurrentVersion(name));
-            Assert.True(File.Exists(Path.Combine(root, name + ".hdr")) || Directory.GetFiles(root).Length >= 4);
+            foreach (string extention in new[] { ".header", ".versionFile", ".versionList", ".cuStFi" })
+                Assert.True(File.Exists(Path.Combine(root, name + extention)), extention);
+            MonitorGroupInfo info = service.Client.GetAllMonitorGroupInfo().Find(i => i.name == name);
+            Assert.True(info.monitoring);
+            Assert.False(info.error);
             string[] stored = Directory.GetFiles(root, "*", SearchOption.AllDirectories);
             Assert.Contains(stored, f => File.ReadAllText(f) == "first");
             Assert.Contains(stored, f => File.ReadAllText(f) == "second");
@@ -68,6 +74,103 @@ namespace CalvaRa.Tests
             string[] stored = Directory.GetFiles(Path.Combine(Service.DataRoot, name), "*", SearchOption.AllDirectories);
             Assert.Contains(stored, f => File.ReadAllText(f) == "changed");
             Assert.Contains(stored, f => File.ReadAllText(f) == "third");
+        }
+
+        [Fact]
+        public void FoldersAndRenamesMakeNewVersions()
+        {
+            string folder;
+            string name = NewGroup(service, out folder);
+            Directory.CreateDirectory(Path.Combine(folder, "new"));
+            File.WriteAllText(Path.Combine(folder, "new", "d.txt"), "fourth");
+            Service.WaitFor(() => Stored(name).Contains("fourth"));
+            File.Move(Path.Combine(folder, "a.txt"), Path.Combine(folder, "moved.txt"));
+            Directory.Delete(Path.Combine(folder, "sub"), true);
+            Service.WaitFor(() => Locations(name).Contains(Path.Combine(folder, "moved.txt")) && !Locations(name).Contains(Path.Combine(folder, "sub")));
+            List<string> now = Locations(name);
+            Assert.Contains(Path.Combine(folder, "new", "d.txt"), now);
+            Assert.DoesNotContain(Path.Combine(folder, "a.txt"), now);
+            Assert.DoesNotContain(Path.Combine(folder, "sub", "b.txt"), now);
+        }
+
+        // The external locations of the current version's files and folders.
+        public List<string> Locations(string name)
+        {
+            List<string> versions = service.Client.GetMonitorGroupVersions(name);
+            VersionInfo last = service.Client.GetFullMonitorGroupVer(name).Find(v => v.versionName == versions[versions.Count - 1]);
+            return new List<FolderUnit>(service.Client.GetFolderUnit(name, last)).ConvertAll(f => f.externalLocation);
+        }
+
+        public static List<string> Stored(string name)
+        {
+            return new List<string>(Directory.GetFiles(Path.Combine(Service.DataRoot, name, "Stor"), "*", SearchOption.AllDirectories)).ConvertAll(File.ReadAllText);
+        }
+
+        [Fact]
+        public void NewGroupRefusesBadNamesAndReportsFixedLocations()
+        {
+            string folder;
+            string name = NewGroup(service, out folder);
+            Assert.Null(service.Client.NewMonitorGroup(name, new List<string> { folder }, null));
+            Assert.Null(service.Client.NewMonitorGroup("a/b", new List<string> { folder }, null));
+            Assert.Null(service.Client.NewMonitorGroup(null, new List<string> { folder }, null));
+            Service.WaitFor(() => Reported("The name " + name + " is allready in use") && Reported("No name sent")
+                && Reported("The name a/b cannot be used as a folder name"));
+
+            string other = NewFolder();
+            string inner = Path.Combine(other, "in");
+            Directory.CreateDirectory(inner);
+            string second = "g" + Path.GetFileName(other);
+            Assert.Equal(second, service.Client.NewMonitorGroup(second, new List<string> { other, other, inner }, null));
+            Service.WaitFor(() => service.Client.ready(second) == ReadyStates.READY);
+            Assert.Equal(new[] { other }, service.Client.GetLocationsInMonitorGroup(second));
+            Service.WaitFor(() => Reported("Removed " + inner) && Reported(other + " was added multiple tiles"));
+        }
+
+        bool Reported(string text)
+        {
+            lock (service.Callback.Calls)
+                return service.Callback.Tasks.Exists(g => g.TaskList.Values.Any(t => t.Action == text || t.ErrorDiscrip == text));
+        }
+
+        [Fact]
+        public void StopRestartAndDelete()
+        {
+            string folder;
+            string name = NewGroup(service, out folder);
+            service.Client.StopMonitoringGroup(name);
+            Service.WaitFor(() => service.Callback.Saw("DontMonitor " + name));
+            Assert.True(service.Client.DontMonitor(name));
+            File.WriteAllText(Path.Combine(folder, "while-stopped.txt"), "stopped");
+            Thread.Sleep(2000);
+            Assert.Equal(new[] { "0" }, service.Client.GetMonitorGroupVersions(name));
+
+            service.Client.RestartMonitoringGroup(name);
+            Service.WaitFor(() => service.Callback.Saw("RestartMonitor " + name));
+            Service.WaitFor(() => Stored(name).Contains("stopped"));
+            Assert.False(service.Client.DontMonitor(name));
+            File.WriteAllText(Path.Combine(folder, "after.txt"), "after");
+            Service.WaitFor(() => Stored(name).Contains("after"));
+
+            service.Client.DeleteMonitoringGroup(name);
+            Service.WaitFor(() => !Directory.Exists(Path.Combine(Service.DataRoot, name)));
+            Assert.False(service.Client.MonitorGroupExist(name));
+            Assert.DoesNotContain(name, service.Client.GetListOfMonitorGroup());
+        }
+
+        [Fact]
+        public void RestartedServiceReopensGroupsAndRecordsChangesMeanwhile()
+        {
+            string folder;
+            string name = NewGroup(service, out folder);
+            service.Restart();
+            File.WriteAllText(Path.Combine(folder, "a.txt"), "while down");
+            service.Restart();
+            Service.WaitFor(() => service.Client.ready(name) == ReadyStates.READY);
+            Assert.Equal(new[] { "0", "1" }, service.Client.GetMonitorGroupVersions(name));
+            Assert.Contains("while down", Stored(name));
+            File.WriteAllText(Path.Combine(folder, "c.txt"), "watched again");
+            Service.WaitFor(() => service.Callback.Saw("NewVersion " + name + " 2"));
         }
     }
 }

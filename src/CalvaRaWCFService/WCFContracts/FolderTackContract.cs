@@ -103,7 +103,8 @@ namespace CalvaRa.WCFContracts
         void PleaseRegister();
         [OperationContract(IsOneWay = true)]
         void NewCurrentVersion(String nameOfMonitorGroup, VersionInfo version);
-        [OperationContract(IsOneWay = true)]
+        // named apart from the service's own DontMonitor, whose action it would share
+        [OperationContract(IsOneWay = true, Name = "DontMonitorCallback")]
         void DontMonitor(String nameOfMonitorGroup);
         [OperationContract(IsOneWay = true)]
         void RestartMonitor(String nameOfMonitorGroup);
