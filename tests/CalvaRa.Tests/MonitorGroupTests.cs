@@ -172,5 +172,34 @@ namespace CalvaRa.Tests
             File.WriteAllText(Path.Combine(folder, "c.txt"), "watched again");
             Service.WaitFor(() => service.Callback.Saw("NewVersion " + name + " 2"));
         }
+
+        [Fact]
+        public void TaskAnswerRunsTheChosenCaller()
+        {
+            string folder;
+            string name = NewGroup(service, out folder);
+            Directory.Delete(folder, true);
+            TaskCaller stop = null;
+            Service.WaitFor(() =>
+            {
+                lock (service.Callback.Calls)
+                    stop = service.Callback.Tasks.Where(g => g.caller != null).SelectMany(g => g.caller).FirstOrDefault(c => c.text == "Stop tracking " + name);
+                return stop != null;
+            });
+            service.Client.TaskAnswer(stop.TyesNumber);
+            Service.WaitFor(() => service.Callback.Saw("DontMonitor " + name));
+            Assert.True(service.Client.DontMonitor(name));
+        }
+
+        [Fact]
+        public void DeleteNewMonitorGroupDropsTheGroup()
+        {
+            string folder = NewFolder();
+            string name = "g" + Path.GetFileName(folder);
+            service.Client.NewMonitorGroup(name, new List<string> { folder }, null);
+            service.Client.DeleteNewMonitorGroup(name);
+            Assert.DoesNotContain(name, service.Client.GetListOfMonitorGroup());
+            Assert.Equal(ReadyStates.FAILED, service.Client.ready(name));
+        }
     }
 }
