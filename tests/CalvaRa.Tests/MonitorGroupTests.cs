@@ -163,12 +163,17 @@ namespace CalvaRa.Tests
         {
             string folder;
             string name = NewGroup(service, out folder);
+            string gone;
+            string emptied = NewGroup(service, out gone);
+            Directory.Delete(gone, true);
+            Service.WaitFor(() => service.Callback.Saw("NewVersion " + emptied + " 1"));
             service.Restart();
             File.WriteAllText(Path.Combine(folder, "a.txt"), "while down");
             service.Restart();
             Service.WaitFor(() => service.Client.ready(name) == ReadyStates.READY);
             Assert.Equal(new[] { "0", "1" }, service.Client.GetMonitorGroupVersions(name));
             Assert.Contains("while down", Stored(name));
+            Assert.Contains(emptied, service.Client.GetListOfMonitorGroup());
             File.WriteAllText(Path.Combine(folder, "c.txt"), "watched again");
             Service.WaitFor(() => service.Callback.Saw("NewVersion " + name + " 2"));
         }

@@ -134,9 +134,14 @@ namespace CalvaRa.Tests
             }
         }
 
+        // Stops the service and removes the test groups and their folders.
         public void Dispose()
         {
             Stop();
+            foreach (string dir in Directory.GetDirectories(DataRoot, "gcalvara-*"))
+                Directory.Delete(dir, true);
+            foreach (string dir in Directory.GetDirectories(Path.GetTempPath(), "calvara-*"))
+                Directory.Delete(dir, true);
         }
     }
 

@@ -178,8 +178,6 @@ namespace CalvaRa
 
 
             csi.version.changesInVersion.AddRange(SP.Changes);
-            // reset write parameters
-            m_monirgroProp = new MGProperties();
 
             // write versin
             Writer.writeVersion(SP, csi, CurFolderUnitList, csi.version, awef);
