@@ -47,7 +47,7 @@ namespace CalvaRa.Types
 
             Dictionary<String, FolderUnit> foundList=new Dictionary<string,FolderUnit>();
 
-            foreach (FolderUnit f in this.m_FolderUnitFromID.Values)
+            foreach (FolderUnit f in this.pFolderUnitFromID.Values)
             {
                 if (foundList.ContainsKey(f.externalLocation))
                 {
