@@ -440,8 +440,27 @@ namespace CalvaRa{
         [MethodImplAttribute(MethodImplOptions.NoInlining)]
         public List<SearchResults> DoSearch(string search){
             List<SearchResults> searchRes = new List<SearchResults>();
-            m_ERInfo.Search(search);
-            m_ERInfo.GetMonitorGroupVersions();
+            List<SearchIndexer.SearchResultData> found = m_ERInfo.Search(search);
+            foreach(string version in m_ERInfo.GetMonitorGroupVersions()){
+                SearchResults res = new SearchResults();
+                res.version = version;
+                res.FileList = new List<string>();
+                FolderUnitList list = null;
+                foreach(SearchIndexer.SearchResultData data in found){
+                    if(data.VersData.Contains(version)){
+                        Errors ed;
+                        if(list == null){
+                            list = m_ERInfo.FolderUnitsInVersion(m_ERInfo.getVersionInfo(version, out ed), out ed, false);
+                        }
+                        if(list != null){
+                            res.FileList.Add(list.FolderUnitFromID((ulong)data.id).externalLocation);
+                        }
+                    }
+                }
+                if(res.FileList.Count > 0){
+                    searchRes.Add(res);
+                }
+            }
 
             return searchRes;
         }
