@@ -2556,11 +2556,12 @@ namespace CalvaRa
             int Next;
 
             FileStream fileStream = Win32File.Open(Util.ProgramInformationFileName(SP, Version), FileMode.Open, FileAccess.Read, FileShare.Read);
+            StreamReader reader = new StreamReader(fileStream, Encoding.Unicode);
 
             #region Read
             do
             {
-                Next = fileStream.ReadByte();
+                Next = reader.Read();
 
                 if (Next != '$')
                 {
@@ -2569,11 +2570,11 @@ namespace CalvaRa
                 }
 
                 buildString.Length = 0;
-                Next = fileStream.ReadByte();
+                Next = reader.Read();
                 do
                 {
                     buildString.Append((char)Next);
-                    Next = fileStream.ReadByte();
+                    Next = reader.Read();
                 } while (Next != '$' && Next != -1);
 
                 if (Next == -1)
@@ -2593,11 +2594,11 @@ namespace CalvaRa
                 buildString.Length = 0;
                 for (int i = 0; i < length; i++)
                 {
-                    buildString.Append((char)fileStream.ReadByte());
+                    buildString.Append((char)reader.Read());
                 }
                 string key = buildString.ToString();
 
-                Next = fileStream.ReadByte();
+                Next = reader.Read();
 
                 if (Next != '$')
                 {
@@ -2606,11 +2607,11 @@ namespace CalvaRa
                 }
 
                 buildString.Length = 0;
-                Next = fileStream.ReadByte();
+                Next = reader.Read();
                 do
                 {
                     buildString.Append((char)Next);
-                    Next = fileStream.ReadByte();
+                    Next = reader.Read();
                 } while (Next != '$' && Next != -1);
 
                 if (Next == -1)
@@ -2630,14 +2631,13 @@ namespace CalvaRa
                 buildString.Length = 0;
                 for (int i = 0; i < length; i++)
                 {
-                    buildString.Append((char)fileStream.ReadByte());
+                    buildString.Append((char)reader.Read());
                 }
                 string infoString = buildString.ToString();
 
                 dict[key] = infoString;
 
-                Next = fileStream.ReadByte();
-                fileStream.Position--;
+                Next = reader.Peek();
             } while (Next != -1);
             #endregion
             fileStream.Close();

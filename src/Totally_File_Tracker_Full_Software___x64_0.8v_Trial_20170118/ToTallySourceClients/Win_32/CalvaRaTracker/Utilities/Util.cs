@@ -756,7 +756,7 @@ namespace CalvaRa.Utilities
             {
                 fileStream.Close();
             }
-            return System.Text.Encoding.Unicode.GetString(buffer);
+            return System.Text.Encoding.Unicode.GetString(buffer).TrimStart('\uFEFF');
         }
 
         /// <summary>
