@@ -31,7 +31,7 @@ namespace CalvaRa.Tests
             string folder;
             string name = MonitorGroupTests.NewGroup(service, out folder);
             string log = Path.Combine(folder, "x.log");
-            File.WriteAllText(log, "log");
+            MonitorGroupTests.Write(log, "log");
             Service.WaitFor(() => Current(name).Contains(log));
 
             FilterChangeOb add = new FilterChangeOb();
@@ -39,8 +39,8 @@ namespace CalvaRa.Tests
             service.Client.SetFilter(name, add);
             Service.WaitFor(() => !Current(name).Contains(log));
             Assert.Equal(new[] { "*.log" }, service.Client.GetFilters(name));
-            File.WriteAllText(Path.Combine(folder, "y.log"), "log");
-            File.WriteAllText(Path.Combine(folder, "z.txt"), "text");
+            MonitorGroupTests.Write(Path.Combine(folder, "y.log"), "log");
+            MonitorGroupTests.Write(Path.Combine(folder, "z.txt"), "text");
             Service.WaitFor(() => Current(name).Contains(Path.Combine(folder, "z.txt")));
             Assert.DoesNotContain(Path.Combine(folder, "y.log"), Current(name));
 
@@ -65,8 +65,8 @@ namespace CalvaRa.Tests
             Assert.All(options.proper, p => Assert.True(p.active));
 
             string lockFile = Path.Combine(folder, "~$report.docx");
-            File.WriteAllText(lockFile, "lock");
-            File.WriteAllText(Path.Combine(folder, "report.docx"), "doc");
+            MonitorGroupTests.Write(lockFile, "lock");
+            MonitorGroupTests.Write(Path.Combine(folder, "report.docx"), "doc");
             Service.WaitFor(() => Current(name).Contains(Path.Combine(folder, "report.docx")));
             Assert.DoesNotContain(lockFile, Current(name));
 
@@ -74,7 +74,7 @@ namespace CalvaRa.Tests
             word.active = false;
             service.Client.OptionChanges(name, new Options { proper = new List<GuiInfoMGProperties> { word } });
             string other = Path.Combine(folder, "~$other.docx");
-            File.WriteAllText(other, "lock");
+            MonitorGroupTests.Write(other, "lock");
             Service.WaitFor(() => Current(name).Contains(other));
 
             service.Restart();
@@ -86,8 +86,8 @@ namespace CalvaRa.Tests
         public void NewGroupOptionsApplyFromTheFirstVersion()
         {
             string folder = MonitorGroupTests.NewFolder();
-            File.WriteAllText(Path.Combine(folder, ".hidden"), "hidden");
-            File.WriteAllText(Path.Combine(folder, "~$a.docx"), "lock");
+            MonitorGroupTests.Write(Path.Combine(folder, ".hidden"), "hidden");
+            MonitorGroupTests.Write(Path.Combine(folder, "~$a.docx"), "lock");
             string name = "g" + Path.GetFileName(folder);
             Options options = new Options { proper = new List<GuiInfoMGProperties> { new GuiInfoMGProperties { ID = 5, active = false } } };
             service.Client.NewMonitorGroup(name, new List<string> { folder }, options);
@@ -95,7 +95,7 @@ namespace CalvaRa.Tests
             Assert.Contains(Path.Combine(folder, ".hidden"), Current(name));
             Assert.DoesNotContain(Path.Combine(folder, "~$a.docx"), Current(name));
             Assert.False(service.Client.GetOptions(name).proper.Single(p => p.ID == 5).active);
-            File.WriteAllText(Path.Combine(folder, ".later"), "hidden");
+            MonitorGroupTests.Write(Path.Combine(folder, ".later"), "hidden");
             Service.WaitFor(() => Current(name).Contains(Path.Combine(folder, ".later")));
         }
     }

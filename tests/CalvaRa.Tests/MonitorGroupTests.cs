@@ -25,13 +25,24 @@ namespace CalvaRa.Tests
             return dir;
         }
 
+        // Puts text into path in one step (a plain write is seen as two changes, and may become two versions).
+        public static void Write(string path, string text)
+        {
+            string temp = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            File.WriteAllText(temp, text);
+            if (File.Exists(path))
+                File.Replace(temp, path, null);
+            else
+                File.Move(temp, path);
+        }
+
         // Creates a monitor group over one new folder holding a.txt and waits until it is ready.
         public static string NewGroup(Service service, out string folder)
         {
             folder = NewFolder();
-            File.WriteAllText(Path.Combine(folder, "a.txt"), "first");
+            Write(Path.Combine(folder, "a.txt"), "first");
             Directory.CreateDirectory(Path.Combine(folder, "sub"));
-            File.WriteAllText(Path.Combine(folder, "sub", "b.txt"), "second");
+            Write(Path.Combine(folder, "sub", "b.txt"), "second");
             string name = "g" + Path.GetFileName(folder);
             Assert.Equal(name, service.Client.NewMonitorGroup(name, new List<string> { folder }, null));
             Service.WaitFor(() => service.Client.ready(name) == ReadyStates.READY);
@@ -64,9 +75,9 @@ namespace CalvaRa.Tests
         {
             string folder;
             string name = NewGroup(service, out folder);
-            File.WriteAllText(Path.Combine(folder, "a.txt"), "changed");
+            Write(Path.Combine(folder, "a.txt"), "changed");
             Service.WaitFor(() => service.Callback.Saw("NewVersion " + name + " 1"));
-            File.WriteAllText(Path.Combine(folder, "c.txt"), "third");
+            Write(Path.Combine(folder, "c.txt"), "third");
             Service.WaitFor(() => service.Callback.Saw("NewVersion " + name + " 2"));
             File.Delete(Path.Combine(folder, "sub", "b.txt"));
             Service.WaitFor(() => service.Callback.Saw("NewVersion " + name + " 3"));
@@ -82,7 +93,7 @@ namespace CalvaRa.Tests
             string folder;
             string name = NewGroup(service, out folder);
             Directory.CreateDirectory(Path.Combine(folder, "new"));
-            File.WriteAllText(Path.Combine(folder, "new", "d.txt"), "fourth");
+            Write(Path.Combine(folder, "new", "d.txt"), "fourth");
             Service.WaitFor(() => Stored(name).Contains("fourth"));
             File.Move(Path.Combine(folder, "a.txt"), Path.Combine(folder, "moved.txt"));
             Directory.Delete(Path.Combine(folder, "sub"), true);
@@ -141,7 +152,7 @@ namespace CalvaRa.Tests
             service.Client.StopMonitoringGroup(name);
             Service.WaitFor(() => service.Callback.Saw("DontMonitor " + name));
             Assert.True(service.Client.DontMonitor(name));
-            File.WriteAllText(Path.Combine(folder, "while-stopped.txt"), "stopped");
+            Write(Path.Combine(folder, "while-stopped.txt"), "stopped");
             Thread.Sleep(2000);
             Assert.Equal(new[] { "0" }, service.Client.GetMonitorGroupVersions(name));
 
@@ -149,7 +160,7 @@ namespace CalvaRa.Tests
             Service.WaitFor(() => service.Callback.Saw("RestartMonitor " + name));
             Service.WaitFor(() => Stored(name).Contains("stopped"));
             Assert.False(service.Client.DontMonitor(name));
-            File.WriteAllText(Path.Combine(folder, "after.txt"), "after");
+            Write(Path.Combine(folder, "after.txt"), "after");
             Service.WaitFor(() => Stored(name).Contains("after"));
 
             service.Client.DeleteMonitoringGroup(name);
@@ -168,13 +179,13 @@ namespace CalvaRa.Tests
             Directory.Delete(gone, true);
             Service.WaitFor(() => service.Callback.Saw("NewVersion " + emptied + " 1"));
             service.Restart();
-            File.WriteAllText(Path.Combine(folder, "a.txt"), "while down");
+            Write(Path.Combine(folder, "a.txt"), "while down");
             service.Restart();
             Service.WaitFor(() => service.Client.ready(name) == ReadyStates.READY);
             Assert.Equal(new[] { "0", "1" }, service.Client.GetMonitorGroupVersions(name));
             Assert.Contains("while down", Stored(name));
             Assert.Contains(emptied, service.Client.GetListOfMonitorGroup());
-            File.WriteAllText(Path.Combine(folder, "c.txt"), "watched again");
+            Write(Path.Combine(folder, "c.txt"), "watched again");
             Service.WaitFor(() => service.Callback.Saw("NewVersion " + name + " 2"));
         }
 

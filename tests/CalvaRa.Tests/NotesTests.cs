@@ -19,10 +19,9 @@ namespace CalvaRa.Tests
         string GroupWithVersions(int count, out string folder)
         {
             string name = MonitorGroupTests.NewGroup(service, out folder);
-            service.Client.Test(); // hands the callback channel on to the new group, as the GUI's calls do
             for (int i = 1; i <= count; i++)
             {
-                File.WriteAllText(Path.Combine(folder, "a.txt"), "change " + i);
+                MonitorGroupTests.Write(Path.Combine(folder, "a.txt"), "change " + i);
                 Service.WaitFor(() => service.Callback.Saw("NewVersion " + name + " " + i));
             }
             return name;
@@ -33,7 +32,7 @@ namespace CalvaRa.Tests
             return service.Client.GetFullMonitorGroupVer(name).Find(v => v.versionName == version);
         }
 
-        // The version count is left open: a write can come in as two changes.
+        // NewVersionInformation for the group, whatever its number of versions.
         bool SawInformation(string name)
         {
             lock (service.Callback.Calls) return service.Callback.Calls.Exists(c => c.StartsWith("NewVersionInformation " + name + " "));
@@ -89,7 +88,7 @@ namespace CalvaRa.Tests
             VersionInfo five = Full(name, "5");
             Assert.Equal(new[] { "Release.2", "Beta.4" }, five.userVersName);
             Assert.Equal(new[] { "Release", "Beta" }, five.userVersionsThatContain.ConvertAll(s => s.name));
-            File.WriteAllText(Path.Combine(folder, "a.txt"), "change 6");
+            MonitorGroupTests.Write(Path.Combine(folder, "a.txt"), "change 6");
             Service.WaitFor(() => service.Callback.Saw("NewVersion " + name + " 6"));
             int six;
             lock (service.Callback.Calls) six = service.Callback.Calls.FindAll(c => c.StartsWith("NewVersion ")).IndexOf("NewVersion " + name + " 6");

@@ -27,9 +27,9 @@ namespace CalvaRa.Tests
         {
             string folder;
             string name = MonitorGroupTests.NewGroup(service, out folder);
-            File.WriteAllText(Path.Combine(folder, "c.txt"), "third words");
+            MonitorGroupTests.Write(Path.Combine(folder, "c.txt"), "third words");
             Service.WaitFor(() => Found(name, folder, "third") == "1:c.txt");
-            File.WriteAllText(Path.Combine(folder, "a.txt"), "changed words");
+            MonitorGroupTests.Write(Path.Combine(folder, "a.txt"), "changed words");
             Service.WaitFor(() => Found(name, folder, "changed") == "2:a.txt");
 
             Assert.Equal("0:a.txt 1:a.txt", Found(name, folder, "first"));

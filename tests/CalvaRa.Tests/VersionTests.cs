@@ -21,9 +21,9 @@ namespace CalvaRa.Tests
         string ThreeVersions(out string folder)
         {
             string name = MonitorGroupTests.NewGroup(service, out folder);
-            File.WriteAllText(Path.Combine(folder, "a.txt"), "changed");
+            MonitorGroupTests.Write(Path.Combine(folder, "a.txt"), "changed");
             Service.WaitFor(() => service.Callback.Saw("NewVersion " + name + " 1"));
-            File.WriteAllText(Path.Combine(folder, "c.txt"), "third");
+            MonitorGroupTests.Write(Path.Combine(folder, "c.txt"), "third");
             Service.WaitFor(() => service.Callback.Saw("NewVersion " + name + " 2"));
             File.Delete(Path.Combine(folder, "sub", "b.txt"));
             Service.WaitFor(() => service.Callback.Saw("NewVersion " + name + " 3"));
@@ -67,7 +67,7 @@ namespace CalvaRa.Tests
             Assert.False(File.Exists(Path.Combine(folder, "c.txt")));
             Assert.Equal("1", service.Client.GetCurrentVersion(name));
 
-            File.WriteAllText(Path.Combine(folder, "a.txt"), "branch");
+            MonitorGroupTests.Write(Path.Combine(folder, "a.txt"), "branch");
             Service.WaitFor(() => service.Callback.Saw("NewVersion " + name + " 1.1"));
             Assert.True(service.Client.setVersion(name, "0"));
             Service.WaitFor(() => File.ReadAllText(Path.Combine(folder, "a.txt")) == "first");
