@@ -67,8 +67,10 @@ namespace CalvaRa.Tests
             Assert.False(File.Exists(Path.Combine(folder, "c.txt")));
             Assert.Equal("1", service.Client.GetCurrentVersion(name));
 
+            service.Client.AddUserVersionForVersion(name, "1", new List<string> { "Fix" }, false);
             MonitorGroupTests.Write(Path.Combine(folder, "a.txt"), "branch");
             Service.WaitFor(() => service.Callback.Saw("NewVersion " + name + " 1.1"));
+            Assert.Equal(new[] { "Fix.1" }, service.Client.GetUserVersionForVersion(name, "1.1"));
             Assert.True(service.Client.setVersion(name, "0"));
             Service.WaitFor(() => File.ReadAllText(Path.Combine(folder, "a.txt")) == "first");
         }

@@ -155,7 +155,7 @@ namespace CalvaRa.Utilities
             {
                 if (i < starts.Length)
                 {
-                    if (!StartVersion[i].Equals(curs[i]))
+                    if (!starts[i].Equals(curs[i]))
                     {
                         if (!Util.ContainsLetter(starts[i]))
                         {
