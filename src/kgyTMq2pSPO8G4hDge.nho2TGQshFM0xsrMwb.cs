@@ -74,6 +74,7 @@ namespace CalvaRa
         /// The version a version was made from: "5" from "4", "3.2" from "3.1",
         /// "3.1" and "3a.1" from "3". Null for "0".
         /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public static string PreviousVersion(string version)
         {
             int lastDot = version.LastIndexOf(dot[0]);

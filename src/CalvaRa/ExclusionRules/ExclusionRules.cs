@@ -42,11 +42,6 @@ namespace CalvaRa.ExclusionRules
         {
             return ID;
         }
-
-        public override string ToString()
-        {
-            return Name;
-        }
     }
 
     /// <summary>
