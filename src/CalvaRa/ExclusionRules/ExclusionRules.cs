@@ -67,15 +67,16 @@ namespace CalvaRa.ExclusionRules
 
         public GuiInfoMGProperties GetGuiInfo()
         {
-            if (guiInfo == null)
-            {
-                // DataContract deserialization does not run constructors
-                guiInfo = new GuiInfoMGProperties(GetType().Name);
-            }
             return guiInfo;
         }
 
         public abstract bool isExcluded(String fileName, FolderUnit f);
+
+        // The file's own name, in lower case, that the rules match on.
+        protected static String NameOf(String fileName)
+        {
+            return Path.GetFileName(fileName ?? "").ToLowerInvariant();
+        }
     }
 
     [DataContract(Namespace = "http://localhost:8080/CalvaRa")]
@@ -88,7 +89,7 @@ namespace CalvaRa.ExclusionRules
 
         public override bool isExcluded(String fileName, FolderUnit f)
         {
-            String name = Path.GetFileName(fileName ?? "").ToLowerInvariant();
+            String name = NameOf(fileName);
             if (name.StartsWith("~$"))
             {
                 String ext = Path.GetExtension(name);
@@ -109,7 +110,7 @@ namespace CalvaRa.ExclusionRules
 
         public override bool isExcluded(String fileName, FolderUnit f)
         {
-            String name = Path.GetFileName(fileName ?? "").ToLowerInvariant();
+            String name = NameOf(fileName);
             if (name.StartsWith("~$") && Path.GetExtension(name).StartsWith(".xls"))
             {
                 return true;
@@ -144,7 +145,7 @@ namespace CalvaRa.ExclusionRules
 
         public override bool isExcluded(String fileName, FolderUnit f)
         {
-            String name = Path.GetFileName(fileName ?? "").ToLowerInvariant();
+            String name = NameOf(fileName);
             if (name.StartsWith("~$") && Path.GetExtension(name).StartsWith(".ppt"))
             {
                 return true;
@@ -163,7 +164,7 @@ namespace CalvaRa.ExclusionRules
 
         public override bool isExcluded(String fileName, FolderUnit f)
         {
-            String name = Path.GetFileName(fileName ?? "").ToLowerInvariant();
+            String name = NameOf(fileName);
             if (name.StartsWith("~$") && name.EndsWith(".pub"))
             {
                 return true;
@@ -182,7 +183,7 @@ namespace CalvaRa.ExclusionRules
 
         public override bool isExcluded(String fileName, FolderUnit f)
         {
-            String name = Path.GetFileName(fileName ?? "").ToLowerInvariant();
+            String name = NameOf(fileName);
             if (name.StartsWith("~pst") && name.EndsWith(".tmp"))
             {
                 return true;
@@ -205,7 +206,7 @@ namespace CalvaRa.ExclusionRules
             {
                 return false;
             }
-            if (Path.GetFileName(fileName).StartsWith("."))
+            if (NameOf(fileName).StartsWith("."))
             {
                 return true;
             }
