@@ -125,8 +125,8 @@ namespace CalvaRa.Tests
             Assert.Null(service.Client.NewMonitorGroup(name, new List<string> { folder }, null));
             Assert.Null(service.Client.NewMonitorGroup("a/b", new List<string> { folder }, null));
             Assert.Null(service.Client.NewMonitorGroup(null, new List<string> { folder }, null));
-            Service.WaitFor(() => Reported("The name " + name + " is allready in use") && Reported("No name sent")
-                && Reported("The name a/b cannot be used as a folder name"));
+            Service.WaitFor(() => service.Callback.Reported("The name " + name + " is allready in use") && service.Callback.Reported("No name sent")
+                && service.Callback.Reported("The name a/b cannot be used as a folder name"));
 
             string other = NewFolder();
             string inner = Path.Combine(other, "in");
@@ -135,13 +135,7 @@ namespace CalvaRa.Tests
             Assert.Equal(second, service.Client.NewMonitorGroup(second, new List<string> { other, other, inner }, null));
             Service.WaitFor(() => service.Client.ready(second) == ReadyStates.READY);
             Assert.Equal(new[] { other }, service.Client.GetLocationsInMonitorGroup(second));
-            Service.WaitFor(() => Reported("Removed " + inner) && Reported(other + " was added multiple tiles"));
-        }
-
-        bool Reported(string text)
-        {
-            lock (service.Callback.Calls)
-                return service.Callback.Tasks.Exists(g => g.TaskList.Values.Any(t => t.Action == text || t.ErrorDiscrip == text));
+            Service.WaitFor(() => service.Callback.Reported("Removed " + inner) && service.Callback.Reported(other + " was added multiple tiles"));
         }
 
         [Fact]

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.ServiceModel;
 using System.Threading;
 using CalvaRa.Types;
@@ -32,6 +33,12 @@ namespace CalvaRa.Tests
         public bool Saw(string call)
         {
             lock (Calls) return Calls.Contains(call);
+        }
+
+        // Whether a task group sent so far holds a task with this action or error.
+        public bool Reported(string text)
+        {
+            lock (Calls) return Tasks.Exists(g => g.TaskList.Values.Any(t => t.Action == text || t.ErrorDiscrip == text));
         }
 
         public void PleaseRegister() { Note("PleaseRegister"); }

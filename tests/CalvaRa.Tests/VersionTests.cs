@@ -83,10 +83,34 @@ namespace CalvaRa.Tests
             Assert.False(service.Client.setVersion(name, "9"));
             Assert.Equal("3", service.Client.GetCurrentVersion(name));
 
+            // A monitored folder removed with its parent, and made again where nothing watches it, is in the way.
+            string parent = MonitorGroupTests.NewFolder();
+            string inner = Path.Combine(parent, "inner");
+            Directory.CreateDirectory(inner);
+            MonitorGroupTests.Write(Path.Combine(inner, "x.txt"), "x");
+            string innerName = "g" + Path.GetFileName(parent);
+            service.Client.NewMonitorGroup(innerName, new List<string> { inner }, null);
+            Service.WaitFor(() => service.Client.ready(innerName) == ReadyStates.READY);
+            service.Client.GetMonitorGroupVersions(innerName);
+            Directory.Delete(inner, true);
+            VersionInfo removed = null;
+            Service.WaitFor(() => (removed = Removed(inner)) != null);
+            Directory.Delete(parent, true);
+            Directory.CreateDirectory(inner);
+            Assert.False(service.Client.setVersion(innerName, "0"));
+            Assert.Equal(removed.versionName, service.Client.GetCurrentVersion(innerName));
+            Service.WaitFor(() => service.Callback.Reported("Can not perform because " + inner + " allready exist"));
+
             service.Client.StopMonitoringGroup(name);
             Service.WaitFor(() => service.Callback.Saw("DontMonitor " + name));
             Assert.False(service.Client.setVersion(name, "0"));
             Assert.True(File.Exists(Path.Combine(folder, "c.txt")));
+        }
+
+        VersionInfo Removed(string location)
+        {
+            lock (service.Callback.Calls)
+                return service.Callback.Versions.Find(v => v.changesInVersion.Any(c => c.change == ChangeType.Delete && c.externalLocation == location));
         }
 
         [Fact]
