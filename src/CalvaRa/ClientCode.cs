@@ -41,7 +41,7 @@ namespace CalvaRa{
                     
                     foreach(KeyValuePair<string,string> kvp in ToLocations){
                         if((kvp.Key != null) && (kvp.Value != null)){
-                            if(fuEl.StartsWith(kvp.Key)){
+                            if(fuEl.Equals(kvp.Key) || fuEl.StartsWith(kvp.Key.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar)){
                                 extL = (string)kvp.Key;                            
                                 nLoc = fuEl.Remove(0,extL.Length);
                                 nLoc = (string)kvp.Value + Path.DirectorySeparatorChar + ZlpPathHelper.GetFileNameFromFilePath((string)kvp.Key) + nLoc;

@@ -388,7 +388,7 @@ namespace CalvaRa
 
                 foreach (string two in fixeMoni)
                 {
-                    if (oneee.StartsWith(two) && !one.Equals(two))
+                    if (oneee.StartsWith(two.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar) && !one.Equals(two))
                     {
                         if (!doubles.ContainsKey(one))
                             doubles[one] = new List<string>();

@@ -43,6 +43,7 @@ namespace CalvaRa
                 unit = From.FolderUnitFromID(unittoComp.id);
                 if (unit == null || !unit.Matches(unittoComp))//no match
                 {
+                    ct = ChangeType.None;
                     if (unit == null)
                     {
                         ct = ChangeType.Add;
@@ -129,7 +130,7 @@ namespace CalvaRa
             String appended = path;
 
             //I need to check the path up to the the volume seperator
-            while (!appended.EndsWith(Convert.ToString(Path.VolumeSeparatorChar)))
+            while (!String.IsNullOrEmpty(appended) && !appended.EndsWith(Convert.ToString(Path.VolumeSeparatorChar)))
             {
                 appended = ZlpPathHelper.GetDirectoryNameFromFilePath(appended);
                 if (ZlpIOHelper.FileExists(appended))
@@ -197,6 +198,7 @@ namespace CalvaRa
 
                         group.UpDateTask(taskID, 4, e.Message);
                         group.UpDateTask(taskID, 5, -1);
+                        return e;
                     }
 
                     group.UpDateTask(taskID, 5, 2);
@@ -275,7 +277,7 @@ namespace CalvaRa
                 {
                     try
                     {
-                        cntOfChanges = Util.GetDirectoriesAndFile(monLoc).Count;
+                        cntOfChanges += Util.GetDirectoriesAndFile(monLoc).Count;
                     }
                     catch (Exception)
                     {
@@ -385,7 +387,7 @@ namespace CalvaRa
                             }
                             if (foundToRemove == null)
                             {
-                                addToChange.Add(new ChangeInstruction(new FolderUnit(mon, FILE), ChangeType.Delete));
+                                addToChange.Add(new ChangeInstruction(new FolderUnit(mon, FILE), ChangeType.Add));
                             }
                         }
                         catch (Exception)
@@ -672,6 +674,7 @@ namespace CalvaRa
                                     {
                                         Util.debug("FolOp", "19");
                                         Util.debug("FolOp", "Continue Because  " + change.folderUnit.externalLocation + " exist");
+                                        doneChanges.Add(change);
                                         continue;
                                     }
 

@@ -96,7 +96,7 @@ namespace CalvaRa
                         storeParams.MonitorLocations.Add(buildString.ToString());
                         buildString.Length = 0;
                     }
-                    buildString.Append((char)temp);                    
+                    if (temp != '|') buildString.Append((char)temp);                    
                     temp = reader.Read();
                 }
                 if (temp == -1)
@@ -398,7 +398,7 @@ namespace CalvaRa
                         
                         storeParams.ReanameMoni[monit] = rena;
                     }
-                    buildString.Append((char)temp);
+                    if (temp != '|') buildString.Append((char)temp);
                     temp = reader.Read();
                 }
 
@@ -492,7 +492,7 @@ namespace CalvaRa
                     error = Errors.Exception; return null;
                 }
 
-                StreamReader statusStream = new StreamReader(file, Encoding.Unicode);
+                using StreamReader statusStream = new StreamReader(file, Encoding.Unicode);
 
 
                 StringBuilder sbuild = new StringBuilder();
@@ -1713,7 +1713,7 @@ namespace CalvaRa
                 ulong id = Fui.id;
                 List<ChangeInstruction> list = new List<ChangeInstruction>();
 
-                lock (foldUnitFile + Path.DirectorySeparatorChar + id.ToString())
+                lock (string.Intern(foldUnitFile + Path.DirectorySeparatorChar + id.ToString()))
                 {
 
                     try
@@ -2026,7 +2026,7 @@ namespace CalvaRa
 
             List<string> versions = new List<string>();
 
-            lock (LocationOfFileVersionFiles + Path.DirectorySeparatorChar + id.ToString())
+            lock (string.Intern(LocationOfFileVersionFiles + Path.DirectorySeparatorChar + id.ToString()))
             {
                 FileStream stream = null;
                 try

@@ -1636,15 +1636,22 @@ namespace CalvaRa{
 		}
 
 		private void RunThread(){
-			if (m_RunningThr) {
-				return;
+			lock (m_FileSystemWatcherEvents) {
+				if (m_RunningThr) {
+					return;
+				}
+				m_RunningThr = true;
 			}
-			m_RunningThr = true;
 			while (m_FileSystemWatcherEvents.Count != 0 || m_VersionChangingEvents.Count != 0) {
 				ProcessFileSystemWatcherEvents ();
 				ProcessVersionChanging ();
 			}
-			m_RunningThr = false;
+			lock (m_FileSystemWatcherEvents) {
+				m_RunningThr = false;
+				if (m_FileSystemWatcherEvents.Count == 0 && m_VersionChangingEvents.Count == 0)
+					return;
+			}
+			RunThread ();
 		}
 
 		//this is an important condition to having a proper change record so is very important. 

@@ -131,10 +131,12 @@ namespace CalvaRa.Tests
             string other = NewFolder();
             string inner = Path.Combine(other, "in");
             Directory.CreateDirectory(inner);
+            string sibling = other + "2";
+            Directory.CreateDirectory(sibling);
             string second = "g" + Path.GetFileName(other);
-            Assert.Equal(second, service.Client.NewMonitorGroup(second, new List<string> { other, other, inner }, null));
+            Assert.Equal(second, service.Client.NewMonitorGroup(second, new List<string> { other, other, inner, sibling }, null));
             Service.WaitFor(() => service.Client.ready(second) == ReadyStates.READY);
-            Assert.Equal(new[] { other }, service.Client.GetLocationsInMonitorGroup(second));
+            Assert.Equal(new[] { other, sibling }, service.Client.GetLocationsInMonitorGroup(second));
             Service.WaitFor(() => service.Callback.Reported("Removed " + inner) && service.Callback.Reported(other + " was added multiple tiles"));
         }
 
@@ -181,6 +183,21 @@ namespace CalvaRa.Tests
             Assert.Contains(emptied, service.Client.GetListOfMonitorGroup());
             Write(Path.Combine(folder, "c.txt"), "watched again");
             Service.WaitFor(() => service.Callback.Saw("NewVersion " + name + " 2"));
+
+            // A group over two locations: both are read back at start, and a file added to the first while down is found.
+            string first = NewFolder(), second = NewFolder();
+            Write(Path.Combine(first, "f.txt"), "f");
+            Write(Path.Combine(second, "s.txt"), "s");
+            string two = "g" + Path.GetFileName(first);
+            service.Client.NewMonitorGroup(two, new List<string> { first, second }, null);
+            Service.WaitFor(() => service.Client.ready(two) == ReadyStates.READY);
+            service.Stop();
+            Write(Path.Combine(first, "new.txt"), "added while down");
+            service.Start();
+            Service.WaitFor(() => service.Client.ready(two) == ReadyStates.READY);
+            Assert.Equal(new[] { first, second }, service.Client.GetLocationsInMonitorGroup(two));
+            Service.WaitFor(() => service.Client.GetMonitorGroupVersions(two).Contains("1"));
+            Assert.Contains("added while down", Stored(two));
         }
 
         [Fact]

@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using CalvaRa.Types;
@@ -73,6 +75,16 @@ namespace CalvaRa.Tests
             Assert.Equal(new[] { "Fix.1" }, service.Client.GetUserVersionForVersion(name, "1.1"));
             Assert.True(service.Client.setVersion(name, "0"));
             Service.WaitFor(() => File.ReadAllText(Path.Combine(folder, "a.txt")) == "first");
+
+            // Files a filter keeps out, still in place, are left as they are, with no wait for them.
+            FilterChangeOb filter = new FilterChangeOb();
+            filter.addFilfer.Add("*.txt");
+            service.Client.SetFilter(name, filter);
+            Service.WaitFor(() => !service.Client.GetFolderUnit(name, Version(name, service.Client.GetCurrentVersion(name))).Any(f => f.externalLocation.EndsWith(".txt")));
+            Stopwatch watch = Stopwatch.StartNew();
+            Assert.True(service.Client.setVersion(name, "1"));
+            Assert.True(watch.Elapsed < TimeSpan.FromSeconds(10), watch.Elapsed.ToString());
+            Assert.Equal("first", File.ReadAllText(Path.Combine(folder, "a.txt")));
         }
 
         [Fact]
@@ -136,6 +148,19 @@ namespace CalvaRa.Tests
             service.Client.UseFolderUnit(name, Version(name, "0"), a);
             Service.WaitFor(() => File.ReadAllText(a) == "first");
             Assert.True(File.Exists(Path.Combine(folder, "c.txt")));
+
+            // Of two locations whose names begin alike, only the one asked for is copied.
+            string first = MonitorGroupTests.NewFolder();
+            string sibling = first + "2";
+            Directory.CreateDirectory(sibling);
+            MonitorGroupTests.Write(Path.Combine(first, "f.txt"), "f");
+            MonitorGroupTests.Write(Path.Combine(sibling, "s.txt"), "s");
+            string pair = "g" + Path.GetFileName(first);
+            service.Client.NewMonitorGroup(pair, new List<string> { first, sibling }, null);
+            Service.WaitFor(() => service.Client.ready(pair) == ReadyStates.READY);
+            string into = MonitorGroupTests.NewFolder();
+            Assert.Equal(Errors.None, service.Client.CopyVersion(pair, "0", new Dictionary<string, string> { { first, into } }));
+            Assert.Equal(new[] { Path.Combine(into, Path.GetFileName(first)) }, Directory.GetDirectories(into));
         }
     }
 }

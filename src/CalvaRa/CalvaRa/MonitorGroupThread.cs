@@ -1461,7 +1461,7 @@ namespace CalvaRa
                         changeIns.folderUnit.internalLocation = Currentfu.internalLocation;
                         changeIns.folderUnit.firstMGVersion = vil1.versionName;
                     }
-                        else if (!Currentfu.Equals(Oldfu))
+                        else if (Currentfu != null && !Currentfu.Equals(Oldfu))
                     {
                         changeIns = new ChangeInstruction();
                         if (Currentfu .internalLocation != null )
@@ -1476,6 +1476,7 @@ namespace CalvaRa
                             }
                             else
                             {
+                                changeIns = null;
                                 continue;
                             }
                         

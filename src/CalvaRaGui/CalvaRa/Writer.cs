@@ -537,7 +537,7 @@ namespace CalvaRa
 				{
 					if (list.Contains(newChanges[i].id))
 					{
-						break;
+						continue;
 					}
 					list.Add(newChanges[i].id);
 					ChangeInstruction changeInstruction = newChanges[i];

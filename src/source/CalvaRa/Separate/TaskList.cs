@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using CalvaRa.Types;
 using CalvaRa.WCFContracts;
 using System.Threading;
+using System.Runtime.CompilerServices;
 
 namespace CalvaRa
 {
@@ -20,7 +21,7 @@ namespace CalvaRa
 
         public static TaskGroup NewTaskGroup(string name)
         {
-            int number = TaskGroupNumber++;
+            int number = Interlocked.Increment(ref TaskGroupNumber) - 1;
             TaskGroup tg = new TaskGroup(number, name);
             lock (TaskList)
             {
@@ -46,6 +47,7 @@ namespace CalvaRa
             new Thread(TaskManager.CallThread).Start(TyeNum);
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private static void CallThread(object TyeNumO)
         {
             int TyeNum = (int)TyeNumO;
@@ -71,6 +73,7 @@ namespace CalvaRa
             }
          }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public static void AddTaskCaller(TaskGroup group, TaskCaller caller)
         {
             TyeCallNumber++;

@@ -22,13 +22,13 @@ namespace CalvaRa.Types
         public FolderUnitList GetCopy() {
             FolderUnitList fl = new FolderUnitList();
             fl.m_FolderUnitFromExLocation = new Dictionary<string, FolderUnit>();
-            foreach (var KeyValuePair in this.m_FolderUnitFromExLocation)
+            foreach (var KeyValuePair in this.pFolderUnitFromExLocation)
             {
                 fl.m_FolderUnitFromExLocation[KeyValuePair.Key] = KeyValuePair.Value;
             }
 
             fl.m_FolderUnitFromID = new Dictionary<ulong, FolderUnit>();
-            foreach (var KeyValuePair in this.m_FolderUnitFromID)
+            foreach (var KeyValuePair in this.pFolderUnitFromID)
             {
                 fl.m_FolderUnitFromID[KeyValuePair.Key] = KeyValuePair.Value;
             }
@@ -133,6 +133,7 @@ namespace CalvaRa.Types
                 if (Surrogate != null) { 
                     if (!f.externalLocation.Equals(Surrogate.externalLocation)) { 
                         ApoN= Surrogate.externalLocation.Split(Path.DirectorySeparatorChar);
+                        if (ApoN.Length > ApoA.Length) Array.Resize(ref ApoA, ApoN.Length);
                         for (int i = 0; i < ApoN.Length; i++)
                         {
                             ApoA[i]=ApoN[i];
