@@ -1071,7 +1071,7 @@ namespace CalvaRa{
 				FolderUnit fu = null;
 				if (inFu.type == FolderUnit.IS_A_FILE) {
 					if (!existing) {
-						fu = m_MGCInfo.ProcessChange (inFu.externalLocation, inFu.type, ChangeType.Add, ChangesInVersion, false);
+						fu = m_MGCInfo.ProcessChange (inFu.externalLocation, inFu.type, ChangeType.Add, ChangesInVersion, m_MGCInfo.MonitorLocations.Contains(inFu.externalLocation));
 					} else {
 						fu = inFu;
 					}

@@ -201,6 +201,26 @@ namespace CalvaRa.Tests
         }
 
         [Fact]
+        public void SingleFileGroupRecordsTheFileMadeAgain()
+        {
+            string folder = NewFolder();
+            string file = Path.Combine(folder, "one.txt");
+            Write(file, "one");
+            string name = "g" + Path.GetFileName(folder);
+            service.Client.NewMonitorGroup(name, new List<string> { file }, null);
+            Service.WaitFor(() => service.Client.ready(name) == ReadyStates.READY);
+            Assert.Equal(new[] { "0" }, service.Client.GetMonitorGroupVersions(name));
+            File.Delete(file);
+            Service.WaitFor(() => service.Callback.Saw("NewVersion " + name + " 1"));
+            Write(file, "made again");
+            Service.WaitFor(() => service.Callback.Saw("NewVersion " + name + " 2"));
+            Assert.Equal(new[] { "0", "1", "2" }, service.Client.GetMonitorGroupVersions(name));
+            Assert.Contains(file, Locations(name));
+            Write(file, "edited");
+            Service.WaitFor(() => Stored(name).Contains("edited"));
+        }
+
+        [Fact]
         public void TaskAnswerRunsTheChosenCaller()
         {
             string folder;
