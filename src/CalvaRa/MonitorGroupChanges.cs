@@ -646,11 +646,11 @@ namespace CalvaRa{
 						eventString = ((RenamedEventArgs)m_FileSystemWatcherEvents [0]).FullPath;
 						if (!NotAChange (((RenamedEventArgs)m_FileSystemWatcherEvents [0]).OldFullPath, type, out type, eventString, out notChangeStr)) {
 							if (type == ChangeType.Change) {
-								FileSystemEventArgs temFse = m_FileSystemWatcherEvents [0] as RenamedEventArgs;
-								temFse = new FileSystemEventArgs (WatcherChangeTypes.Changed, 
-									ZlpPathHelper.GetDirectoryNameFromFilePath (temFse.FullPath), 
-									ZlpPathHelper.GetFileNameFromFilePath (temFse.FullPath));
-								storeChangeOrArr (temFse);
+								FileSystemEventArgs changeEvent = m_FileSystemWatcherEvents [0] as RenamedEventArgs;
+								changeEvent = new FileSystemEventArgs (WatcherChangeTypes.Changed, 
+									ZlpPathHelper.GetDirectoryNameFromFilePath (changeEvent.FullPath), 
+									ZlpPathHelper.GetFileNameFromFilePath (changeEvent.FullPath));
+								storeChangeOrArr (changeEvent);
 							} else if (m_MGCInfo.MonitorLocations.Contains (eventString)) {
 								bool contains;
 								string orig;
@@ -677,11 +677,11 @@ namespace CalvaRa{
 							type = ChangeType.Delete;
 							if (!NotAChange (((FileSystemEventArgs)m_FileSystemWatcherEvents [0]).FullPath, type, out type, null, out notChangeStr)) {
 								if (type == ChangeType.Change) {
-									FileSystemEventArgs temFse = m_FileSystemWatcherEvents [0] as FileSystemEventArgs;
-									temFse = new FileSystemEventArgs (WatcherChangeTypes.Changed,
-										ZlpPathHelper.GetDirectoryNameFromFilePath (temFse.FullPath),
-										ZlpPathHelper.GetFileNameFromFilePath (temFse.FullPath));
-									storeChangeOrArr (temFse);
+									FileSystemEventArgs changeEvent = m_FileSystemWatcherEvents [0] as FileSystemEventArgs;
+									changeEvent = new FileSystemEventArgs (WatcherChangeTypes.Changed,
+										ZlpPathHelper.GetDirectoryNameFromFilePath (changeEvent.FullPath),
+										ZlpPathHelper.GetFileNameFromFilePath (changeEvent.FullPath));
+									storeChangeOrArr (changeEvent);
 								} else {
 									m_VersionChangingEvents.Enqueue (m_FileSystemWatcherEvents [0]);
 								}
@@ -945,18 +945,18 @@ namespace CalvaRa{
 								removeChangeEvents (((RenamedEventArgs)event_).ChangeType, ((RenamedEventArgs)event_).OldFullPath);
 							}
 							if(eve != WatcherChangeTypes.All){
-								FileSystemEventArgs temFse = new FileSystemEventArgs (eve, 
+								FileSystemEventArgs changeEvent = new FileSystemEventArgs (eve, 
 									ZlpPathHelper.GetDirectoryNameFromFilePath (notChangeStr), 
 									ZlpPathHelper.GetFileNameFromFilePath (notChangeStr));
-								TmpStore (temFse);
+								TmpStore (changeEvent);
 								List<FolderUnit> fol;
-								if (m_FileCopies.TryGetValue (temFse, out fu)) {
+								if (m_FileCopies.TryGetValue (changeEvent, out fu)) {
 									if (type == ChangeType.Add) {
 										OnCreated (fu, true);
 									} else {
 										OnChanged (fu, true);
 									}
-								} else if(m_FolderCopies.TryGetValue(temFse, out fol)){
+								} else if(m_FolderCopies.TryGetValue(changeEvent, out fol)){
 									OnCreated (fol, true);
 								}
 							}
@@ -1262,8 +1262,8 @@ namespace CalvaRa{
 				}
 			}
 			if(MonitRenameDi.ContainsKey(old)){
-				string Origolddd = MonitRenameDi [old];
-				foreach (FileSystemWatcher FileS in FileWatchFromStrin[Origolddd]) {
+				string renamedPath = MonitRenameDi [old];
+				foreach (FileSystemWatcher FileS in FileWatchFromStrin[renamedPath]) {
 					FileS.EnableRaisingEvents = false;
 				}
 			}
@@ -1285,17 +1285,17 @@ namespace CalvaRa{
 					monitorNewPath.AddTask ("Monitoring  " + newp, "Working", -1, null);
 					TaskCaller cal1 = new TaskCaller ();
 					cal1.call = this;
-					string stringss = null;
+					string monitorLocation = null;
 					if (m_MGCInfo.MonitorLocations.Contains (old)) {
-						stringss = old;
+						monitorLocation = old;
 					} else {
 						foreach(KeyValuePair<string,string> MonitLocDelDic in MonitRenameDi){
 							if (MonitLocDelDic.Value.Equals (old)) {
-								stringss = MonitLocDelDic.Key;
+								monitorLocation = MonitLocDelDic.Key;
 							}
 						}
 					}
-					cal1.text = "Track " + newp + " untill " + stringss + " appears on system ";
+					cal1.text = "Track " + newp + " untill " + monitorLocation + " appears on system ";
 					monitorNewPath.AddCaller (cal1);
 					cal1.obj = cal1.TyesNumber;
 					FolderUnit fu = new FolderUnit ();
@@ -1429,9 +1429,9 @@ namespace CalvaRa{
 				if (m_MGCInfo.MonitorLocations.Contains (e.OldFullPath) || MonitRenameDi.ContainsValue (e.OldFullPath) || m_MGCInfo.MonitorLocations.Contains (e.FullPath)) {
 					isMonitRen = true;
 					if (MonitRenameDi.ContainsValue (e.OldFullPath) && !m_MGCInfo.MonitorLocations.Contains (e.FullPath)) {
-						foreach (KeyValuePair<string, string> kk in MonitRenameDi) {
-							if (kk.Value.Equals (e.OldFullPath)) {
-								oldM = kk.Key;
+						foreach (KeyValuePair<string, string> keyVal in MonitRenameDi) {
+							if (keyVal.Value.Equals (e.OldFullPath)) {
+								oldM = keyVal.Key;
 								break;
 							}
 						}
@@ -1599,10 +1599,10 @@ namespace CalvaRa{
 					changeType = ChangeType.Add;
 					return false;
 				}
-				bool ll = m_MGCInfo.IgnoreChangeInLocation (location);
-				if (!ll)
+				bool ignored = m_MGCInfo.IgnoreChangeInLocation (location);
+				if (!ignored)
 					return false;
-				return ll;
+				return ignored;
 			default: return true;
 			}
 
