@@ -62,7 +62,7 @@ namespace CalvaRa{
 
 		public void ProcessListOfChanges(List<ChangeInstruction> Changes, TaskGroup group){
 			string TempStore = null;
-			bool IsFolderU;
+			bool toProcess;
 			FolderUnit CurrentFu;
 			List<FolderUnit> CopiedFs;
 			List<string> PrevPro = new List<string> ();
@@ -81,21 +81,21 @@ namespace CalvaRa{
 					continue;
 				
 				CurrentFu = m_MGCInfo.FolderUnitFromID (ci.id);
-				IsFolderU = false;
+				toProcess = false;
 				if (CurrentFu == null && ci.change != ChangeType.Delete) {
-					IsFolderU = true;
+					toProcess = true;
 				}
 				if (CurrentFu != null && ci.change == ChangeType.Delete) {
-					IsFolderU = true;
+					toProcess = true;
 				}
 				if(ci.change == ChangeType.Change){
-					IsFolderU = true;
+					toProcess = true;
 				}
 
 				if (CurrentFu != null && ci.change == ChangeType.Remove) {
-					IsFolderU = true;
+					toProcess = true;
 				}
-				if(IsFolderU){	
+				if(toProcess){	
 					if(ci.change == ChangeType.Change || ci.change == ChangeType.Add){
 						if(ZlpIOHelper.FileExists(ci.externalLocation)){
 							TempStore = m_MGCInfo.LocationOfCtmp + Path.DirectorySeparatorChar + (++m_FileN);
@@ -218,17 +218,17 @@ namespace CalvaRa{
 						group.UpDateTask (task, 4, monitorString + " not found");
 				}
 			}
-			int notPailed = 0;
+			int notReported = 0;
 			lock (MissingMonitorLocations) {
 				if (MissingMonitorLocations.Count > 0) {
 					foreach (string miss in MissingMonitorLocations) {
 						if (renamed != null && !renamed.ContainsKey (miss)) {
 							SendMissingMoniEr (group, miss);
 						} else {
-							notPailed++;
+							notReported++;
 						}
 					}
-					if (notPailed == MissingMonitorLocations.Count) {
+					if (notReported == MissingMonitorLocations.Count) {
 						group.Status = 2;
 						new Thread (CheckForMissingMonitorLocation).Start ();
 					}
@@ -522,36 +522,36 @@ namespace CalvaRa{
 		public void HandleFitlterChange(){
 			lock (m_MGCInfo.LockMonitorGroupChanges ()) {
 				TaskGroup group = TaskManager.NewTaskGroup ("Applying Filters");
-				List<ChangeInstruction> filterApWa = m_MGCInfo.compareToPresent ();
+				List<ChangeInstruction> filterChanges = m_MGCInfo.compareToPresent ();
 				List<ChangeInstruction> filtered = new List<ChangeInstruction> ();
-				foreach (ChangeInstruction fu in filterApWa) {
+				foreach (ChangeInstruction fu in filterChanges) {
 					if (m_MGCInfo.isFiltered (fu.externalLocation))
 						filtered.Add (fu);
 				}
 				foreach (ChangeInstruction fu in filtered) {
-					filterApWa.Remove (fu);	
+					filterChanges.Remove (fu);	
 				}
 				ICollection<string> keys = m_MGCInfo.CurrentFolderUnit ().ExternalLocations;
-				Dictionary<string, List<string>> filDic = new Dictionary<string, List<string>>();
+				Dictionary<string, List<string>> filtersFromLocation = new Dictionary<string, List<string>>();
 				lock (keys) {
 					foreach (string fu in keys) {
 						if(m_MGCInfo.isFiltered(fu)){
 							ChangeInstruction change = new ChangeInstruction ();
 							change.change = ChangeType.Delete;
 							change.folderUnit = m_MGCInfo.FolderUnitFromExLocation (fu);
-							filDic [fu] = m_MGCInfo.ApplicalFilters (fu);
-							filterApWa.Add (change);
+							filtersFromLocation [fu] = m_MGCInfo.ApplicalFilters (fu);
+							filterChanges.Add (change);
 						}
 					}
 				}
-				if (filterApWa != null && filterApWa.Count > 0) {
+				if (filterChanges != null && filterChanges.Count > 0) {
 					m_MGCInfo.CreateNextVersion ();
-					ProcessListOfChanges (filterApWa, group);
+					ProcessListOfChanges (filterChanges, group);
 					if (group.Status != TaskGroup.FAILED)
 						group.Status = TaskGroup.OK;
 					List<string> applicalFilters;
 					foreach (ChangeInstruction ci in ChangesInVersion) {
-						if (filDic.TryGetValue (ci.externalLocation, out applicalFilters)) {
+						if (filtersFromLocation.TryGetValue (ci.externalLocation, out applicalFilters)) {
 							ci.FilteredList = applicalFilters;
 						}
 					}
@@ -1114,7 +1114,7 @@ namespace CalvaRa{
 
 		private Dictionary<string, ulong> OnCreated(List<FolderUnit> inFus, bool record){//called onCreated
 			string parent = FindParent (inFus);
-			Dictionary<string, ulong> le = new Dictionary<string, ulong>();
+			Dictionary<string, ulong> idFromLocation = new Dictionary<string, ulong>();
 			lock (m_MGCInfo.LockMonitorGroupChanges ()) {
 				if (record) {
 					m_MGCInfo.CreateNextVersion ();
@@ -1145,7 +1145,7 @@ namespace CalvaRa{
 							changeTypes = changeType;
 						}
 						fu = m_MGCInfo.ProcessChange (i.externalLocation, i.type, changeTypes, ChangesInVersion, filtered);
-						le [i.externalLocation] = fu.id;
+						idFromLocation [i.externalLocation] = fu.id;
 						if (i.internalLocation != null) {
 							System.IO.Win32File.Move (i.internalLocation, fu.internalLocation);
 						} else {
@@ -1169,7 +1169,7 @@ namespace CalvaRa{
 							changeTypes = changeType;
 						}
 						fu = m_MGCInfo.ProcessChange (i.externalLocation, i.type, changeTypes, ChangesInVersion, filtered);
-						le [i.externalLocation] = fu.id;
+						idFromLocation [i.externalLocation] = fu.id;
 						if (i.errorCode == FolderUnit.BAD_PATH) {
 							m_MGCInfo.version.ErrorList [fu.id] = new ErrorInfo (i.errorString,
 								new ChangeInstruction (fu, ChangeType.Add));
@@ -1187,7 +1187,7 @@ namespace CalvaRa{
 					}
 					ChangesInVersion.Clear ();
 				}
-				return le;
+				return idFromLocation;
 			}
 		}
 
