@@ -1461,7 +1461,7 @@ namespace CalvaRa{
 		public bool NotAChange(string location, ChangeType chan, out ChangeType changeType, string newLocation, out string ChangeString){
 			changeType = chan;
 			ChangeString = null;
-			FolderUnit serve;
+			FolderUnit stored;
 			//first check if file is filtered
 			if (m_MGCInfo.isFiltered (location)) {
 				if (chan == ChangeType.Rename) {
@@ -1475,19 +1475,19 @@ namespace CalvaRa{
 				}
 			}
 			bool filteredPresent;
-			FolderUnit nP;
+			FolderUnit newFu;
 			switch (chan) {
 			case(ChangeType.Delete): 
-				serve = m_MGCInfo.FolderUnitFromExLocation (location);
+				stored = m_MGCInfo.FolderUnitFromExLocation (location);
 				filteredPresent = m_MGCInfo.Contains(location);
-				if (serve == null) {
+				if (stored == null) {
 					return true;
 				}
 				if (ZlpIOHelper.DirectoryExists (location)) {
 					return true;
 				}
 				if (ZlpIOHelper.FileExists (location)) {
-					if (Util.fileCompare (serve.internalLocation, location) != FolderUnit.IS_THE_SAME) {
+					if (Util.fileCompare (stored.internalLocation, location) != FolderUnit.IS_THE_SAME) {
 						changeType = ChangeType.Change;
 						return false;
 					}	
@@ -1499,11 +1499,11 @@ namespace CalvaRa{
 					Util.debug ("MonGrTh", "Removed from FolderChangeList " + location);
 					m_MGCInfo.RemoveLocationFromIgnoreChange (location);//addeds for adding back to the monitor folder while inside the monitor folder
 				} 
-				serve = m_MGCInfo.FolderUnitFromExLocation (location);
-				if (serve != null) {
-					if (serve.type == FolderUnit.IS_A_FILE) {
+				stored = m_MGCInfo.FolderUnitFromExLocation (location);
+				if (stored != null) {
+					if (stored.type == FolderUnit.IS_A_FILE) {
 						if (ZlpIOHelper.FileExists (location)) {
-							if (Util.fileCompare (serve.internalLocation, location) != FolderUnit.IS_THE_SAME) {
+							if (Util.fileCompare (stored.internalLocation, location) != FolderUnit.IS_THE_SAME) {
 								changeType = ChangeType.Change;
 								return false;
 							}
@@ -1519,10 +1519,10 @@ namespace CalvaRa{
 					Util.debug ("MonGrTh", "Removed from FolderChangeList " + location);
 					m_MGCInfo.RemoveLocationFromIgnoreChange (location);//addeds for adding back to the monitor folder while inside the monitor folder
 				} 
-				serve = m_MGCInfo.FolderUnitFromExLocation(location);
-				if (serve != null) {
-					if (serve.type == FolderUnit.IS_A_FILE && ZlpIOHelper.FileExists (location)) {
-						if (Util.fileCompare (serve.internalLocation, location) != FolderUnit.IS_THE_SAME) {
+				stored = m_MGCInfo.FolderUnitFromExLocation(location);
+				if (stored != null) {
+					if (stored.type == FolderUnit.IS_A_FILE && ZlpIOHelper.FileExists (location)) {
+						if (Util.fileCompare (stored.internalLocation, location) != FolderUnit.IS_THE_SAME) {
 							ChangeString = location;
 							changeType = ChangeType.Change;
 							return false;
@@ -1530,18 +1530,18 @@ namespace CalvaRa{
 						changeType = ChangeType.None; 
 						return false;
 					}
-					if (serve.type == FolderUnit.IS_A_FOLDER && ZlpIOHelper.DirectoryExists (location)) {
+					if (stored.type == FolderUnit.IS_A_FOLDER && ZlpIOHelper.DirectoryExists (location)) {
 						changeType = ChangeType.None;
 						return false;
 					}
 					if (!ZlpIOHelper.DirectoryExists (location) && !ZlpIOHelper.FileExists (location)) {
 						if (ZlpIOHelper.DirectoryExists (newLocation) || ZlpIOHelper.FileExists (newLocation)) {
-							nP = m_MGCInfo.FolderUnitFromExLocation (newLocation);
-							if (nP == null) {
+							newFu = m_MGCInfo.FolderUnitFromExLocation (newLocation);
+							if (newFu == null) {
 								changeType = ChangeType.Rename;
 								return false;
 							}
-							if (Util.fileCompare (nP.internalLocation, newLocation) != FolderUnit.IS_THE_SAME) {
+							if (Util.fileCompare (newFu.internalLocation, newLocation) != FolderUnit.IS_THE_SAME) {
 								ChangeString = newLocation;
 								changeType = ChangeType.Change;
 							}
@@ -1558,10 +1558,10 @@ namespace CalvaRa{
 				}
 				if(!ZlpIOHelper.DirectoryExists(location) && !ZlpIOHelper.FileExists(location)){
 					if(ZlpIOHelper.DirectoryExists(newLocation) || ZlpIOHelper.FileExists(newLocation)){
-						serve = m_MGCInfo.FolderUnitFromExLocation (newLocation);
-						if (serve != null) {
-							if (serve.type == FolderUnit.IS_A_FILE) {
-								if (Util.fileCompare (serve.internalLocation, newLocation) != FolderUnit.IS_THE_SAME) {
+						stored = m_MGCInfo.FolderUnitFromExLocation (newLocation);
+						if (stored != null) {
+							if (stored.type == FolderUnit.IS_A_FILE) {
+								if (Util.fileCompare (stored.internalLocation, newLocation) != FolderUnit.IS_THE_SAME) {
 									ChangeString = newLocation;
 									changeType = ChangeType.Change;
 									return false;
@@ -1586,11 +1586,11 @@ namespace CalvaRa{
 				changeType = ChangeType.Add;
 				return false;
 			case(ChangeType.Change): 
-				serve = m_MGCInfo.FolderUnitFromExLocation (location);
-				if (serve != null) {
-					if(serve.type == FolderUnit.IS_A_FOLDER)
+				stored = m_MGCInfo.FolderUnitFromExLocation (location);
+				if (stored != null) {
+					if(stored.type == FolderUnit.IS_A_FOLDER)
 						return true;
-					bool result = Util.fileCompare (serve.internalLocation, location) == FolderUnit.IS_THE_SAME;
+					bool result = Util.fileCompare (stored.internalLocation, location) == FolderUnit.IS_THE_SAME;
 					if (!result)
 						return false;
 					return result;
