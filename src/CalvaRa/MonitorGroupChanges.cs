@@ -102,10 +102,10 @@ namespace CalvaRa{
 							
 							int subTask = group.AddTask ("Storing " + ci.externalLocation, "Copying", 0, null);
 							if(Util.Copy (ci.externalLocation, TempStore, group, subTask)){
-								group.UpDateTask (subTask, 1, "Complete");
-								group.UpDateTask (subTask, 5, 2);
+								group.UpDateTask (subTask, Task.DETAIL, "Complete");
+								group.UpDateTask (subTask, Task.STATUS, Task.COMPLETE);
 							} else {
-								group.Status = -1;
+								group.Status = TaskGroup.FAILED;
 							}
 							if(ci.change == ChangeType.Change){
 								ChangeType changeType = ChangeType.Change;
@@ -215,7 +215,7 @@ namespace CalvaRa{
 						MissingMonitorLocations.Add (monitorString);
 					}
 					if (renamed !=null && !renamed.ContainsKey (monitorString))
-						group.UpDateTask (task, 4, monitorString + " not found");
+						group.UpDateTask (task, Task.ERROR, monitorString + " not found");
 				}
 			}
 			int notReported = 0;
@@ -229,12 +229,12 @@ namespace CalvaRa{
 						}
 					}
 					if (notReported == MissingMonitorLocations.Count) {
-						group.Status = 2;
+						group.Status = TaskGroup.OK;
 						new Thread (CheckForMissingMonitorLocation).Start ();
 					}
 
 				} else {
-					group.Status = 2;
+					group.Status = TaskGroup.OK;
 				}
 				Thread run = new Thread (RunThread);
 				run.Start ();
@@ -294,8 +294,8 @@ namespace CalvaRa{
 						m_Watcher.Error += new ErrorEventHandler (watcher_Error);
 						FileWatchFromStrin [monitorString] = new List<FileSystemWatcher> ();
 						FileWatchFromStrin [monitorString].Add (m_Watcher);
-						group.UpDateTask (task, 1, "Complete");
-						group.UpDateTask (task, 5, 2);
+						group.UpDateTask (task, Task.DETAIL, "Complete");
+						group.UpDateTask (task, Task.STATUS, Task.COMPLETE);
 					} 
 				} else if(ZlpIOHelper.DirectoryExists(monitorString)) {
 					bool makeNewDirWatch = true;
@@ -335,8 +335,8 @@ namespace CalvaRa{
 						m_Watcher.Renamed += new RenamedEventHandler (storeRename);
 						m_Watcher.Error += new ErrorEventHandler (watcher_Error);
 						FileWatchFromStrin [monitorString].Add (m_Watcher);
-						group.UpDateTask (task, 1, "Complete");
-						group.UpDateTask (task, 5, 2);
+						group.UpDateTask (task, Task.DETAIL, "Complete");
+						group.UpDateTask (task, Task.STATUS, Task.COMPLETE);
 					}
 
 				} else {
@@ -349,7 +349,7 @@ namespace CalvaRa{
 					}
 				}
 			} catch( Exception ex){
-				group.UpDateTask (task, 4, ex.ToString());
+				group.UpDateTask (task, Task.ERROR, ex.ToString());
 				group.Status = TaskGroup.ATTENTION;
 			}
 
@@ -808,16 +808,16 @@ namespace CalvaRa{
 			if (ZlpIOHelper.FileExists (e.FullPath)) {
 				TempStore = m_MGCInfo.LocationOfCtmp + Path.DirectorySeparatorChar + (++m_FileN);
 				TaskGroup group = TaskManager.NewTaskGroup ("New version of " + e.FullPath);
-				group.Status = 1;
+				group.Status = TaskGroup.WORKING;
 				int task = group.AddTask ("Create temp copy", "Copy " + e.FullPath, 0, null);
 				if (Util.Copy (e.FullPath, TempStore, group, task)) {
-					group.UpDateTask (task, 1, "Complete");
-					group.UpDateTask (task, 5, 2);
-					group.Status = 2;
+					group.UpDateTask (task, Task.DETAIL, "Complete");
+					group.UpDateTask (task, Task.STATUS, Task.COMPLETE);
+					group.Status = TaskGroup.OK;
 					m_FileCopies.Add (e, new FolderUnit (e.FullPath, TempStore, FolderUnit.IS_A_FILE));
 				} else {
 					m_FileCopies.Add (e, new FolderUnit (e.FullPath, null, group.TaskList[task].ErrorDiscrip, FolderUnit.IS_A_FILE));
-					group.Status = -1;
+					group.Status = TaskGroup.FAILED;
 				}
 			} else if (e.ChangeType == WatcherChangeTypes.Created) {
 				List<FolderUnit> FolderCreatedList = CopyFolderUnitsFromFolder (e.FullPath);
@@ -846,7 +846,7 @@ namespace CalvaRa{
 								if (!Util.Copy (file, TempStore, group, task)){
 									group.Status = TaskGroup.FAILED;
 								} else {
-									group.UpDateTask (task, 1, "Complete");
+									group.UpDateTask (task, Task.DETAIL, "Complete");
 								}
 								NewFolderUnits.Add (new FolderUnit (file, TempStore, FolderUnit.IS_A_FILE));
 							} catch (Exception ex) {
