@@ -236,8 +236,7 @@ namespace CalvaRa{
 				} else {
 					group.Status = TaskGroup.OK;
 				}
-				Thread run = new Thread (RunThread);
-				run.Start ();
+				new Thread (RunThread).Start ();
 			}
 		}
 
@@ -258,8 +257,7 @@ namespace CalvaRa{
 			tc.obj = false;
 			tc.text = "Stop tracking " + m_MGCInfo.NameOfMonitorGroup;
 			group.AddCaller (tc);
-			Thread trythis = new Thread (CheckForMissingMonitorLocation);
-			trythis.Start ();
+			new Thread (CheckForMissingMonitorLocation).Start ();
 			lock (GroupFromLoca) {
 				if(!GroupFromLoca.ContainsKey (externalLocation))
 					GroupFromLoca.Add (externalLocation, group);
@@ -343,8 +341,7 @@ namespace CalvaRa{
 					lock (MissingMonitorLocations) {
 						MissingMonitorLocations.Add (monitorString);
 						if (!callCheckForMissAgain) {
-							Thread trythis = new Thread (CheckForMissingMonitorLocation);
-							trythis.Start ();
+							new Thread (CheckForMissingMonitorLocation).Start ();
 						}
 					}
 				}
@@ -440,8 +437,7 @@ namespace CalvaRa{
 				Util.debug ("MonGrTh", "watcher_Error: Exception");
 			}
 
-			Thread runThr = new Thread (RunThread);
-			runThr.Start ();
+			new Thread (RunThread).Start ();
 		}
 
 		private void storeChangeOrArr(object source, FileSystemEventArgs e){
@@ -467,8 +463,7 @@ namespace CalvaRa{
 				Util.debug ("MonGrTh", "Change Or Add " + e.FullPath + "After lock");
 			}
 
-			Thread runThr = new Thread (RunThread);
-			runThr.Start ();
+			new Thread (RunThread).Start ();
 		}
 		private void storeDelete(object source, FileSystemEventArgs e){
 			Util.debug ("MonGrTh", "Delete " + e.FullPath);
@@ -488,8 +483,7 @@ namespace CalvaRa{
 				Util.debug ("MonGrTh", "Delete " + e.FullPath + "After lock");
 			}
 
-			Thread runThr = new Thread (RunThread);
-			runThr.Start ();
+			new Thread (RunThread).Start ();
 		}
 		private void storeRename(object sender, RenamedEventArgs e){	
 			Util.debug ("MonGrTh", "Rename " + e.FullPath);
@@ -515,8 +509,7 @@ namespace CalvaRa{
 				Util.debug ("MonGrTh", "Rename " + e.FullPath + "After lock");
 			}
 
-			Thread runThr = new Thread (RunThread);
-			runThr.Start ();
+			new Thread (RunThread).Start ();
 		}
 
 		public void HandleFitlterChange(){
