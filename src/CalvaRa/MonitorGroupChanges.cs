@@ -363,8 +363,7 @@ namespace CalvaRa{
 		}
 
 		public void ReMonitoring(object ChO){
-			ChangeInstruction ci = (ChangeInstruction)ChO;
-			m_MGCInfo.WriteRename (ci);
+			m_MGCInfo.WriteRename ((ChangeInstruction)ChO);
 		}
 
 		/// <summary>
@@ -382,7 +381,7 @@ namespace CalvaRa{
 					if (ZlpIOHelper.FileExists (check) || ZlpIOHelper.DirectoryExists (check)) {
 						watched.Add (check);
 						Thread doNotFreezeMonitor = new Thread (AddMissingLocation);
-						doNotFreezeMonitor.Start ((object)check);
+						doNotFreezeMonitor.Start (check);
 					}
 				}
 			}
@@ -813,8 +812,7 @@ namespace CalvaRa{
 					group.Status = TaskGroup.FAILED;
 				}
 			} else if (e.ChangeType == WatcherChangeTypes.Created) {
-				List<FolderUnit> FolderCreatedList = CopyFolderUnitsFromFolder (e.FullPath);
-				m_FolderCopies.Add (e, FolderCreatedList);
+				m_FolderCopies.Add (e, CopyFolderUnitsFromFolder (e.FullPath));
 			}
 		}
 
@@ -882,9 +880,8 @@ namespace CalvaRa{
 					FolderUnit fu;
 					if (event_.GetType () == typeof(FileSystemEventArgs)) {
 						FileSystemEventArgs fe = (FileSystemEventArgs)event_;
-						WatcherChangeTypes eve = fe.ChangeType;
 						List<FolderUnit> fol;
-						switch (eve) {
+						switch (fe.ChangeType) {
 						case (WatcherChangeTypes.Changed):
 							if (!m_ChangeReady [fe])
 								return;
@@ -925,9 +922,8 @@ namespace CalvaRa{
 							break;
 						}
 					} else {
-						object en = ((RenamedEventArgs)event_).FullPath;
 						ChangeType type;
-						if (!NotAChange (((RenamedEventArgs)event_).OldFullPath, ChangeType.Rename, out type, (string)en, out notChangeStr)) {
+						if (!NotAChange (((RenamedEventArgs)event_).OldFullPath, ChangeType.Rename, out type, ((RenamedEventArgs)event_).FullPath, out notChangeStr)) {
 							WatcherChangeTypes eve = WatcherChangeTypes.All;
 							if (type == ChangeType.Change) {
 								eve = WatcherChangeTypes.Changed;
@@ -1676,8 +1672,7 @@ namespace CalvaRa{
 
 		public void CallTask(object ob){
 			if (ob is bool) {
-				bool b = (bool)ob;
-				if (b == false)
+				if ((bool)ob == false)
 					new Thread (StopMonitoring).Start ();
 			} else  if(ob is int){
 				int num = (int)ob;
