@@ -1272,32 +1272,32 @@ namespace CalvaRa{
 				if (!alreadyThere) {
 					TaskGroup monitorNewPath = TaskManager.NewTaskGroup (old + " renamed to " + newp + " so now monitoring ");
 					monitorNewPath.AddTask ("Monitoring  " + newp, "Working", -1, null);
-					TaskCaller cal1 = new TaskCaller ();
-					cal1.call = this;
+					TaskCaller tc = new TaskCaller ();
+					tc.call = this;
 					string monitorLocation = null;
 					if (m_MGCInfo.MonitorLocations.Contains (old)) {
 						monitorLocation = old;
 					} else {
-						foreach(KeyValuePair<string,string> MonitLocDelDic in MonitRenameDi){
-							if (MonitLocDelDic.Value.Equals (old)) {
-								monitorLocation = MonitLocDelDic.Key;
+						foreach(KeyValuePair<string,string> keyVal in MonitRenameDi){
+							if (keyVal.Value.Equals (old)) {
+								monitorLocation = keyVal.Key;
 							}
 						}
 					}
-					cal1.text = "Track " + newp + " untill " + monitorLocation + " appears on system ";
-					monitorNewPath.AddCaller (cal1);
-					cal1.obj = cal1.TyesNumber;
+					tc.text = "Track " + newp + " untill " + monitorLocation + " appears on system ";
+					monitorNewPath.AddCaller (tc);
+					tc.obj = tc.TyesNumber;
 					FolderUnit fu = new FolderUnit ();
 					fu.externalLocation = newp;
 					fu.oldLocation = old;
 					lock (ChangFromTyeNum) {
-						ChangFromTyeNum [cal1.TyesNumber] = new ChangeInstruction (fu, ChangeType.Rename);
+						ChangFromTyeNum [tc.TyesNumber] = new ChangeInstruction (fu, ChangeType.Rename);
 					}
-					cal1 = new TaskCaller ();
-					cal1.call = this;
-					cal1.obj = false;
-					cal1.text = "Stop tracking " + m_MGCInfo.NameOfMonitorGroup;
-					monitorNewPath.AddCaller (cal1);
+					tc = new TaskCaller ();
+					tc.call = this;
+					tc.obj = false;
+					tc.text = "Stop tracking " + m_MGCInfo.NameOfMonitorGroup;
+					monitorNewPath.AddCaller (tc);
 					monitorNewPath.Status = TaskGroup.ATTENTION;
 					lock (GroupFromLoca) {
 						if(!GroupFromLoca.ContainsKey (old))
