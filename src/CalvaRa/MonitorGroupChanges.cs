@@ -1219,18 +1219,18 @@ namespace CalvaRa{
 						SendMissingMoniEr (group, e.FullPath);
 					}
 				}
-				FolderUnit inFu;
+				FolderUnit deletedFu;
 				if (!remove) {
-					inFu = m_MGCInfo.ProcessChange (e.FullPath, 0, ChangeType.Delete, ChangesInVersion, isRenamed);
+					deletedFu = m_MGCInfo.ProcessChange (e.FullPath, 0, ChangeType.Delete, ChangesInVersion, isRenamed);
 				} else {
-					inFu = m_MGCInfo.ProcessChange (e.FullPath, 0, ChangeType.Remove, ChangesInVersion, isRenamed);
+					deletedFu = m_MGCInfo.ProcessChange (e.FullPath, 0, ChangeType.Remove, ChangesInVersion, isRenamed);
 				}
-				m_MGCInfo.version.ErrorList.Remove (inFu.id);
+				m_MGCInfo.version.ErrorList.Remove (deletedFu.id);
 				if (record) {
 					m_MGCInfo.WriteVersion (ChangesInVersion);
 					ChangesInVersion.Clear ();
 				}
-				return inFu;
+				return deletedFu;
 			}
 		}
 
