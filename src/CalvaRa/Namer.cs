@@ -16,7 +16,7 @@ namespace CalvaRa
         public static readonly char[] und = new char[] { '_' };
 
         [ThreadStatic]
-        public static ChangeInstruction utilFU;
+        public static ChangeInstruction parentLookup;
 
         /// <summary>
         /// When creating a new filename, we want to be sure that it does not collide
@@ -184,11 +184,11 @@ namespace CalvaRa
                 string parentFolder = ZlpPathHelper.GetDirectoryNameFromFilePath(fu.externalLocation);
                 FolderUnit fuP = change(parentFolder, ChangeType.Change, versionInfo, storparams, csinf, FolderKind, null, false);
 
-                utilFU = new ChangeInstruction(true);
+                parentLookup = new ChangeInstruction(true);
                 lock (storparams)
                 {
-                    utilFU.folderUnit.id = fuP.id;
-                    int index = csinf.newChanges.IndexOf(utilFU);
+                    parentLookup.folderUnit.id = fuP.id;
+                    int index = csinf.newChanges.IndexOf(parentLookup);
 
                     if (index != -1)
                     {
@@ -223,7 +223,7 @@ namespace CalvaRa
             bool skipReversFol)
         {
             FolderUnit fu = null;
-            utilFU = new ChangeInstruction(true);
+            parentLookup = new ChangeInstruction(true);
 
             switch (change)
             {
@@ -311,8 +311,8 @@ namespace CalvaRa
 
                         lock (storparams)
                         {
-                            utilFU.folderUnit.id = fuP.id;
-                            int index = csinf.newChanges.IndexOf(utilFU);
+                            parentLookup.folderUnit.id = fuP.id;
+                            int index = csinf.newChanges.IndexOf(parentLookup);
 
                             if (index != -1)
                             {
@@ -366,8 +366,8 @@ namespace CalvaRa
 
                         lock (storparams)
                         {
-                            utilFU.folderUnit.id = fuP.id;
-                            int index = csinf.newChanges.IndexOf(utilFU);
+                            parentLookup.folderUnit.id = fuP.id;
+                            int index = csinf.newChanges.IndexOf(parentLookup);
 
                             if (index != -1)
                             {
