@@ -459,15 +459,15 @@ namespace CalvaRa
         {
             // create base next version name
             string retName;
-            string otherLetterVers = "";
+            string namePrefix = "";
             string newVersion = "";
             int dotIndex = 0;
-            int dr = 0;
+            int letterIndex = 0;
             switch (fu.type)
             {
                 case FolderKind:
                     dotIndex = fu.externalLocation.LastIndexOf('.');
-                    otherLetterVers = fu.externalLocation.Substring(0, dotIndex + 1);
+                    namePrefix = fu.externalLocation.Substring(0, dotIndex + 1);
                     break;
                 case FileKind:
                     string intloc = ZlpPathHelper.GetDirectoryNameFromFilePath(fu.internalLocation);
@@ -488,27 +488,27 @@ namespace CalvaRa
                         tempIntLoc = tempIntLoc + System.IO.Path.DirectorySeparatorChar + ZlpPathHelper.GetFileNameFromFilePath(fu.internalLocation);
 
                         dotIndex = tempIntLoc.LastIndexOf('.');
-                        otherLetterVers = tempIntLoc.Substring(0, dotIndex + 1);
+                        namePrefix = tempIntLoc.Substring(0, dotIndex + 1);
                     }
                     else
                     {
                         // general case
                         dotIndex = fu.internalLocation.LastIndexOf('.');
-                        otherLetterVers = fu.internalLocation.Substring(0, dotIndex + 1);
+                        namePrefix = fu.internalLocation.Substring(0, dotIndex + 1);
                     }
                     break;
             }
-            newVersion = otherLetterVers;
+            newVersion = namePrefix;
 
 
             //loop until availible name is found
-            dr = -1;
+            letterIndex = -1;
 
             do
             {
-                dr++;
+                letterIndex++;
                 retName = newVersion + fu.version;
-                newVersion = otherLetterVers + Util.getLetterVersion(dr);
+                newVersion = namePrefix + Util.getLetterVersion(letterIndex);
             }
             while (ZlpIOHelper.FileExists(retName));
 
@@ -606,42 +606,42 @@ namespace CalvaRa
                 }
 
                 ZlpFileInfo[] fileInfo = ZlpIOHelper.GetFiles(fileDir);
-                string[] iraFiles = new string[fileInfo.Length];
+                string[] fileNames = new string[fileInfo.Length];
 
                 for(int i = 0; i < fileInfo.Length; i++)
                 {
-                    iraFiles[i] = fileInfo[i].FullName;
+                    fileNames[i] = fileInfo[i].FullName;
                 }
 
-                if (iraFiles.Length >= StoreParams.MaxAmountOfFilesPerFolder)
+                if (fileNames.Length >= StoreParams.MaxAmountOfFilesPerFolder)
                 {
                     place++;
                     ZlpIOHelper.CreateDirectory(StoreParams.LocationToStoreFiles + System.IO.Path.DirectorySeparatorChar + System.Convert.ToString(place));
                 }
 
-                string file = StoreParams.LocationToStoreFiles + System.IO.Path.DirectorySeparatorChar + System.Convert.ToString(place);
+                string storeFolder = StoreParams.LocationToStoreFiles + System.IO.Path.DirectorySeparatorChar + System.Convert.ToString(place);
 
                 // append persumet structure
                 int iKeyIndex = fu.externalLocation.LastIndexOf(System.IO.Path.DirectorySeparatorChar);
-                string blockName = fu.externalLocation.Substring(iKeyIndex);
-                blockName = file + blockName + "." + fu.version;
+                string internalPath = fu.externalLocation.Substring(iKeyIndex);
+                internalPath = storeFolder + internalPath + "." + fu.version;
 
                 int attemptNum = 0;
-                while (ZlpIOHelper.FileExists(blockName))
+                while (ZlpIOHelper.FileExists(internalPath))
                 {
-                    blockName = Util.removeVersion(blockName);
-                    iKeyIndex = blockName.LastIndexOf(Convert.ToString(attemptNum - 1));
+                    internalPath = Util.removeVersion(internalPath);
+                    iKeyIndex = internalPath.LastIndexOf(Convert.ToString(attemptNum - 1));
                     if (iKeyIndex > 0)
                     {
-                        blockName = blockName.Substring(0, iKeyIndex);
+                        internalPath = internalPath.Substring(0, iKeyIndex);
                     }
-                    blockName = blockName + Convert.ToString(attemptNum);
-                    blockName = blockName + Convert.ToString(".0");
+                    internalPath = internalPath + Convert.ToString(attemptNum);
+                    internalPath = internalPath + ".0";
 
                     attemptNum++;
                 }
 
-                fu.internalLocation = blockName;
+                fu.internalLocation = internalPath;
 
             }
             return fu.internalLocation;
