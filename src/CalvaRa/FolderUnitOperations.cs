@@ -127,16 +127,16 @@ namespace CalvaRa
                 return path;
             }
 
-            String appended = path;
+            String ancestor = path;
 
             //I need to check the path up to the the volume seperator
-            while (!String.IsNullOrEmpty(appended) && !appended.EndsWith(Convert.ToString(Path.VolumeSeparatorChar)))
+            while (!String.IsNullOrEmpty(ancestor) && !ancestor.EndsWith(Convert.ToString(Path.VolumeSeparatorChar)))
             {
-                appended = ZlpPathHelper.GetDirectoryNameFromFilePath(appended);
-                if (ZlpIOHelper.FileExists(appended))
+                ancestor = ZlpPathHelper.GetDirectoryNameFromFilePath(ancestor);
+                if (ZlpIOHelper.FileExists(ancestor))
                 {
 
-                    return appended;
+                    return ancestor;
                 }
             }
 
@@ -268,7 +268,7 @@ namespace CalvaRa
                     }
                 }
             }
-            int cntOfChanges = 0;
+            int presentCount = 0;
             bool listingFailed = false;
 
             foreach (String monLoc in MonitorLocations)
@@ -277,7 +277,7 @@ namespace CalvaRa
                 {
                     try
                     {
-                        cntOfChanges += Util.GetDirectoriesAndFile(monLoc).Count;
+                        presentCount += Util.GetDirectoriesAndFile(monLoc).Count;
                     }
                     catch (Exception)
                     {
@@ -286,13 +286,13 @@ namespace CalvaRa
                 }
                 else if (ZlpIOHelper.FileExists(monLoc))
                 {
-                    cntOfChanges++;
+                    presentCount++;
                 }
 
             }
 
 
-            if ((missingFiles + cntOfChanges) > cntOfCompare || listingFailed)
+            if ((missingFiles + presentCount) > cntOfCompare || listingFailed)
             {//if I have more or the same as the filere that the missing files plus the new stuff
              //I am doing something wrong and I should reindex
                 allFiles.Clear();
