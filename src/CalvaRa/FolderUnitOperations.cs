@@ -429,7 +429,7 @@ namespace CalvaRa
 
             Util.debug("Writer", "Rename Order End");
             //There is an issue where when I go to reverse the renames I will end up with a bunch of rename collisions
-            long s = 0;
+            long tempNumber = 0;
 
             //if we have 2 pairs of files where we want to swap them directly (reverse the list of changes triggered by swapping
             //then it would go a - b then b - a both at about the same time
@@ -453,18 +453,18 @@ namespace CalvaRa
                     {
                         //I need to get its parent Directoy path and make sure that none of the other rename changes has it in its path
                         String parentDir = ZlpPathHelper.GetDirectoryNameFromFilePath(changeToRename.folderUnit.externalLocation);
-                        bool foundInChangesOrhaveCNorExist = false;
-                        bool foundInChanges2 = false;
+                        bool parentRenamed = false;
+                        bool tempNameTaken = false;
                         foreach (ChangeInstruction possiblyCollideCI in chListPerforming)
                         {
                             if (possiblyCollideCI.folderUnit.externalLocation.Equals(parentDir))
                             {
-                                foundInChangesOrhaveCNorExist = true;
+                                parentRenamed = true;
                                 break;
                             }
                         }
 
-                        if (foundInChangesOrhaveCNorExist)
+                        if (parentRenamed)
                         {
                             orderedChanges.Add(changeToRename);
                         }
@@ -474,23 +474,23 @@ namespace CalvaRa
                             {
                                 do
                                 {
-                                    s++;
+                                    tempNumber++;
                                     //I need to keep creating a new temp name until its not collding with an actual folder
-                                    tempName = ZlpPathHelper.GetDirectoryNameFromFilePath(changeToRename.folderUnit.externalLocation) + Path.DirectorySeparatorChar + s;
+                                    tempName = ZlpPathHelper.GetDirectoryNameFromFilePath(changeToRename.folderUnit.externalLocation) + Path.DirectorySeparatorChar + tempNumber;
                                 } while (ZlpIOHelper.FileExists(tempName) || ZlpIOHelper.DirectoryExists(tempName));
                                 //I need to make sure that the temp name is not orrupting any of the others
-                                foundInChanges2 = false;
+                                tempNameTaken = false;
                                 {
                                     foreach (ChangeInstruction possiblyCollideCI in ChangeList.renameChanges)
                                     {
                                         if (possiblyCollideCI.folderUnit.externalLocation.Equals(tempName))
                                         {
-                                            foundInChanges2 = true;
+                                            tempNameTaken = true;
                                             break;
                                         }
                                     }
                                 }
-                            } while (foundInChanges2);
+                            } while (tempNameTaken);
                             //We need to rename the folder to a temp name first
 
                             //What about if we have a collison in location, we need to keep a pointer to the location in the current version
@@ -631,11 +631,11 @@ namespace CalvaRa
                             fileDirExists = false;
                             dirFound = false;
                             Util.debug("FolOp", "Checking if parent directory exist " + dir);
-                            foreach (ChangeInstruction temp in chListPerforming)
+                            foreach (ChangeInstruction other in chListPerforming)
                             {
                                 Util.debug("FolOp", "12");
-                                Util.debug("FolOp", "Changes T " + temp.change + " L " + temp.folderUnit.externalLocation);
-                                if (temp.folderUnit.externalLocation.Equals(dir))
+                                Util.debug("FolOp", "Changes T " + other.change + " L " + other.folderUnit.externalLocation);
+                                if (other.folderUnit.externalLocation.Equals(dir))
                                 {
                                     Util.debug("FolOp", "13");
 
@@ -644,7 +644,7 @@ namespace CalvaRa
                                     //If we find the directory in our list of directories in our list of  changes we know it exists
                                     dirFound = true;
 
-                                    if (!curVers.Contains(temp.folderUnit.id))
+                                    if (!curVers.Contains(other.folderUnit.id))
                                     {
                                         break;
                                     }
