@@ -1301,14 +1301,14 @@ namespace CalvaRa
             String toDelete = Util.removeVersion(fu.externalLocation) + Path.DirectorySeparatorChar;
             List<UInt64> toDeleteIDs = new List<UInt64>();
 
-            foreach (FolderUnit disp in currentVersionInfo)
+            foreach (FolderUnit unit in currentVersionInfo)
             {
-                if (disp.externalLocation.StartsWith(toDelete))
+                if (unit.externalLocation.StartsWith(toDelete))
                 {
-                    toDeleteIDs.Add(disp.id);
-                    if (disp.type == 34)
+                    toDeleteIDs.Add(unit.id);
+                    if (unit.type == FOLDER)
                     {
-                        mgt.addFolderToIgnore(disp.externalLocation);
+                        mgt.addFolderToIgnore(unit.externalLocation);
                     }
                 }
             }
@@ -1317,7 +1317,7 @@ namespace CalvaRa
 
             foreach (UInt64 id in toDeleteIDs)
             {//I need to go down one level and if this file was an actual file and not a directory we need to add it in.
-             //Although by this point we might have altered the disp obj
+             //Although by this point we might have altered the unit obj
                 if (ZlpIOHelper.FileExists(currentVersionInfo.FolderUnitFromID(id).externalLocation) || ZlpIOHelper.DirectoryExists(currentVersionInfo.FolderUnitFromID(id).externalLocation))
                 {
                     if (ZlpIOHelper.FileExists(currentVersionInfo.FolderUnitFromID(id).externalLocation))
@@ -1340,15 +1340,15 @@ namespace CalvaRa
             String changeTo = fu.externalLocation + Path.DirectorySeparatorChar;
             String ToRemove = fu.oldLocation + Path.DirectorySeparatorChar;
             String toKeep;
-            foreach (FolderUnit disp in currentVersionInfo)
+            foreach (FolderUnit unit in currentVersionInfo)
             {
                 //any childern in the directory changes
-                if (disp.externalLocation.StartsWith(ToRemove))
+                if (unit.externalLocation.StartsWith(ToRemove))
                 {
-                    toKeep = disp.externalLocation.Substring(ToRemove.Length);
+                    toKeep = unit.externalLocation.Substring(ToRemove.Length);
                     toKeep = changeTo + toKeep;
-                    mgt.addFolderToIgnore(disp.externalLocation);
-                    disp.externalLocation = toKeep;
+                    mgt.addFolderToIgnore(unit.externalLocation);
+                    unit.externalLocation = toKeep;
 
                 }
             }
