@@ -243,8 +243,7 @@ namespace CalvaRa
 
                     if (ZlpIOHelper.FileExists(unit.externalLocation))
                     {
-                        int comperanceType = 0;
-                        if (comperanceType == Util.fileCompare(unit.internalLocation, unit.externalLocation))
+                        if (Util.NOT_MATCH == Util.fileCompare(unit.internalLocation, unit.externalLocation))
                         {
                             addToChange.Add(new ChangeInstruction(unit, ChangeType.Change));
                         }
@@ -1133,8 +1132,7 @@ namespace CalvaRa
                         try
                         {
 
-                            String temp = LocationOfTmp + Path.DirectorySeparatorChar + ZlpPathHelper.GetFileNameFromFilePath(fu.internalLocation);
-                            System.IO.Win32File.Move(temp, fu.externalLocation);
+                            System.IO.Win32File.Move(LocationOfTmp + Path.DirectorySeparatorChar + ZlpPathHelper.GetFileNameFromFilePath(fu.internalLocation), fu.externalLocation);
                         }
                         catch (Exception)
                         {
