@@ -176,7 +176,7 @@ namespace CalvaRa
 
                 if (Util.Copy(copyFrom, LocationOfTmpFile, group, taskID))
                 {
-                    group.UpDateTask(taskID, 1, "Moving ");
+                    group.UpDateTask(taskID, Task.DETAIL, "Moving ");
                     try
                     {//i need to make sure that the file is closed before I try to delete it
                         if (ZlpIOHelper.FileExists(copyTo))
@@ -196,12 +196,12 @@ namespace CalvaRa
                     catch (Exception e)
                     {
 
-                        group.UpDateTask(taskID, 4, e.Message);
-                        group.UpDateTask(taskID, 5, -1);
+                        group.UpDateTask(taskID, Task.ERROR, e.Message);
+                        group.UpDateTask(taskID, Task.STATUS, Task.FAILED);
                         return e;
                     }
 
-                    group.UpDateTask(taskID, 5, 2);
+                    group.UpDateTask(taskID, Task.STATUS, Task.COMPLETE);
                 }
 
 
@@ -825,8 +825,8 @@ namespace CalvaRa
                             }
                             catch (Exception e)
                             {
-                                group.UpDateTask(taskID, 4, e.ToString());
-                                group.UpDateTask(taskID, 5, -1);
+                                group.UpDateTask(taskID, Task.ERROR, e.ToString());
+                                group.UpDateTask(taskID, Task.STATUS, Task.FAILED);
                             }
                             Thread.Sleep(100);
 
@@ -842,7 +842,7 @@ namespace CalvaRa
                                     success = false;
                                     break;
                                 }
-                                group.UpDateTask(taskID, 0, "Attempt " + cnt + " Create " + fu.externalLocation);
+                                group.UpDateTask(taskID, Task.ACTION, "Attempt " + cnt + " Create " + fu.externalLocation);
 
                                 Thread.Sleep(100);
                             }
@@ -885,7 +885,7 @@ namespace CalvaRa
                             try
                             {
                                 System.IO.Win32File.Move(fu.oldLocation, fu.externalLocation);
-                                group.UpDateTask(taskID, 1, "Complete");
+                                group.UpDateTask(taskID, Task.DETAIL, "Complete");
 
 
                                 if (renameFileTye == RENAMEDIRECT)
@@ -905,8 +905,8 @@ namespace CalvaRa
                             catch (Exception ex)
                             {
                                 cnt++;
-                                group.UpDateTask(taskID, 4, "Attempt " + cnt + " " + ex.ToString());
-                                group.UpDateTask(taskID, 5, -1);
+                                group.UpDateTask(taskID, Task.ERROR, "Attempt " + cnt + " " + ex.ToString());
+                                group.UpDateTask(taskID, Task.STATUS, Task.FAILED);
 
                                 if (cnt >= 10)
                                 {
@@ -960,8 +960,8 @@ namespace CalvaRa
                             {
                                 if (!ZlpIOHelper.DirectoryExists(fu.externalLocation))
                                 {
-                                    group.UpDateTask(taskID, 1, "Complete");
-                                    group.UpDateTask(taskID, 5, 2);
+                                    group.UpDateTask(taskID, Task.DETAIL, "Complete");
+                                    group.UpDateTask(taskID, Task.STATUS, Task.COMPLETE);
                                     created = true;
                                 }
                                 else
@@ -980,20 +980,20 @@ namespace CalvaRa
                         {
                             if (!ZlpIOHelper.DirectoryExists(fu.externalLocation))
                             {
-                                group.UpDateTask(taskID, 1, "Complete");
-                                group.UpDateTask(taskID, 5, 2);
+                                group.UpDateTask(taskID, Task.DETAIL, "Complete");
+                                group.UpDateTask(taskID, Task.STATUS, Task.COMPLETE);
                                 created = true;
                             }
                             else
                             {
-                                group.UpDateTask(taskID, 4, "Attempt " + cnt + " " + e.ToString());
-                                group.UpDateTask(taskID, 5, -1);
+                                group.UpDateTask(taskID, Task.ERROR, "Attempt " + cnt + " " + e.ToString());
+                                group.UpDateTask(taskID, Task.STATUS, Task.FAILED);
                             }
                         }
                         catch (Exception e)
                         {
-                            group.UpDateTask(taskID, 4, "Attempt " + cnt + " " + e.ToString());
-                            group.UpDateTask(taskID, 5, -1);
+                            group.UpDateTask(taskID, Task.ERROR, "Attempt " + cnt + " " + e.ToString());
+                            group.UpDateTask(taskID, Task.STATUS, Task.FAILED);
                         }
                         created = false;
                         cnt = 0;
@@ -1052,8 +1052,8 @@ namespace CalvaRa
                                 catch (Exception e)
                                 {
                                     cnt++;
-                                    group.UpDateTask(taskID, 4, "Attempt " + cnt + " " + e.ToString());
-                                    group.UpDateTask(taskID, 5, -1);
+                                    group.UpDateTask(taskID, Task.ERROR, "Attempt " + cnt + " " + e.ToString());
+                                    group.UpDateTask(taskID, Task.STATUS, Task.FAILED);
 
                                     if (cnt >= 10)
                                     {
@@ -1136,7 +1136,7 @@ namespace CalvaRa
                         }
                         catch (Exception)
                         {
-                            group.UpDateTask(taskID, 1, "Complete");
+                            group.UpDateTask(taskID, Task.DETAIL, "Complete");
                             success = false;
                         }
 
@@ -1190,8 +1190,8 @@ namespace CalvaRa
 
                         if (!ZlpIOHelper.FileExists(fu.oldLocation))
                         {
-                            group.UpDateTask(taskID, 4, fu.oldLocation + " does not exist");
-                            group.UpDateTask(taskID, 5, -1);
+                            group.UpDateTask(taskID, Task.ERROR, fu.oldLocation + " does not exist");
+                            group.UpDateTask(taskID, Task.STATUS, Task.FAILED);
                         }
 
 
@@ -1201,8 +1201,8 @@ namespace CalvaRa
                         }
                         catch (Exception e)
                         {
-                            group.UpDateTask(taskID, 4, e.ToString());
-                            group.UpDateTask(taskID, 5, -1);
+                            group.UpDateTask(taskID, Task.ERROR, e.ToString());
+                            group.UpDateTask(taskID, Task.STATUS, Task.FAILED);
                         }
 
 
@@ -1250,8 +1250,8 @@ namespace CalvaRa
                                 }
                                 catch (Exception e)
                                 {
-                                    group.UpDateTask(taskID, 4, e.ToString());
-                                    group.UpDateTask(taskID, 5, -1);
+                                    group.UpDateTask(taskID, Task.ERROR, e.ToString());
+                                    group.UpDateTask(taskID, Task.STATUS, Task.FAILED);
                                     cnt++;
                                     if (cnt >= 10)
                                     {
