@@ -783,7 +783,7 @@ namespace CalvaRa
             const int RENAMEDIRECT = 2;
             int renameFileTye;
             int cnt, taskID;
-            bool created;
+            bool done;
 
             if (fu == null && change == ChangeType.Delete)
             {
@@ -815,7 +815,7 @@ namespace CalvaRa
                             curVers.Add(curUnit);
                         }
                         cnt = 0;
-                        created = false;
+                        done = false;
                         taskID = group.AddTask("Create " + fu.externalLocation, "Started", -1, null);
                         do
                         {
@@ -832,7 +832,7 @@ namespace CalvaRa
 
                             if (ZlpIOHelper.DirectoryExists(fu.externalLocation))
                             {
-                                created = true;
+                                done = true;
                             }
                             else
                             {
@@ -846,7 +846,7 @@ namespace CalvaRa
 
                                 Thread.Sleep(100);
                             }
-                        } while (!created);
+                        } while (!done);
                         break;
                     case ChangeType.Rename:
 
@@ -877,10 +877,10 @@ namespace CalvaRa
 
                         taskID = group.AddTask("Rename To " + fu.externalLocation, "Started", -1, null);
                         cnt = 0;
-                        created = false;
+                        done = false;
                         do
                         {
-                            created = true;
+                            done = true;
 
                             try
                             {
@@ -898,7 +898,7 @@ namespace CalvaRa
                                     Thread.Sleep(100); //not positive why this is needed like this but it is
                                 }
 
-                                created = true;
+                                done = true;
                             }
 
 
@@ -915,17 +915,17 @@ namespace CalvaRa
                                 }
 
                                 Thread.Sleep(10);
-                                created = false;
+                                done = false;
                             }
-                        } while (!created);
-                        created = false;
+                        } while (!done);
+                        done = false;
                         cnt = 0;
                         do
                         {
 
                             if (ZlpIOHelper.DirectoryExists(fu.externalLocation))
                             {
-                                created = true;
+                                done = true;
                             }
                             else
                             {
@@ -936,7 +936,7 @@ namespace CalvaRa
                                 }
                                 Thread.Sleep(100);
                             }
-                        } while (!created);
+                        } while (!done);
                         break;
                     case ChangeType.Delete:
                         if (ZlpIOHelper.DirectoryExists(fu.externalLocation))
@@ -946,7 +946,7 @@ namespace CalvaRa
                         }
 
                         folderDelete(fu, curVers, mgt, newChanges);
-                        created = false;
+                        done = false;
                         curVers.Remove(fu.id);
 
                         taskID = group.AddTask("Delete " + fu.externalLocation, "Started", -1, null);
@@ -962,7 +962,7 @@ namespace CalvaRa
                                 {
                                     group.UpDateTask(taskID, Task.DETAIL, "Complete");
                                     group.UpDateTask(taskID, Task.STATUS, Task.COMPLETE);
-                                    created = true;
+                                    done = true;
                                 }
                                 else
                                 {
@@ -973,7 +973,7 @@ namespace CalvaRa
                                     }
                                     Thread.Sleep(100);
                                 }
-                            } while (!created);
+                            } while (!done);
 
                         }
                         catch (DirectoryNotFoundException e)
@@ -982,7 +982,7 @@ namespace CalvaRa
                             {
                                 group.UpDateTask(taskID, Task.DETAIL, "Complete");
                                 group.UpDateTask(taskID, Task.STATUS, Task.COMPLETE);
-                                created = true;
+                                done = true;
                             }
                             else
                             {
@@ -995,13 +995,13 @@ namespace CalvaRa
                             group.UpDateTask(taskID, Task.ERROR, "Attempt " + cnt + " " + e.ToString());
                             group.UpDateTask(taskID, Task.STATUS, Task.FAILED);
                         }
-                        created = false;
+                        done = false;
                         cnt = 0;
                         do
                         {
                             if (!ZlpIOHelper.DirectoryExists(fu.externalLocation))
                             {
-                                created = true;
+                                done = true;
                             }
                             else
                             {
@@ -1012,7 +1012,7 @@ namespace CalvaRa
                                 }
                                 Thread.Sleep(100);
                             }
-                        } while (!created);
+                        } while (!done);
                         break;
 
                 }
@@ -1038,14 +1038,14 @@ namespace CalvaRa
                             taskID = group.AddTask("Delete " + fu.externalLocation, "Started", -1, null);
                             cnt = 0;
 
-                            created = false;
+                            done = false;
                             do
                             {
 
                                 try
                                 {
                                     ZlpIOHelper.DeleteFile(fu.externalLocation);
-                                    created = true;
+                                    done = true;
                                 }
 
 
@@ -1063,7 +1063,7 @@ namespace CalvaRa
                                 }
 
                             }
-                            while (!created);
+                            while (!done);
                             cnt = 0;
                             while (ZlpIOHelper.FileExists(fu.externalLocation))
                             {
@@ -1153,13 +1153,13 @@ namespace CalvaRa
                             Thread.Sleep(10);
                         }
 
-                        created = false;
+                        done = false;
                         cnt = 0;
                         do
                         {
                             if (ZlpIOHelper.FileExists(fu.externalLocation))
                             {
-                                created = true;
+                                done = true;
                             }
                             else
                             {
@@ -1171,7 +1171,7 @@ namespace CalvaRa
                                 }
                                 Thread.Sleep(100);
                             }
-                        } while (!created);
+                        } while (!done);
                         break;
                     case ChangeType.Rename:
                         newChanges.Add(new ChangeInstruction(new FolderUnit(fu.externalLocation, FILE), change));
@@ -1207,13 +1207,13 @@ namespace CalvaRa
 
 
                         Thread.Sleep(100);
-                        created = false;
+                        done = false;
                         cnt = 0; ;
                         do
                         {
                             if (ZlpIOHelper.FileExists(fu.externalLocation))
                             {
-                                created = true;
+                                done = true;
                             }
                             else
                             {
@@ -1226,7 +1226,7 @@ namespace CalvaRa
                                 Thread.Sleep(100);
                             }
 
-                        } while (!created);
+                        } while (!done);
 
                         break;
                     case ChangeType.Delete:
@@ -1246,7 +1246,7 @@ namespace CalvaRa
                                 try
                                 {//there are times when the file is in use and we get an error however it goes on to delete the file after
                                     ZlpIOHelper.DeleteFile(fu.externalLocation);
-                                    created = true;
+                                    done = true;
                                 }
                                 catch (Exception e)
                                 {
@@ -1259,20 +1259,20 @@ namespace CalvaRa
                                         break;
                                     }
                                     Thread.Sleep(1000);
-                                    created = false;
+                                    done = false;
                                 }
-                            } while (!created);
+                            } while (!done);
                             Thread.Sleep(100);
                         }
 
                         //I need to watch out for erros when deleting if all is well, we should move on
-                        created = false;
+                        done = false;
                         cnt = 0;
                         do
                         {
                             if (!ZlpIOHelper.FileExists(fu.externalLocation))
                             {
-                                created = true;
+                                done = true;
                             }
                             else
                             {
@@ -1285,7 +1285,7 @@ namespace CalvaRa
                                 Thread.Sleep(100);
                             }
 
-                        } while (!created);
+                        } while (!done);
 
                         break;
                 }
