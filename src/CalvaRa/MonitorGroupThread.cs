@@ -184,11 +184,11 @@ namespace CalvaRa
             csi.newChanges.Clear();
 
 
-            int ff = 1;
+            int count = 1;
             foreach (FolderUnit fn in CurFolderUnitList)
             {
-                Util.debug("MonGrTh", ff + " " +  fn .externalLocation );
-                ff++ ;
+                Util.debug("MonGrTh", count + " " +  fn .externalLocation );
+                count++ ;
             }
 
             return true;
@@ -381,19 +381,19 @@ namespace CalvaRa
                 // and thought to be new, this part will fix that problem
                 if (!SP.DontMonitor)
                 {
-                    FolderUnit firstArray = CurFolderUnitList.DetectIsBetArr(null);
-                    if (firstArray != null)
+                    FolderUnit duplicate = CurFolderUnitList.DetectIsBetArr(null);
+                    if (duplicate != null)
                     {
-                        FolderUnitList newFlusList = CurFolderUnitList.GetCopy();
+                        FolderUnitList listCopy = CurFolderUnitList.GetCopy();
                         bakUpcomparision = new List<ChangeInstruction>();
-                        while (firstArray != null)
+                        while (duplicate != null)
                         {
-                            if (SP.MonitorLocations.Contains(firstArray.externalLocation))
+                            if (SP.MonitorLocations.Contains(duplicate.externalLocation))
                             {
-                                bakUpcomparision.Add(new ChangeInstruction(firstArray, ChangeType.Remove));
-                                newFlusList.RemoveByIdOn(firstArray.id);
+                                bakUpcomparision.Add(new ChangeInstruction(duplicate, ChangeType.Remove));
+                                listCopy.RemoveByIdOn(duplicate.id);
                             }
-                            firstArray = newFlusList.DetectIsBetArr(null);
+                            duplicate = listCopy.DetectIsBetArr(null);
                         }
                         if (bakUpcomparision.Count > 0)
                         {
@@ -878,8 +878,8 @@ namespace CalvaRa
             }
 
             //get copy of middle
-            List<ChangeInstruction> al = new List<ChangeInstruction>();
-            al.AddRange(clDRACC.addChanges);
+            List<ChangeInstruction> addChanges = new List<ChangeInstruction>();
+            addChanges.AddRange(clDRACC.addChanges);
 
             //do changes
             List<ChangeInstruction> errChange = FolderUnitOperations.performChanges(clDRACC, From,
@@ -887,7 +887,7 @@ namespace CalvaRa
 
 
             //checks to see if monitoring should be done
-            foreach (ChangeInstruction c in al)
+            foreach (ChangeInstruction c in addChanges)
             {
                 if (c.change == ChangeType.Add)
                 {
@@ -1303,11 +1303,11 @@ namespace CalvaRa
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void SendNewDiscription(Object VersionInfoO)
         {
-            VersionInfo VersionInfox = (VersionInfo)VersionInfoO ;
+            VersionInfo versionInfo = (VersionInfo)VersionInfoO ;
             try
             {
                 
-                SP.callBa.NewDiscription(SP.nameOfMonitorGroup , VersionInfox );
+                SP.callBa.NewDiscription(SP.nameOfMonitorGroup , versionInfo );
             }
             catch (Exception e)
             {
@@ -1354,12 +1354,12 @@ namespace CalvaRa
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void SendNewInformation(Object NewUserVersMoO)
         {
-            List<VersionInfo> Laaaa = GetFullMonitorGroupVer();
+            List<VersionInfo> versions = GetFullMonitorGroupVer();
             try
             {
                 if(SP.callBa != null)
                 {
-                    SP.callBa.NewVersionInformation(SP.nameOfMonitorGroup, Laaaa);
+                    SP.callBa.NewVersionInformation(SP.nameOfMonitorGroup, versions);
                     if (NewUserVersMoO != null)
                     {
                         SP.callBa.SendNewUserVersion(SP.nameOfMonitorGroup, (List<string>)NewUserVersMoO);
