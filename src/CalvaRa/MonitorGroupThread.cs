@@ -1065,8 +1065,7 @@ namespace CalvaRa
         {
             Errors errors = Errors.None ;
 
-            Object chlo;
-            lock (chlo = csi.newChanges)
+            lock (csi.newChanges)
             {
                 return Reader.readListFolderUnitVersions(SP.LocationOfFileVersionFiles, id, curVers, out errors);
             }
@@ -1178,11 +1177,11 @@ namespace CalvaRa
                 ChanghesCopy.Add(new ChangeInstruction(ch));
             }
 
-            ChanVer chanVas = new ChanVer();
-            chanVas.chang = ChanghesCopy;
-            chanVas.vers = new VersionInfo(csi.version);
+            ChanVer changesAndVersion = new ChanVer();
+            changesAndVersion.chang = ChanghesCopy;
+            changesAndVersion.vers = new VersionInfo(csi.version);
             Thread t = new Thread(SendNewVersion);
-            t.Start ( (Object) chanVas );
+            t.Start ( (Object) changesAndVersion );
 
         }
 
@@ -1220,14 +1219,13 @@ namespace CalvaRa
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void SendNewVersion(Object ChanVers)
         {
-            ChanVer ChanVas = (ChanVer) ChanVers ;
+            ChanVer changesAndVersion = (ChanVer) ChanVers ;
 
 
-            VersionInfo oldVers = ChanVas.vers;
 
-            VersionInfo newVers = oldVers;
+            VersionInfo newVers = changesAndVersion.vers;
 
-            newVers.changesInVersion = ChanVas.chang;
+            newVers.changesInVersion = changesAndVersion.chang;
 
 
           
