@@ -42,10 +42,10 @@ namespace CalvaRa{
                     foreach(KeyValuePair<string,string> kvp in ToLocations){
                         if((kvp.Key != null) && (kvp.Value != null)){
                             if(fuEl.Equals(kvp.Key) || fuEl.StartsWith(kvp.Key.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar)){
-                                extL = (string)kvp.Key;                            
+                                extL = kvp.Key;                            
                                 nLoc = fuEl.Remove(0,extL.Length);
-                                nLoc = (string)kvp.Value + Path.DirectorySeparatorChar + ZlpPathHelper.GetFileNameFromFilePath((string)kvp.Key) + nLoc;
-                                if(fu.type == 34){ //is Directory            
+                                nLoc = kvp.Value + Path.DirectorySeparatorChar + ZlpPathHelper.GetFileNameFromFilePath(kvp.Key) + nLoc;
+                                if(fu.type == FolderUnit.IS_A_FOLDER){ //is Directory            
                                     int tID = tgTA.AddTask("Create "+nLoc,"Started",-1);
                                     try{
                                         ZlpIOHelper.CreateDirectory(nLoc);
@@ -184,11 +184,11 @@ namespace CalvaRa{
 
         [MethodImplAttribute(MethodImplOptions.NoInlining)]
         public string CanDoclDRACC(FolderUnitOperations.ChangeListDRAC clDRACC){
-            string RoDir;
+            string parentDir;
             bool foundCh;
             foreach(ChangeInstruction cl in clDRACC.renameChanges){
-                RoDir = ZlpPathHelper.GetDirectoryNameFromFilePath(cl.externalLocation);
-                if(ListStartsWith(m_ERInfo.MonitorLocations,RoDir+Path.DirectorySeparatorChar)) continue;
+                parentDir = ZlpPathHelper.GetDirectoryNameFromFilePath(cl.externalLocation);
+                if(ListStartsWith(m_ERInfo.MonitorLocations,parentDir+Path.DirectorySeparatorChar)) continue;
                 if(ZlpIOHelper.DirectoryExists(cl.externalLocation) || ZlpIOHelper.FileExists(cl.externalLocation)){
                     foundCh = false;
                     foreach(ChangeInstruction clD in clDRACC.renameChanges){                        
@@ -211,8 +211,8 @@ namespace CalvaRa{
                 }
             }
             foreach(ChangeInstruction cl in clDRACC.addChanges){
-                RoDir = ZlpPathHelper.GetDirectoryNameFromFilePath(cl.externalLocation);
-                if(ListStartsWith(m_ERInfo.MonitorLocations,RoDir+Path.DirectorySeparatorChar)) continue;
+                parentDir = ZlpPathHelper.GetDirectoryNameFromFilePath(cl.externalLocation);
+                if(ListStartsWith(m_ERInfo.MonitorLocations,parentDir+Path.DirectorySeparatorChar)) continue;
                 if(ZlpIOHelper.DirectoryExists(cl.externalLocation) || ZlpIOHelper.FileExists(cl.externalLocation)){
                     foundCh = false;
                     foreach(ChangeInstruction clD in clDRACC.renameChanges){
@@ -369,8 +369,7 @@ namespace CalvaRa{
             Errors result;
             FolderUnitList oldVerFolder = m_ERInfo.FolderUnitsInVersion(version, out result, true);
             if(oldVerFolder != null){
-                FolderUnit[] fol = oldVerFolder.GetFolderUnit();
-                return fol;
+                return oldVerFolder.GetFolderUnit();
             }
             return null;
         }
