@@ -122,7 +122,7 @@ namespace CalvaRa
 
                     TaskGroup taskGroup = TaskManager.GetTaskGroup(taskPlusOb.taskNumbers[0]);
                     if (taskGroup != null)
-                        taskGroup.Status = -1;
+                        taskGroup.Status = TaskGroup.FAILED;
                 }
                 else
                 {
@@ -130,7 +130,7 @@ namespace CalvaRa
 
                     m_UserVersion = new UserVersion(SP);
                     Writer.WriterMGProperties(m_monirgroProp, SP);
-                    TaskManager.GetTaskGroup(taskPlusOb.taskNumbers[0]).Status = 2;
+                    TaskManager.GetTaskGroup(taskPlusOb.taskNumbers[0]).Status = TaskGroup.COMPLETE;
                 }
                 ready = true ;
 
@@ -228,15 +228,15 @@ namespace CalvaRa
             }
             catch (Exception e)
             {
-                taskGroup.UpDateTask(taskIndex, 4, e.ToString ());
-                taskGroup.UpDateTask(taskIndex, 5, -1);
-                taskGroup.Status = -2;
+                taskGroup.UpDateTask(taskIndex, Task.ERROR, e.ToString ());
+                taskGroup.UpDateTask(taskIndex, Task.STATUS, Task.FAILED);
+                taskGroup.Status = TaskGroup.PERSISTANT_FAIL;
                 SP.Error = true;
                 return;
             }
 
-            taskGroup.UpDateTask(taskIndex, 1, "Complete");
-            taskGroup.UpDateTask(taskIndex, 5, 2);
+            taskGroup.UpDateTask(taskIndex, Task.DETAIL, "Complete");
+            taskGroup.UpDateTask(taskIndex, Task.STATUS, Task.COMPLETE);
 
             SP.SearchI = new SearchIndexer(SP.LocationOfIndex);
 
@@ -264,9 +264,9 @@ namespace CalvaRa
                 csi = Reader.buildCurrentStatusFile(SP);
                 if (csi == null)
                 {
-                    taskGroup.UpDateTask(taskIndex, 4, "Error reading config files");
-                    taskGroup.UpDateTask(taskIndex, 5, -1);
-                    taskGroup.Status = -1;
+                    taskGroup.UpDateTask(taskIndex, Task.ERROR, "Error reading config files");
+                    taskGroup.UpDateTask(taskIndex, Task.STATUS, Task.FAILED);
+                    taskGroup.Status = TaskGroup.FAILED;
                     SP.Error = true;
                     return;
                 }
@@ -281,9 +281,9 @@ namespace CalvaRa
             MonitorGroupVersons = Reader.readListMonitorGroupVersions(SP.VersionListFileStream, true , out errors );
             if (errors != Errors.None)
             {
-                taskGroup.UpDateTask(taskIndex, 4, "Error reading version list");
-                taskGroup.UpDateTask(taskIndex, 5, -1);
-                taskGroup.Status = -2;
+                taskGroup.UpDateTask(taskIndex, Task.ERROR, "Error reading version list");
+                taskGroup.UpDateTask(taskIndex, Task.STATUS, Task.FAILED);
+                taskGroup.Status = TaskGroup.PERSISTANT_FAIL;
                 SP.Error = true;
                 return;
             }
@@ -308,9 +308,9 @@ namespace CalvaRa
             VersionInfo VInfo = Reader.readVersionInfo(SP, csi.VersionName , out errors);
             if (errors != Errors.None)
             {
-                taskGroup.UpDateTask(taskIndex, 4, "Error reading version info");
-                taskGroup.UpDateTask(taskIndex, 5, -1);
-                taskGroup.Status = -1;
+                taskGroup.UpDateTask(taskIndex, Task.ERROR, "Error reading version info");
+                taskGroup.UpDateTask(taskIndex, Task.STATUS, Task.FAILED);
+                taskGroup.Status = TaskGroup.FAILED;
                 SP.Error = true;
                 return ;
             }
@@ -363,17 +363,17 @@ namespace CalvaRa
                 Security.Secu._Rot = -1;
                 if (errors != Errors.None)
                 {
-                    taskGroup.UpDateTask(taskIndex, 4, "Error reading config files");
-                    taskGroup.UpDateTask(taskIndex, 5, -1);
-                    taskGroup.Status = -1;
+                    taskGroup.UpDateTask(taskIndex, Task.ERROR, "Error reading config files");
+                    taskGroup.UpDateTask(taskIndex, Task.STATUS, Task.FAILED);
+                    taskGroup.Status = TaskGroup.FAILED;
                     SP.Error = true;
                     return;
                 }
 
                 st.Start ();
 
-                taskGroup.UpDateTask(taskIndex, 1, "Complete");
-                taskGroup.UpDateTask(taskIndex, 5, 2);
+                taskGroup.UpDateTask(taskIndex, Task.DETAIL, "Complete");
+                taskGroup.UpDateTask(taskIndex, Task.STATUS, Task.COMPLETE);
 
                 taskIndex = taskGroup.AddTask("Checking that CalvaRa's record of what is on the system is correct", "Working, Please do not edit any files that are being monitored", -1, null);
                 // sometimes if the version is changed when CalvaRa is shutting down
@@ -397,7 +397,7 @@ namespace CalvaRa
                         }
                         if (bakUpcomparision.Count > 0)
                         {
-                            taskGroup.UpDateTask(taskIndex, 1, "Fixing problem caused by previos version");
+                            taskGroup.UpDateTask(taskIndex, Task.DETAIL, "Fixing problem caused by previos version");
                             CreateNextVersion();
 
                             if (!SP.DontMonitor)
@@ -455,7 +455,7 @@ namespace CalvaRa
                             if (!inst)
                             {
                                 bakUpcomparision.Insert(0, 
-                                    new ChangeInstruction(new FolderUnit(s, 34), ChangeType.Add));
+                                    new ChangeInstruction(new FolderUnit(s, FolderUnit.IS_A_FOLDER), ChangeType.Add));
                             }
                         }
                     }
@@ -467,9 +467,9 @@ namespace CalvaRa
                 //combine in to new version if needed
                 if (bakUpcomparision.Count > 0 )
                 {
-                    taskGroup.UpDateTask(taskIndex, 1, "Found difference creating new version");
+                    taskGroup.UpDateTask(taskIndex, Task.DETAIL, "Found difference creating new version");
                     CreateNextVersion();
-                    taskGroup.UpDateTask(taskIndex, 1, "Update changes that occured while CalvaRa was inactive");
+                    taskGroup.UpDateTask(taskIndex, Task.DETAIL, "Update changes that occured while CalvaRa was inactive");
                     if (!SP.DontMonitor)
                     {
                         m_MGChanges.ProcessListOfChanges(bakUpcomparision, taskGroup);
@@ -487,7 +487,7 @@ namespace CalvaRa
             //compare to see that all thing folderUnit and current safe is same
 
             st.Start ();
-            taskGroup.UpDateTask(taskIndex, 1, "Rechecking that version is correct");
+            taskGroup.UpDateTask(taskIndex, Task.DETAIL, "Rechecking that version is correct");
             if (!SP.DontMonitor)
             {
                 bakUpcomparision = FolderUnitOperations.compareToPresent(CurrentVersionInfo, SP.MonitorLocations);
@@ -516,9 +516,9 @@ namespace CalvaRa
             //combine in to new version if needed
             if (bakUpcomparision.Count > 0)
             {
-                taskGroup.UpDateTask(taskIndex, 4, "Was not able to make sych");
-                taskGroup.UpDateTask(taskIndex, 5, -1);
-                taskGroup.Status = -2;
+                taskGroup.UpDateTask(taskIndex, Task.ERROR, "Was not able to make sych");
+                taskGroup.UpDateTask(taskIndex, Task.STATUS, Task.FAILED);
+                taskGroup.Status = TaskGroup.PERSISTANT_FAIL;
                 return;
             }
             Dictionary<string, string> OrgToCurMonFolder = OtherFoldersToWatch(SP.MonitorLocations , CurFolderUnitList);
@@ -533,7 +533,7 @@ namespace CalvaRa
             }
 
             // set group status
-            taskGroup.Status = 2;
+            taskGroup.Status = TaskGroup.COMPLETE;
 
             ready = true;
         }
@@ -1024,7 +1024,7 @@ namespace CalvaRa
             {
                 TaskGroup taskGroup = TaskManager.NewTaskGroup("Error on reading list of versions");
                 taskGroup.AddTask ("Error", "" , -1 , e.ToString());
-                taskGroup.Status = -1;
+                taskGroup.Status = TaskGroup.FAILED;
                 return null;
             }
         }
@@ -1213,7 +1213,7 @@ namespace CalvaRa
 
             m_MGChanges.RecordUseOfFolderUnit(chDoing);
             FolderUnitOperations.MakeChange(usfu.internalLocation, usfu.externalLocation, SP.LocationOfTmp, usfu.oldLocation , group);
-            group.Status = 2 ;
+            group.Status = TaskGroup.COMPLETE ;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
