@@ -49,11 +49,11 @@ namespace CalvaRa{
                                     int tID = tgTA.AddTask("Create "+nLoc,"Started",-1);
                                     try{
                                         ZlpIOHelper.CreateDirectory(nLoc);
-                                        tgTA.UpDateTask(tID,1,"Complete");
+                                        tgTA.UpDateTask(tID,Task.DETAIL,"Complete");
                                     } catch(Exception e){
-                                        tgTA.UpDateTask(tID,4,e.ToString()); 
-                                        tgTA.UpDateTask(tID,5,-1);                                          
-                                        tgTA.Status = -1;
+                                        tgTA.UpDateTask(tID,Task.ERROR,e.ToString()); 
+                                        tgTA.UpDateTask(tID,Task.STATUS,Task.FAILED);                                          
+                                        tgTA.Status = TaskGroup.FAILED;
                                         return Errors.CopyError;
                                     }
                                 } else {
@@ -61,14 +61,14 @@ namespace CalvaRa{
                                     try{
                                         ZlpIOHelper.CreateDirectory(ZlpPathHelper.GetDirectoryNameFromFilePath(nLoc));
                                     } catch(Exception e){  
-                                        tgTA.UpDateTask(tID,4,e.ToString()); 
-                                        tgTA.UpDateTask(tID,5,-1);                
-                                        tgTA.Status = -1;
+                                        tgTA.UpDateTask(tID,Task.ERROR,e.ToString()); 
+                                        tgTA.UpDateTask(tID,Task.STATUS,Task.FAILED);                
+                                        tgTA.Status = TaskGroup.FAILED;
                                         return Errors.CopyError;
                                     }
                                     tID = tgTA.AddTask("Write "+nLoc,"Started",0);
                                     if(!Util.Copy(fu.internalLocation,nLoc,tgTA,tID)){
-                                        tgTA.Status = -1;
+                                        tgTA.Status = TaskGroup.FAILED;
                                         return Errors.CopyError;
                                     }
                                 }
@@ -77,7 +77,7 @@ namespace CalvaRa{
                         }
                     }
                 }
-                tgTA.Status = 2;
+                tgTA.Status = TaskGroup.COMPLETE;
             }
 
             return Errors.None;
@@ -93,7 +93,7 @@ namespace CalvaRa{
 
             while(!m_ERInfo.IsReadyToChangeVersion()){
                 int id = tgTA.AddTask("Checking CalvaRa",null,-1,"CalvaRa not ready to change");
-                tgTA.Status = -1;
+                tgTA.Status = TaskGroup.FAILED;
                 return Errors.NotReadyToChange;
             }
 
@@ -148,7 +148,7 @@ namespace CalvaRa{
                             m_ERInfo.setNeededChanges(m_ERInfo.performChanges(clDRACC,oldFolder,tgTA));
                         } else {
                             tgTA.AddTask("Can not perform requested action",@"",-1,msgCanDoclDRACC);
-                            tgTA.Status = -1;
+                            tgTA.Status = TaskGroup.FAILED;
 
                             m_ERInfo.setVersion(oldV,true);
                             return Errors.CantPerformUserAction;
@@ -158,7 +158,7 @@ namespace CalvaRa{
                     }   
                 } else{
                     tgTA.AddTask("Using "+version,"",-1,"Version "+version+" not found");
-                    tgTA.Status = -1;
+                    tgTA.Status = TaskGroup.FAILED;
 
                     return result;
                 }
@@ -177,7 +177,7 @@ namespace CalvaRa{
                 return Errors.LicenseError;
             }
 
-            tgTA.Status = 2;
+            tgTA.Status = TaskGroup.COMPLETE;
 
             return result;
         }
@@ -410,14 +410,14 @@ namespace CalvaRa{
                 if(fU!=null){                    
                     try{
                         TaskGroup tg = TaskManager.NewTaskGroup("Make copy of version "+version.VersionName+"'s "+VersionLocation);
-                        tg.Status = 1;
+                        tg.Status = TaskGroup.WORKING;
                         int taskID = tg.AddTask("Copy "+version.VersionName+"'s "+VersionLocation+" to "+CopyLocation,"Started",0);
                         Util.Copy(fU.internalLocation,CopyLocation,tg,taskID);
-                        if(tg.Status == -1){
+                        if(tg.Status == TaskGroup.FAILED){
                             return Errors.CopyError;
                         }
-                        tg.UpDateTask(taskID,1,"Complete");
-                        tg.Status = 2;
+                        tg.UpDateTask(taskID,Task.DETAIL,"Complete");
+                        tg.Status = TaskGroup.COMPLETE;
                         return Errors.None;
                     } catch(Exception){
                         return Errors.FileNotFound;
