@@ -197,7 +197,7 @@ namespace CalvaRa
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void ExistingMonitorGroup(object StoreParametersO)
         {
-            List<ChangeInstruction> bakUpcomparision  = new List<ChangeInstruction>()  ;
+            List<ChangeInstruction> differences  = new List<ChangeInstruction>()  ;
 
             ready = false;
             SP = (StoreParameters)StoreParametersO;
@@ -385,24 +385,24 @@ namespace CalvaRa
                     if (duplicate != null)
                     {
                         FolderUnitList listCopy = CurFolderUnitList.GetCopy();
-                        bakUpcomparision = new List<ChangeInstruction>();
+                        differences = new List<ChangeInstruction>();
                         while (duplicate != null)
                         {
                             if (SP.MonitorLocations.Contains(duplicate.externalLocation))
                             {
-                                bakUpcomparision.Add(new ChangeInstruction(duplicate, ChangeType.Remove));
+                                differences.Add(new ChangeInstruction(duplicate, ChangeType.Remove));
                                 listCopy.RemoveByIdOn(duplicate.id);
                             }
                             duplicate = listCopy.DetectIsBetArr(null);
                         }
-                        if (bakUpcomparision.Count > 0)
+                        if (differences.Count > 0)
                         {
                             taskGroup.UpDateTask(taskIndex, Task.DETAIL, "Fixing problem caused by previos version");
                             CreateNextVersion();
 
                             if (!SP.DontMonitor)
                             {
-                                m_MGChanges.ProcessListOfChanges(bakUpcomparision, taskGroup);
+                                m_MGChanges.ProcessListOfChanges(differences, taskGroup);
                                 m_MGChanges.Record();
                             }
                         }
@@ -412,15 +412,15 @@ namespace CalvaRa
                 //compare To Present
                 if (!SP.DontMonitor)
                 {
-                    bakUpcomparision = FolderUnitOperations.compareToPresent(CurrentVersionInfo, SP.MonitorLocations);
+                    differences = FolderUnitOperations.compareToPresent(CurrentVersionInfo, SP.MonitorLocations);
                 }
                 else
                 {
-                    bakUpcomparision = new List<ChangeInstruction>();
+                    differences = new List<ChangeInstruction>();
                 }
                 //filter Changes
                 List<ChangeInstruction> filteredChangeInst = new List<ChangeInstruction>();
-                foreach (ChangeInstruction chRem in bakUpcomparision)
+                foreach (ChangeInstruction chRem in differences)
                 {
                     if (isFiltered(chRem.externalLocation))
                     {
@@ -429,7 +429,7 @@ namespace CalvaRa
                 }
                 foreach (ChangeInstruction chRem in filteredChangeInst)
                 {
-                    bakUpcomparision.Remove(chRem);
+                    differences.Remove(chRem);
                 }
 
 
@@ -440,7 +440,7 @@ namespace CalvaRa
                         if (CurFolderUnitList.FolderUnitFromExLocation(s) == null)
                         {
                             bool inst = false ;
-                            foreach (ChangeInstruction c in bakUpcomparision)
+                            foreach (ChangeInstruction c in differences)
                             {
                                 if (
                                     (c.change == ChangeType.Add)
@@ -454,7 +454,7 @@ namespace CalvaRa
                             }
                             if (!inst)
                             {
-                                bakUpcomparision.Insert(0, 
+                                differences.Insert(0, 
                                     new ChangeInstruction(new FolderUnit(s, FolderUnit.IS_A_FOLDER), ChangeType.Add));
                             }
                         }
@@ -465,14 +465,14 @@ namespace CalvaRa
                 st.Reset ();
 
                 //combine in to new version if needed
-                if (bakUpcomparision.Count > 0 )
+                if (differences.Count > 0 )
                 {
                     taskGroup.UpDateTask(taskIndex, Task.DETAIL, "Found difference creating new version");
                     CreateNextVersion();
                     taskGroup.UpDateTask(taskIndex, Task.DETAIL, "Update changes that occured while CalvaRa was inactive");
                     if (!SP.DontMonitor)
                     {
-                        m_MGChanges.ProcessListOfChanges(bakUpcomparision, taskGroup);
+                        m_MGChanges.ProcessListOfChanges(differences, taskGroup);
                         m_MGChanges.Record();
                     }
                 }
@@ -490,15 +490,15 @@ namespace CalvaRa
             taskGroup.UpDateTask(taskIndex, Task.DETAIL, "Rechecking that version is correct");
             if (!SP.DontMonitor)
             {
-                bakUpcomparision = FolderUnitOperations.compareToPresent(CurrentVersionInfo, SP.MonitorLocations);
+                differences = FolderUnitOperations.compareToPresent(CurrentVersionInfo, SP.MonitorLocations);
             }
             else
             {
-                bakUpcomparision = new List<ChangeInstruction>();
+                differences = new List<ChangeInstruction>();
             }
             //filter Changes
             List<ChangeInstruction> filteredChangeInst1 = new List<ChangeInstruction>();
-            foreach (ChangeInstruction chRem in bakUpcomparision)
+            foreach (ChangeInstruction chRem in differences)
             {
                 if (isFiltered(chRem.externalLocation))
                 {
@@ -507,14 +507,14 @@ namespace CalvaRa
             }
             foreach (ChangeInstruction chRem in filteredChangeInst1)
             {
-                bakUpcomparision.Remove(chRem);
+                differences.Remove(chRem);
             }
 
             st.Stop ();
             st.Reset ();
 
             //combine in to new version if needed
-            if (bakUpcomparision.Count > 0)
+            if (differences.Count > 0)
             {
                 taskGroup.UpDateTask(taskIndex, Task.ERROR, "Was not able to make sych");
                 taskGroup.UpDateTask(taskIndex, Task.STATUS, Task.FAILED);
