@@ -17,8 +17,7 @@ namespace CalvaRa
             try
             {
                 Util.DBug2("Program", "Starting CalvaRa build# " + (new global::CalvaRa.Info.Information()).Build);
-                Type serviceType = typeof(CalvaRa);
-                ServiceHost myServiceHost = new ServiceHost(serviceType);
+                ServiceHost myServiceHost = new ServiceHost(typeof(CalvaRa));
 
                 myServiceHost.Open();
                 Console.ReadLine();
