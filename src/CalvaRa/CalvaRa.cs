@@ -253,43 +253,43 @@ namespace CalvaRa
                 // if something special was done. anounce it
                 if (fixl.stringsRemoved.Count > 0 || fixl.DoubleMon.Count > 0)
                 {
-                    TaskGroup taf = TaskManager.NewTaskGroup("Made the following changes to the Monitor Groups");
+                    TaskGroup changesGroup = TaskManager.NewTaskGroup("Made the following changes to the Monitor Groups");
                     if (fixl.DoubleMon.Count > 0)
                     {
                         foreach (KeyValuePair<string, List<string>> kv in fixl.DoubleMon)
                         {
                             string line = "";
-                            foreach (string her in kv.Value)
+                            foreach (string includedBy in kv.Value)
                             {
-                                line += her + " ";
+                                line += includedBy + " ";
                             }
-                            int tash = taf.AddTask("Removed " + kv.Key, "", -1, "Allready included by: " + line);
-                            taf.UpDateTask(tash, 5, -1);
+                            int taskNo = changesGroup.AddTask("Removed " + kv.Key, "", -1, "Allready included by: " + line);
+                            changesGroup.UpDateTask(taskNo, 5, -1);
                         }
                     }
                     if (fixl.stringsRemoved.Count > 0)
                     {
                         foreach (string one in fixl.stringsRemoved)
                         {
-                            int tash = taf.AddTask(one + " was added multiple tiles", "", -1, "Removed extras");
-                            taf.UpDateTask(tash, 5, -1);
+                            int taskNo = changesGroup.AddTask(one + " was added multiple tiles", "", -1, "Removed extras");
+                            changesGroup.UpDateTask(taskNo, 5, -1);
                         }
                     }
-                    taf.Status = -1;
+                    changesGroup.Status = -1;
                 }
                 StoreParameters storeParameters = AddMonitorGroup(nameOfMonitorGroup, fixl.FinStr); // add the monitorGroup with the new store parameters
                 monitorGroupDictionary[nameOfMonitorGroup] = storeParameters;
 
                 Thread thread = new Thread(new MonitorGroupThread().NewMonitorGroup);
-                TaskPlusObject tpo = new TaskPlusObject();
-                tpo.taskNumbers = new int[2];
-                tpo.taskNumbers[0] = tg.Number;
-                tpo.taskNumbers[1] = taskNoFold;
-                tpo.Objects = new object[1];
+                TaskPlusObject taskPlusOb = new TaskPlusObject();
+                taskPlusOb.taskNumbers = new int[2];
+                taskPlusOb.taskNumbers[0] = tg.Number;
+                taskPlusOb.taskNumbers[1] = taskNoFold;
+                taskPlusOb.Objects = new object[1];
                 storeParameters.FolderTr = this;
-                tpo.Objects[0] = storeParameters;
-                tpo.fil = filter;
-                thread.Start(tpo);
+                taskPlusOb.Objects[0] = storeParameters;
+                taskPlusOb.fil = filter;
+                thread.Start(taskPlusOb);
             }
             else if (MonitorGroupExist(nameOfMonitorGroup))
             {
