@@ -349,29 +349,29 @@ namespace CalvaRa
 
 
             // identify exact doubles
-            Dictionary<string, int> vs = new Dictionary<string, int>();
-            List<string> lf = new List<string>();
-            foreach (string rr in fixeMoni)
+            Dictionary<string, int> extraCopies = new Dictionary<string, int>();
+            List<string> removed = new List<string>();
+            foreach (string location in fixeMoni)
             {
-                if (!vs.ContainsKey(rr))
+                if (!extraCopies.ContainsKey(location))
                 {
-                    vs[rr] = -1;
+                    extraCopies[location] = -1;
                 }
-                vs[rr]++;
+                extraCopies[location]++;
             }
-            foreach (KeyValuePair<string, int> rpr in vs)
+            foreach (KeyValuePair<string, int> repeated in extraCopies)
             {
-                for (int u = 0; u < rpr.Value; u++)
+                for (int u = 0; u < repeated.Value; u++)
                 {
-                    fixeMoni.Remove(rpr.Key);
-                    if(!lf.Contains(rpr.Key))
+                    fixeMoni.Remove(repeated.Key);
+                    if(!removed.Contains(repeated.Key))
                     {
-                        lf.Add(rpr.Key);
+                        removed.Add(repeated.Key);
                     }
                 }
             }
 
-            fix.stringsRemoved = lf;
+            fix.stringsRemoved = removed;
 
             {
             // identfy Doubles
@@ -380,15 +380,15 @@ namespace CalvaRa
 
             foreach (string one in fixeMoni)
             {
-                string oneee = one;
-                if (!oneee.EndsWith(Path.DirectorySeparatorChar + ""))
+                string oneAsFolder = one;
+                if (!oneAsFolder.EndsWith(Path.DirectorySeparatorChar + ""))
                 {
-                    oneee = oneee + Path.DirectorySeparatorChar;
+                    oneAsFolder = oneAsFolder + Path.DirectorySeparatorChar;
                 }
 
                 foreach (string two in fixeMoni)
                 {
-                    if (oneee.StartsWith(two.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar) && !one.Equals(two))
+                    if (oneAsFolder.StartsWith(two.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar) && !one.Equals(two))
                     {
                         if (!doubles.ContainsKey(one))
                             doubles[one] = new List<string>();
