@@ -550,8 +550,8 @@ namespace CalvaRa
                 catch (Exception e)
                 {
                     TaskGroup tg = TaskManager.NewTaskGroup("Deleting " + nameOfMonitor);
-                    int yw = tg.AddTask("Deleting history files", "", -1, e.ToString());
-                    tg.UpDateTask(yw, 5, -1);
+                    int taskNo = tg.AddTask("Deleting history files", "", -1, e.ToString());
+                    tg.UpDateTask(taskNo, 5, -1);
                     tg.Status = -1;
                 }
             }
@@ -744,8 +744,7 @@ namespace CalvaRa
                 monitorGroup.callBa = OperationContext.Current.GetCallbackChannel<CalvaRaCallBack>();
                 TaskManager.callback = monitorGroup.callBa;
             }
-            List<String> uss = monitorGroupDictionary[nameOfMonitorGroup].monitorGroup.UserVersionList();
-            return uss;
+            return monitorGroupDictionary[nameOfMonitorGroup].monitorGroup.UserVersionList();
         }
 
         public void StopUserVersion(String nameOfMonitorGroup, List<String> UserVerNames, String version, bool ExcludeNow, bool lastUserVersMo)
