@@ -161,9 +161,9 @@ namespace CalvaRa
                     {
                         TaskGroup tag = TaskManager.NewTaskGroup("Open " + locationOfMonitorName);
                         int tagN = tag.AddTask("Open configuration files", "Working");
-                        tag.UpDateTask(tagN, 4, errors.ToString());
-                        tag.UpDateTask(tagN, 5, -1);
-                        tag.Status = -1;
+                        tag.UpDateTask(tagN, Task.ERROR, errors.ToString());
+                        tag.UpDateTask(tagN, Task.STATUS, Task.FAILED);
+                        tag.Status = TaskGroup.FAILED;
                         storeParameters = new StoreParameters();
                         storeParameters.Error = true;
                         monitorGroupDictionary.Add(name, storeParameters);
@@ -264,7 +264,7 @@ namespace CalvaRa
                                 line += includedBy + " ";
                             }
                             int taskNo = changesGroup.AddTask("Removed " + kv.Key, "", -1, "Allready included by: " + line);
-                            changesGroup.UpDateTask(taskNo, 5, -1);
+                            changesGroup.UpDateTask(taskNo, Task.STATUS, Task.FAILED);
                         }
                     }
                     if (fixl.stringsRemoved.Count > 0)
@@ -272,10 +272,10 @@ namespace CalvaRa
                         foreach (string one in fixl.stringsRemoved)
                         {
                             int taskNo = changesGroup.AddTask(one + " was added multiple tiles", "", -1, "Removed extras");
-                            changesGroup.UpDateTask(taskNo, 5, -1);
+                            changesGroup.UpDateTask(taskNo, Task.STATUS, Task.FAILED);
                         }
                     }
-                    changesGroup.Status = -1;
+                    changesGroup.Status = TaskGroup.FAILED;
                 }
                 StoreParameters storeParameters = AddMonitorGroup(nameOfMonitorGroup, fixl.FinStr); // add the monitorGroup with the new store parameters
                 monitorGroupDictionary[nameOfMonitorGroup] = storeParameters;
@@ -293,23 +293,23 @@ namespace CalvaRa
             }
             else if (MonitorGroupExist(nameOfMonitorGroup))
             {
-                tg.UpDateTask(taskNoFold, 4, "The name " + nameOfMonitorGroup + " is allready in use");
-                tg.UpDateTask(taskNoFold, 5, -1);
-                tg.Status = -1;
+                tg.UpDateTask(taskNoFold, Task.ERROR, "The name " + nameOfMonitorGroup + " is allready in use");
+                tg.UpDateTask(taskNoFold, Task.STATUS, Task.FAILED);
+                tg.Status = TaskGroup.FAILED;
             }
             else if (nameOfMonitorGroup != null)
             {
-                tg.UpDateTask(taskNoFold, 4, "The name " + nameOfMonitorGroup + " cannot be used as a folder name");
-                tg.UpDateTask(taskNoFold, 5, -1);
-                tg.Status = -1;
+                tg.UpDateTask(taskNoFold, Task.ERROR, "The name " + nameOfMonitorGroup + " cannot be used as a folder name");
+                tg.UpDateTask(taskNoFold, Task.STATUS, Task.FAILED);
+                tg.Status = TaskGroup.FAILED;
             }
             else
             {
-                tg.UpDateTask(taskNoFold, 4, "No name sent");
-                tg.UpDateTask(taskNoFold, 5, -1);
-                tg.Status = -1;
+                tg.UpDateTask(taskNoFold, Task.ERROR, "No name sent");
+                tg.UpDateTask(taskNoFold, Task.STATUS, Task.FAILED);
+                tg.Status = TaskGroup.FAILED;
             }
-            if (tg.Status == -1)
+            if (tg.Status == TaskGroup.FAILED)
             {
                 lock (NewGroupWorking)
                 {
@@ -551,8 +551,8 @@ namespace CalvaRa
                 {
                     TaskGroup tg = TaskManager.NewTaskGroup("Deleting " + nameOfMonitor);
                     int taskNo = tg.AddTask("Deleting history files", "", -1, e.ToString());
-                    tg.UpDateTask(taskNo, 5, -1);
-                    tg.Status = -1;
+                    tg.UpDateTask(taskNo, Task.STATUS, Task.FAILED);
+                    tg.Status = TaskGroup.FAILED;
                 }
             }
             }
@@ -948,7 +948,7 @@ namespace CalvaRa
                 TaskGroup tag = TaskManager.GetTaskGroup((int)ob);
                 if (tag != null)
                 {
-                    tag.Status = 2;
+                    tag.Status = TaskGroup.COMPLETE;
                 }
             }
         }
