@@ -27,7 +27,7 @@ namespace CalvaRa
             {
                 TaskList.Add(number, tg);
             }
-            tg.Status = 0;
+            tg.Status = TaskGroup.NOT_STARTED;
             new Thread(TaskManager.SendUpdate).Start();
             return tg;
         }
@@ -55,7 +55,7 @@ namespace CalvaRa
             TaskGroup tg;
             if (GroupFromTyeNum.TryGetValue(TyeNum, out tg))
             {
-                tg.Status = 2;
+                tg.Status = TaskGroup.COMPLETE;
                 if (CallerFromTyeNum.TryGetValue(TyeNum, out tc))
                 {
                     tc.MakeCall();
@@ -104,7 +104,7 @@ namespace CalvaRa
             lock (TaskList){
                 foreach (TaskGroup g in TaskList.Values)
 	            {
-                    if (g.Status == 2)
+                    if (g.Status == TaskGroup.COMPLETE)
                     {
                         toRemove.Add(g.Number);
                     }
@@ -129,7 +129,7 @@ namespace CalvaRa
                         }
                         foreach (TaskGroup g in tgs)
                         {
-                            if (g.Status == -1)
+                            if (g.Status == TaskGroup.FAILED)
                             {
                                 toRemove.Add(g.Number);
                             }
