@@ -46,17 +46,17 @@ namespace CalvaRa.Types
 
         public int AddTask(string action, string detail = "", int percent = -1, string error = null)
         {
-            Task grp = new Task();
-            grp.Action = action;
-            grp.Detail = detail;
-            grp.percent = percent;
+            Task task = new Task();
+            task.Action = action;
+            task.Detail = detail;
+            task.percent = percent;
 
-            grp.ErrorDiscrip = error;
+            task.ErrorDiscrip = error;
 
-            grp.groupNum = ThisNumber;
-            grp.taskNum = TaskNumber++;
-            TaskList.Add(grp.taskNum, grp); 
-            return grp.taskNum;
+            task.groupNum = ThisNumber;
+            task.taskNum = TaskNumber++;
+            TaskList.Add(task.taskNum, task); 
+            return task.taskNum;
         }
 
         public void AddCaller(TaskCaller call) {
@@ -71,62 +71,62 @@ namespace CalvaRa.Types
         public void UpDateTask(int TaskNumber, int Component, String val)
         {
 
-            Task grp;
-            if (TaskList.TryGetValue(TaskNumber, out grp))
+            Task task;
+            if (TaskList.TryGetValue(TaskNumber, out task))
             {
 
                 switch (Component)
                 {
 
-                    case Task.ACTION: grp.Action = val;
+                    case Task.ACTION: task.Action = val;
                         break;
 
-                    case Task.DETAIL: grp.Detail = val;
+                    case Task.DETAIL: task.Detail = val;
                         break;
-                    case Task.ERROR: grp.ErrorDiscrip= val;
+                    case Task.ERROR: task.ErrorDiscrip= val;
                         break;
 
 
                 }
-                grp.UpdateNum++;
+                task.UpdateNum++;
             }
         }
 
         public void UpDateTask(int TaskNumber, int Component, FolderUnit val)
         {
 
-            Task grp;
-            if (TaskList.TryGetValue(TaskNumber, out grp))
+            Task task;
+            if (TaskList.TryGetValue(TaskNumber, out task))
             {
 
                 switch (Component)
                 {
                     case Task.FILTER_FOLDERUNIT: 
-                        grp.FilterFolderUnit = val;
+                        task.FilterFolderUnit = val;
                         break;
 
                 }
-                grp.UpdateNum++;
+                task.UpdateNum++;
             }
         }
         public void UpDateTask(int TaskNumber, int Component, int val)
         {
 
-            Task grp;
-            if (TaskList.TryGetValue(TaskNumber, out grp))
+            Task task;
+            if (TaskList.TryGetValue(TaskNumber, out task))
             {
 
                 switch (Component)
                 {
 
-                    case Task.PERCENT: grp.percent= val;
+                    case Task.PERCENT: task.percent= val;
                         break;
 
-                    case Task.STATUS: grp.Status = val;
+                    case Task.STATUS: task.Status = val;
                         break;
 
                 }
-                grp.UpdateNum++;
+                task.UpdateNum++;
             }
         }
 
