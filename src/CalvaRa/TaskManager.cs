@@ -14,7 +14,7 @@ namespace CalvaRa
 
         private static Dictionary<TaskGroup, List<int>> TyeNumsFromGroup = new Dictionary<TaskGroup, List<int>>();
         private static Dictionary<int, TaskGroup> GroupFromTyeNum = new Dictionary<int, TaskGroup>();
-        private static Dictionary<int, TaskGroup> TaskList = new Dictionary<int, TaskGroup>();
+        private static Dictionary<int, TaskGroup> GroupFromNumber = new Dictionary<int, TaskGroup>();
         private static Dictionary<int, TaskCaller> CallerFromTyeNum = new Dictionary<int, TaskCaller>();
 
         public static CalvaRaCallBack callback = null;
@@ -23,9 +23,9 @@ namespace CalvaRa
         {
             int number = Interlocked.Increment(ref TaskGroupNumber) - 1;
             TaskGroup tg = new TaskGroup(number, name);
-            lock (TaskList)
+            lock (GroupFromNumber)
             {
-                TaskList.Add(number, tg);
+                GroupFromNumber.Add(number, tg);
             }
             tg.Status = TaskGroup.NOT_STARTED;
             new Thread(TaskManager.SendUpdate).Start();
@@ -35,7 +35,7 @@ namespace CalvaRa
         public static TaskGroup GetTaskGroup(int number)
         {
             TaskGroup tg;
-            if (TaskList.TryGetValue(number, out tg))
+            if (GroupFromNumber.TryGetValue(number, out tg))
             {
                 return tg;
             }
@@ -101,8 +101,8 @@ namespace CalvaRa
             Thread.Sleep(1000 * 2);
             List<int> toRemove = new List<int>();
             
-            lock (TaskList){
-                foreach (TaskGroup g in TaskList.Values)
+            lock (GroupFromNumber){
+                foreach (TaskGroup g in GroupFromNumber.Values)
 	            {
                     if (g.Status == TaskGroup.COMPLETE)
                     {
@@ -111,13 +111,13 @@ namespace CalvaRa
 	            }
                 foreach(int r in toRemove)
                 {
-                    TaskList.Remove(r);
+                    GroupFromNumber.Remove(r);
                 }
                 toRemove.Clear();
-                if (TaskList.Count > 0)
+                if (GroupFromNumber.Count > 0)
                 {
-                    TaskGroup[] tgs = new TaskGroup[TaskList.Values.Count];
-                    TaskList.Values.CopyTo(tgs, 0);
+                    TaskGroup[] tgs = new TaskGroup[GroupFromNumber.Values.Count];
+                    GroupFromNumber.Values.CopyTo(tgs, 0);
 
                     try
                     {
@@ -143,7 +143,7 @@ namespace CalvaRa
                         }
                         foreach (int r in toRemove)
                         {
-                            TaskList.Remove(r);
+                            GroupFromNumber.Remove(r);
                         }
                     }
                     catch { }
