@@ -120,11 +120,11 @@ namespace CalvaRa.Types
         public List<ChangeInstruction> UpdateWithExistingFolderUnit(List<FolderUnit> fuList, FolderUnit FileF) {
 
             String ExtLoc = FileF.externalLocation;
-            String[] ApoA = ExtLoc.Split(Path.DirectorySeparatorChar);
+            String[] pathParts = ExtLoc.Split(Path.DirectorySeparatorChar);
             
             List<ChangeInstruction> ChangesList = new List<ChangeInstruction>();
 
-            String[] ApoN; 
+            String[] surrogateParts; 
 
             foreach (FolderUnit f in  fuList)
             {
@@ -132,11 +132,11 @@ namespace CalvaRa.Types
                 
                 if (Surrogate != null) { 
                     if (!f.externalLocation.Equals(Surrogate.externalLocation)) { 
-                        ApoN= Surrogate.externalLocation.Split(Path.DirectorySeparatorChar);
-                        if (ApoN.Length > ApoA.Length) Array.Resize(ref ApoA, ApoN.Length);
-                        for (int i = 0; i < ApoN.Length; i++)
+                        surrogateParts= Surrogate.externalLocation.Split(Path.DirectorySeparatorChar);
+                        if (surrogateParts.Length > pathParts.Length) Array.Resize(ref pathParts, surrogateParts.Length);
+                        for (int i = 0; i < surrogateParts.Length; i++)
                         {
-                            ApoA[i]=ApoN[i];
+                            pathParts[i]=surrogateParts[i];
                         }
                     }
                 }
@@ -144,12 +144,12 @@ namespace CalvaRa.Types
                 if (Surrogate == null)
                 {
                     ChangesList.Add(new ChangeInstruction(f, ChangeType.Add));
-                    if (f.type == 34)
+                    if (f.type == FolderUnit.IS_A_FOLDER)
                     {
                         Add(f); 
                     }
                 }
-                else if (f.type == 60)
+                else if (f.type == FolderUnit.IS_A_FILE)
                 {
                     String SurregateName = ZetaLongPaths.ZlpPathHelper.GetFileNameFromFilePath(Surrogate.externalLocation);
                     String FileFName = ZetaLongPaths.ZlpPathHelper.GetFileNameFromFilePath(f.externalLocation);
@@ -170,15 +170,15 @@ namespace CalvaRa.Types
             }
 
             
-            String ApoLeio="";
-            for (int i = 0; i < ApoA.Length; i++){
+            String newLocation="";
+            for (int i = 0; i < pathParts.Length; i++){
                 if (i == 0){
-                    ApoLeio = ApoA[i];
+                    newLocation = pathParts[i];
                 }else {
-                    ApoLeio = ApoLeio + Path.DirectorySeparatorChar + ApoA[i];
+                    newLocation = newLocation + Path.DirectorySeparatorChar + pathParts[i];
                 }
             }
-            FileF.externalLocation = ApoLeio;
+            FileF.externalLocation = newLocation;
            
 
             Add(FileF);

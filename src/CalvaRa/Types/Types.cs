@@ -370,7 +370,7 @@ namespace CalvaRa.Types
                 return false;
             }
 
-            if (type == 34)
+            if (type == IS_A_FOLDER)
             {
                 if (!compareString(Util.removeVersion(externalLocation), Util.removeVersion(other.externalLocation)))
                 {
