@@ -90,14 +90,14 @@ namespace CalvaRa.Types
         }
 
         void AddProperty(ExclusionRule ex) {
-            GuiInfoMGProperties gip = ex.GetGuiInfo();
+            GuiInfoMGProperties guiInfo = ex.GetGuiInfo();
             if (!Rules.ContainsValue(ex))
             {
-                gip.ID = ID;
-                gip.active = true;
+                guiInfo.ID = ID;
+                guiInfo.active = true;
                 ID++;
-                Rules.Add(gip, ex);
-                RList.Add(gip);
+                Rules.Add(guiInfo, ex);
+                RList.Add(guiInfo);
             }
         }
 
@@ -107,9 +107,9 @@ namespace CalvaRa.Types
             }
 
             ExclusionRule ex;
-            foreach (GuiInfoMGProperties gimp in list) {
-                if (Rules.TryGetValue(gimp, out ex)) {
-                    ex.GetGuiInfo().active = gimp.active;
+            foreach (GuiInfoMGProperties guiInfo in list) {
+                if (Rules.TryGetValue(guiInfo, out ex)) {
+                    ex.GetGuiInfo().active = guiInfo.active;
                 }
             }
 
