@@ -44,13 +44,13 @@ namespace CalvaRa{
         [MethodImplAttribute(MethodImplOptions.NoInlining)]
         public List<string> ApplicalFilters(string test)
         {
-            List<string> Aps = new List<string>();
+            List<string> applicable = new List<string>();
             foreach(string fl in FilterStrings){
                 if(Matches(fl,test)){
-                    Aps.Add(fl);
+                    applicable.Add(fl);
                 }
             }
-            return Aps;
+            return applicable;
         }
 
         [MethodImplAttribute(MethodImplOptions.NoInlining)]
