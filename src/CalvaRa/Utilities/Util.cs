@@ -762,16 +762,16 @@ namespace CalvaRa.Utilities
         /// <summary>
         /// creates .bak file
         /// </summary>
-        /// <param name="poif"></param>
-        public static void BackFile(string poif)
+        /// <param name="filePath"></param>
+        public static void BackFile(string filePath)
         {
-            if (ZlpIOHelper.FileExists(poif))
+            if (ZlpIOHelper.FileExists(filePath))
             {
-                if (ZlpIOHelper.FileExists(poif + ".bak"))
+                if (ZlpIOHelper.FileExists(filePath + ".bak"))
                 {
-                    ZlpIOHelper.DeleteFile(poif + ".bak");
+                    ZlpIOHelper.DeleteFile(filePath + ".bak");
                 }
-                Win32File.Move(poif, poif + ".bak");
+                Win32File.Move(filePath, filePath + ".bak");
             }
         }
 
