@@ -884,16 +884,16 @@ namespace CalvaRa.Utilities
         /// <returns></returns>
         public static int fileCompare(string fileA, string fileB)
         {
-            int file_noF = 2;
-            int matchF = 1;
-            int ioExF = 3;
+            int file_noF = FILE_NOT_FOUND;
+            int matchF = MATCH;
+            int ioExF = IO_EXCEPTION;
 
-            int fileByteCompairedWithNoMatch = 0;
-            int fileByteCompairedWithMatch = 0;
+            int byteA = 0;
+            int byteB = 0;
 
             try
             {
-                int file_compaired_with_no_match = 0;
+                int file_compaired_with_no_match = NOT_MATCH;
                 long fi = new FileInfo(fileA).Length;
                 if (fi != new FileInfo(fileB).Length)
                     return file_compaired_with_no_match;
@@ -942,10 +942,10 @@ namespace CalvaRa.Utilities
                     do
                     {
                         // Read one byte from each file.
-                        fileByteCompairedWithNoMatch = fs1.ReadByte();
-                        fileByteCompairedWithMatch = fs2.ReadByte();
+                        byteA = fs1.ReadByte();
+                        byteB = fs2.ReadByte();
                     }
-                    while ((fileByteCompairedWithNoMatch == fileByteCompairedWithMatch) && (fileByteCompairedWithNoMatch != -1) && (fileByteCompairedWithMatch != -1));
+                    while ((byteA == byteB) && (byteA != -1) && (byteB != -1));
                 }
                 catch (IOException e)
                 {
@@ -957,7 +957,7 @@ namespace CalvaRa.Utilities
                 fs2.Close();
 
                 // Return the success of the comparison.
-                if (fileByteCompairedWithNoMatch != fileByteCompairedWithMatch)
+                if (byteA != byteB)
                 {
                     return file_compaired_with_no_match;
                 }
