@@ -40,9 +40,7 @@ namespace CalvaRa.Utilities
                 amDig = getAmOfDig(x);
             }
 
-            string retVal = sb.ToString();
-
-            return retVal;
+            return sb.ToString();
         }
 
         public static int getVersionLetter(string let)
@@ -57,8 +55,7 @@ namespace CalvaRa.Utilities
             {
                 digit = let[let.Length - 1 - i];
                 digit = digit - 97;
-                double o = Math.Pow(posDig, i);
-                total += (digit + 1) * o;
+                total += (digit + 1) * Math.Pow(posDig, i);
 
             }
 
@@ -99,9 +96,7 @@ namespace CalvaRa.Utilities
 
             double slideIndex = Math.Floor(slideAm / (Math.Pow(posDig, amDig - 1))) + 1;
 
-            double retVal = z - ((Math.Pow(posDig, amDig - 1)) * (slideIndex));
-
-            return retVal;
+            return z - ((Math.Pow(posDig, amDig - 1)) * (slideIndex));
         }
 
 
@@ -431,10 +426,9 @@ namespace CalvaRa.Utilities
 
             }
 
-            string account = @"Everyone";
             try
             {
-                AddFileSecurity(dest, account, FileSystemRights.FullControl, AccessControlType.Allow);
+                AddFileSecurity(dest, @"Everyone", FileSystemRights.FullControl, AccessControlType.Allow);
             }
             catch
             {
@@ -494,8 +488,7 @@ namespace CalvaRa.Utilities
                 nfu = Namer.change(folder, ChangeType.First, tver, tSP, tcsi, type, null, false);
                 if (ZlpIOHelper.FileExists(folder))
                 {
-                    ZetaLongPaths.Native.FileAttributes FileAttr = ZlpIOHelper.GetFileAttributes(folder);
-                    if (FileAttr != ZetaLongPaths.Native.FileAttributes.Directory)
+                    if (ZlpIOHelper.GetFileAttributes(folder) != ZetaLongPaths.Native.FileAttributes.Directory)
                     {
                         int TaskNumber = t.AddTask("Copying " + nfu.externalLocation, "Started", (int)ProgressType.Null, null);
                         if (!Util.Copy(nfu.externalLocation, nfu.internalLocation, t, TaskNumber))
