@@ -23,7 +23,7 @@ namespace CalvaRa
 				Util.BackFile(SP.LocationOfHeaderFile);
 				FileStream fileStream = Win32File.Open(SP.LocationOfHeaderFile, FileMode.OpenOrCreate, FileAccess.Write, FileShare.None);
 				StreamWriter streamWriter = new StreamWriter(fileStream, Encoding.Unicode);
-				streamWriter.Write(Convert.ToString(1));
+				streamWriter.Write(Convert.ToString(WRITER_VERSION));
 				streamWriter.Write('*');
 				streamWriter.Write(SP.LocationOfMGPropertiesFile);
 				using (IEnumerator<string> enumerator = SP.MonitorLocations.GetEnumerator())
@@ -195,7 +195,7 @@ namespace CalvaRa
 			}
 			foreach (ChangeInstruction changeInstruction2 in csInfo.newChanges)
 			{
-				if (changeInstruction2.folderUnit.type == 60)
+				if (changeInstruction2.folderUnit.type == FolderUnit.IS_A_FILE)
 				{
 					if (changeInstruction2.change == ChangeType.Add || changeInstruction2.change == ChangeType.Initialize)
 					{
@@ -239,7 +239,7 @@ namespace CalvaRa
 						stringBuilder.Append(errorInfo.ChangeInstruction.folderUnit.version);
 						stringBuilder.Append((char)errorInfo.ChangeInstruction.folderUnit.type);
 						stringBuilder.Append(errorInfo.ChangeInstruction.folderUnit.externalLocation);
-						if (errorInfo.ChangeInstruction.folderUnit.type == 60)
+						if (errorInfo.ChangeInstruction.folderUnit.type == FolderUnit.IS_A_FILE)
 						{
 							stringBuilder.Append('>');
 							stringBuilder.Append(errorInfo.ChangeInstruction.folderUnit.internalLocation);
@@ -264,7 +264,7 @@ namespace CalvaRa
 						stringBuilder2.Append(changeInstruction.folderUnit.version);
 						stringBuilder2.Append((char)changeInstruction.folderUnit.type);
 						stringBuilder2.Append(changeInstruction.folderUnit.externalLocation);
-						if (changeInstruction.folderUnit.type == 60)
+						if (changeInstruction.folderUnit.type == FolderUnit.IS_A_FILE)
 						{
 							stringBuilder2.Append('>');
 							stringBuilder2.Append(changeInstruction.folderUnit.internalLocation);
