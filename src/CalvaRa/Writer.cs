@@ -95,13 +95,13 @@ namespace CalvaRa
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public static void writeVersion(StoreParameters SP, CurrentStatusInfo csInfo, FolderUnitList fldrUntLst, VersionInfo version, DateTime rtg)
 		{
-			List<string> list = new List<string>();
+			List<string> locations = new List<string>();
 			using (IEnumerator<FolderUnit> enumerator = fldrUntLst.GetEnumerator())
 			{
 				while (enumerator.MoveNext())
 				{
 					FolderUnit fu = enumerator.Current;
-					if (list.Contains(fu.externalLocation))
+					if (locations.Contains(fu.externalLocation))
 					{
 						Console.WriteLine(fu.externalLocation + " appears twice");
 						Console.WriteLine(fu.externalLocation + " appears twice");
@@ -119,7 +119,7 @@ namespace CalvaRa
 					}
 					else
 					{
-						list.Add(fu.externalLocation);
+						locations.Add(fu.externalLocation);
 					}
 				}
 			}
@@ -135,7 +135,7 @@ namespace CalvaRa
 			{
 				SP.Changes = Util.changesNeeded(SP.Changes, csInfo.newChanges, SP.LastFullWrite);
 			}
-			bool flag = false;
+			bool inLastFullWrite = false;
 			foreach (ChangeInstruction changeInstruction in SP.Changes)
 			{
 				if (changeInstruction.change == ChangeType.Delete || changeInstruction.change == ChangeType.Rename)
@@ -144,11 +144,11 @@ namespace CalvaRa
 					{
 						if (folderUnit.id == changeInstruction.folderUnit.id)
 						{
-							flag = true;
+							inLastFullWrite = true;
 							break;
 						}
 					}
-					if (!flag)
+					if (!inLastFullWrite)
 					{
 						Util.debug("Writer", changeInstruction.folderUnit.externalLocation + " " + changeInstruction.change + " not in full write");
 						using (IEnumerator<FolderUnit> enumerator3 = SP.LastFullWrite.GetEnumerator())
@@ -295,9 +295,9 @@ namespace CalvaRa
 				streamWriter.Write('*');
 				streamWriter.Write(version.versionName);
 				streamWriter.Write('|');
-				int num = stringBuilder.Length + stringBuilder2.Length;
-				num += Convert.ToString(stringBuilder2.Length - 1).Length;
-				streamWriter.Write(num);
+				int length = stringBuilder.Length + stringBuilder2.Length;
+				length += Convert.ToString(stringBuilder2.Length - 1).Length;
+				streamWriter.Write(length);
 				streamWriter.Write(stringBuilder.ToString());
 				streamWriter.Write('|');
 				streamWriter.Write(stringBuilder2.Length - 1);
@@ -330,22 +330,22 @@ namespace CalvaRa
 			lock (SP.LocationOfCurrentStatusFile)
 			{
 				FileStream stream = null;
-				bool flag;
+				bool opened;
 				do
 				{
 					try
 					{
 						Util.BackFile(SP.LocationOfCurrentStatusFile);
 						stream = Win32File.Open(SP.LocationOfCurrentStatusFile, FileMode.Create, FileAccess.Write, FileShare.None);
-						flag = true;
+						opened = true;
 					}
 					catch (Exception)
 					{
-						flag = false;
+						opened = false;
 						Thread.Sleep(10);
 					}
 				}
-				while (!flag);
+				while (!opened);
 				StreamWriter streamWriter = new StreamWriter(stream, Encoding.Unicode);
 				streamWriter.Write('*');
 				streamWriter.Write(csInfo.VersionName);
@@ -493,28 +493,28 @@ namespace CalvaRa
 		{
 			lock (SP)
 			{
-				string text = SP.LocationOfFileVersionFiles + Path.DirectorySeparatorChar + id;
+				string filePath = SP.LocationOfFileVersionFiles + Path.DirectorySeparatorChar + id;
 				StreamWriter streamWriter = null;
-				bool flag;
+				bool opened;
 				do
 				{
-					if (!ZlpIOHelper.DirectoryExists(ZlpPathHelper.GetDirectoryNameFromFilePath(text)))
+					if (!ZlpIOHelper.DirectoryExists(ZlpPathHelper.GetDirectoryNameFromFilePath(filePath)))
 					{
-						ZlpIOHelper.CreateDirectory(ZlpPathHelper.GetDirectoryNameFromFilePath(text));
+						ZlpIOHelper.CreateDirectory(ZlpPathHelper.GetDirectoryNameFromFilePath(filePath));
 					}
 					try
 					{
-						ZlpIOHelper.DeleteFile(text);
-						streamWriter = new StreamWriter(Win32File.OpenReadAppend(text));
+						ZlpIOHelper.DeleteFile(filePath);
+						streamWriter = new StreamWriter(Win32File.OpenReadAppend(filePath));
 						streamWriter = new StreamWriter(streamWriter.BaseStream, Encoding.Unicode);
-						flag = true;
+						opened = true;
 					}
 					catch (Exception)
 					{
-						flag = false;
+						opened = false;
 					}
 				}
-				while (!flag);
+				while (!opened);
 				foreach (ChangeInstruction ci in changeL)
 				{
 					string value = Writer.FolerUnitVersionFileCha(ci);
@@ -529,38 +529,38 @@ namespace CalvaRa
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private static void writeFolderItemVersion(StoreParameters SP, VersionInfo version, IList<ChangeInstruction> newChanges)
 		{
-			List<ulong> list = new List<ulong>();
+			List<ulong> writtenIds = new List<ulong>();
 			StreamWriter streamWriter = null;
 			lock (SP)
 			{
 				for (int i = newChanges.Count - 1; i >= 0; i--)
 				{
-					if (list.Contains(newChanges[i].id))
+					if (writtenIds.Contains(newChanges[i].id))
 					{
 						continue;
 					}
-					list.Add(newChanges[i].id);
+					writtenIds.Add(newChanges[i].id);
 					ChangeInstruction changeInstruction = newChanges[i];
-					bool flag;
+					bool opened;
 					do
 					{
-						string text = SP.LocationOfFileVersionFiles + Path.DirectorySeparatorChar + changeInstruction.folderUnit.id;
-						if (!ZlpIOHelper.DirectoryExists(ZlpPathHelper.GetDirectoryNameFromFilePath(text)))
+						string filePath = SP.LocationOfFileVersionFiles + Path.DirectorySeparatorChar + changeInstruction.folderUnit.id;
+						if (!ZlpIOHelper.DirectoryExists(ZlpPathHelper.GetDirectoryNameFromFilePath(filePath)))
 						{
-							ZlpIOHelper.CreateDirectory(ZlpPathHelper.GetDirectoryNameFromFilePath(text));
+							ZlpIOHelper.CreateDirectory(ZlpPathHelper.GetDirectoryNameFromFilePath(filePath));
 						}
 						try
 						{
-							streamWriter = new StreamWriter(Win32File.OpenReadAppend2(text));
+							streamWriter = new StreamWriter(Win32File.OpenReadAppend2(filePath));
 							streamWriter = new StreamWriter(streamWriter.BaseStream, Encoding.Unicode);
-							flag = true;
+							opened = true;
 						}
 						catch (Exception)
 						{
-							flag = false;
+							opened = false;
 						}
 					}
-					while (!flag);
+					while (!opened);
 					changeInstruction.folderUnit.firstMGVersion = version.versionName;
 					string value = Writer.FolerUnitVersionFileCha(changeInstruction);
 					streamWriter.Write(value);
@@ -574,36 +574,36 @@ namespace CalvaRa
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		private static string FolerUnitVersionFileCha(ChangeInstruction ci)
 		{
-			StringBuilder stringBuilder = new StringBuilder();
-			StringBuilder stringBuilder2 = new StringBuilder();
-			StringBuilder stringBuilder3 = new StringBuilder();
-			stringBuilder.Append('*');
-			stringBuilder.Append(ci.folderUnit.firstMGVersion);
-			stringBuilder.Append('?');
-			stringBuilder.Append(ci.folderUnit.time.ToBinary());
-			stringBuilder.Append('|');
-			stringBuilder.Append(ci.folderUnit.externalLocation);
+			StringBuilder entry = new StringBuilder();
+			StringBuilder errorPart = new StringBuilder();
+			StringBuilder result = new StringBuilder();
+			entry.Append('*');
+			entry.Append(ci.folderUnit.firstMGVersion);
+			entry.Append('?');
+			entry.Append(ci.folderUnit.time.ToBinary());
+			entry.Append('|');
+			entry.Append(ci.folderUnit.externalLocation);
 			if (ci.folderUnit.internalLocation != null)
 			{
-				stringBuilder.Append('>');
-				stringBuilder.Append(ci.folderUnit.internalLocation);
+				entry.Append('>');
+				entry.Append(ci.folderUnit.internalLocation);
 			}
-			stringBuilder.Append('|');
-			stringBuilder.Append(ci.change);
-			stringBuilder2.Length = 0;
+			entry.Append('|');
+			entry.Append(ci.change);
+			errorPart.Length = 0;
 			if (ci.folderUnit.errorCode != FolderUnitListRelated.FolderError.Normal)
 			{
-				stringBuilder2.Append('?');
-				stringBuilder2.Append(ci.folderUnit.errorCode);
+				errorPart.Append('?');
+				errorPart.Append(ci.folderUnit.errorCode);
 			}
-			stringBuilder3.Append('*');
-			stringBuilder3.Append(ci.folderUnit.version);
-			stringBuilder3.Append('|');
-			stringBuilder3.Append(stringBuilder2.Length + stringBuilder.Length);
-			stringBuilder3.Append('<');
-			stringBuilder3.Append(stringBuilder2);
-			stringBuilder3.Append(stringBuilder);
-			return stringBuilder3.ToString();
+			result.Append('*');
+			result.Append(ci.folderUnit.version);
+			result.Append('|');
+			result.Append(errorPart.Length + entry.Length);
+			result.Append('<');
+			result.Append(errorPart);
+			result.Append(entry);
+			return result.ToString();
 		}
 
 		[MethodImpl(MethodImplOptions.NoInlining)]
@@ -673,13 +673,13 @@ namespace CalvaRa
 		[MethodImpl(MethodImplOptions.NoInlining)]
 		public static void writeProgramInfo(Dictionary<string, string> ProgramInfo, string version, StoreParameters SP)
 		{
-			string text = Util.ProgramInformationFileName(SP, version);
-			if (!ZlpDirectoryInfo.Exist(ZlpPathHelper.GetDirectoryNameFromFilePath(text)))
+			string filePath = Util.ProgramInformationFileName(SP, version);
+			if (!ZlpDirectoryInfo.Exist(ZlpPathHelper.GetDirectoryNameFromFilePath(filePath)))
 			{
-				ZlpIOHelper.CreateDirectory(ZlpPathHelper.GetDirectoryNameFromFilePath(text));
+				ZlpIOHelper.CreateDirectory(ZlpPathHelper.GetDirectoryNameFromFilePath(filePath));
 			}
-			Util.BackFile(text);
-			FileStream fileStream = Win32File.Open(text, FileMode.OpenOrCreate, FileAccess.Write, FileShare.None);
+			Util.BackFile(filePath);
+			FileStream fileStream = Win32File.Open(filePath, FileMode.OpenOrCreate, FileAccess.Write, FileShare.None);
 			StreamWriter streamWriter = new StreamWriter(fileStream, Encoding.Unicode);
 			foreach (KeyValuePair<string, string> keyValuePair in ProgramInfo)
 			{
