@@ -30,9 +30,8 @@ namespace CalvaRa
 				{
 					while (enumerator.MoveNext())
 					{
-						string value = enumerator.Current;
 						streamWriter.Write('|');
-						streamWriter.Write(value);
+						streamWriter.Write(enumerator.Current);
 					}
 				}
 				streamWriter.Write('?');
@@ -155,8 +154,7 @@ namespace CalvaRa
 						{
 							while (enumerator3.MoveNext())
 							{
-								FolderUnit folderUnit2 = enumerator3.Current;
-								Util.debug("Writer", folderUnit2.externalLocation);
+								Util.debug("Writer", enumerator3.Current.externalLocation);
 							}
 						}
 						throw new Exception(changeInstruction.folderUnit.externalLocation + " not in LastFullWrite but " + changeInstruction.change + " wanted");
@@ -517,8 +515,7 @@ namespace CalvaRa
 				while (!opened);
 				foreach (ChangeInstruction ci in changeL)
 				{
-					string value = Writer.FolerUnitVersionFileCha(ci);
-					streamWriter.Write(value);
+					streamWriter.Write(Writer.FolerUnitVersionFileCha(ci));
 				}
 				streamWriter.Flush();
 				streamWriter.Close();
@@ -562,8 +559,7 @@ namespace CalvaRa
 					}
 					while (!opened);
 					changeInstruction.folderUnit.firstMGVersion = version.versionName;
-					string value = Writer.FolerUnitVersionFileCha(changeInstruction);
-					streamWriter.Write(value);
+					streamWriter.Write(Writer.FolerUnitVersionFileCha(changeInstruction));
 					streamWriter.Flush();
 					streamWriter.Close();
 					streamWriter.Dispose();
