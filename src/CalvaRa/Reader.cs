@@ -765,15 +765,15 @@ namespace CalvaRa
             StringBuilder buildString = new StringBuilder();
 
             int Next;
-            int final, temp;
+            int lookAhead, temp;
             string verstr;
             ChangeInstruction change = new ChangeInstruction();
             FolderUnit folderInfo = new FolderUnit();
-            bool first = false;
+            bool atWantedVersion = false;
 
             length = 0;
 
-            FolderUnitList furt = new FolderUnitList();
+            FolderUnitList units = new FolderUnitList();
 
 
             int license = -1;
@@ -801,7 +801,7 @@ namespace CalvaRa
                     verstr = buildString.ToString();
                     Util.debug("Reader", "Reader Vers " + verstr);
 
-                    if (verstr.Equals(ver.versionName)) first = true;
+                    if (verstr.Equals(ver.versionName)) atWantedVersion = true;
 
                     Verr = Reader.readVersionInfo(SP, verstr, out error);
                     if (error != Errors.None) return null;
@@ -846,12 +846,12 @@ namespace CalvaRa
                     {
                         if (Next == -1)
                         {
-                            final = Next;
+                            lookAhead = Next;
                             continue;
                         }
                         else if (Next == '*')
                         {
-                            final = Next;
+                            lookAhead = Next;
                             continue;
                         }
                         else
@@ -1021,14 +1021,14 @@ namespace CalvaRa
         
 
                     if (change.change == ChangeType.Delete)
-                        furt.Remove(folderInfo.id);
+                        units.Remove(folderInfo.id);
                     else
-                        furt.Add(new FolderUnit(folderInfo));
+                        units.Add(new FolderUnit(folderInfo));
                 
 
 
                     // read next Version info
-                    if (Next == '*' && !first)
+                    if (Next == '*' && !atWantedVersion)
                     {
                         buildString.Length = 0;
                         for (temp = 0; temp < ver.skipToVersAmnt; temp++)
@@ -1052,7 +1052,7 @@ namespace CalvaRa
 
                         Util.debug("Writer", "RE vers" + verstr);
 
-                        if (verstr.Equals(ver.versionName)) first = true;
+                        if (verstr.Equals(ver.versionName)) atWantedVersion = true;
                         else
                         {
                             error = Errors.InvalidFileFormat;
@@ -1060,13 +1060,13 @@ namespace CalvaRa
                         }
                     }
 
-                    final = reader.Peek();
-                } while (Next != '*' && final != -1);
+                    lookAhead = reader.Peek();
+                } while (Next != '*' && lookAhead != -1);
 
                 length = Convert.ToUInt64(reader.BaseStream.Position - ver.skipToVersAmnt);
             }
             error = Errors.None;
-            return furt;
+            return units;
         }
 
         /// <summary>
