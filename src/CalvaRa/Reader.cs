@@ -512,8 +512,7 @@ namespace CalvaRa
                         Next = statusStream.Read();
                     } while (!Delimiter.IS_DELIMITER(Next));
 
-                    string tempVersion = sbuild.ToString();
-                    csi.version.versionName = tempVersion;
+                    csi.version.versionName = sbuild.ToString();
                 }
                 else
                 {
@@ -544,8 +543,7 @@ namespace CalvaRa
                         Next = statusStream.Read();
                     } while (!Delimiter.IS_DELIMITER(Next));
 
-                    ulong tempnextID = Convert.ToUInt64(sbuild.ToString());
-                    csi.nextID = tempnextID;
+                    csi.nextID = Convert.ToUInt64(sbuild.ToString());
                 }
                 else
                 {
@@ -578,8 +576,7 @@ namespace CalvaRa
                         Next = statusStream.Read();
                     } while (!Delimiter.IS_DELIMITER(Next));
 
-                    int temp12 = Convert.ToInt32(sbuild.ToString());
-                    csi.SkipBegToLastFull = temp12;
+                    csi.SkipBegToLastFull = Convert.ToInt32(sbuild.ToString());
                 }
                 else
                 {
