@@ -355,38 +355,38 @@ namespace CalvaRa
 
                 #region Rename Monit
 
-                string monit = null;
-                string rena = null;
+                string monitorLocation = null;
+                string renamedTo = null;
                 temp = reader.Read();
 
-                bool rsDif = false;
+                bool deleted = false;
                 while (temp != -1)
                 {
                     if (temp == '?')
                     {
-                        monit = buildString.ToString();
+                        monitorLocation = buildString.ToString();
                         buildString.Length = 0;
                         temp = reader.Read();
 
                     }
                     if (temp == '*')
                     {
-                        rsDif = true;
-                        monit = buildString.ToString();
+                        deleted = true;
+                        monitorLocation = buildString.ToString();
                         buildString.Length = 0;
                         temp = reader.Read();
                     }
 
                     if (temp == '|')
                     {
-                        if (rsDif)
+                        if (deleted)
                         {
-                            rena = null;
-                            rsDif = false;
+                            renamedTo = null;
+                            deleted = false;
                         }
                         else
                         {
-                            rena = buildString.ToString();
+                            renamedTo = buildString.ToString();
                         }
 
                         buildString.Length = 0;
@@ -396,30 +396,30 @@ namespace CalvaRa
                             storeParams.ReanameMoni = new Dictionary<string, string>();
 
                         
-                        storeParams.ReanameMoni[monit] = rena;
+                        storeParams.ReanameMoni[monitorLocation] = renamedTo;
                     }
                     if (temp != '|') buildString.Append((char)temp);
                     temp = reader.Read();
                 }
 
 
-                if(monit != null)
+                if(monitorLocation != null)
                 {
-                    if (rsDif)
+                    if (deleted)
                     {
-                        rena = null;
-                        rsDif = false;
+                        renamedTo = null;
+                        deleted = false;
                     }
                     else
                     {
-                        rena = buildString.ToString();
+                        renamedTo = buildString.ToString();
                     }
 
                     if (storeParams.ReanameMoni == null)
                         storeParams.ReanameMoni = new Dictionary<string, string>();
 
                     
-                    storeParams.ReanameMoni[monit] = rena;
+                    storeParams.ReanameMoni[monitorLocation] = renamedTo;
                 }
                    
 
