@@ -1548,13 +1548,13 @@ namespace CalvaRa
 
                 StringBuilder buildStringVersion = new StringBuilder();
                 string version = "";
-                int error_lenght;
+                int length;
 
 
                 int temp;
                 do
                 {
-                    bool errorDelCr = false; ;
+                    bool hasErrors = false; ;
                     buildStringVersion.Length = 0;
                     temp = reader.Read();
 
@@ -1593,14 +1593,14 @@ namespace CalvaRa
                     {
                         buildStringVersion.Length = 0;
                         temp = reader.Read();
-                        error_lenght = 0;
+                        length = 0;
                         do
                         {
                             buildStringVersion.Append((char)temp);
                             temp = reader.Read();
                         } while (!Delimiter.IS_DELIMITER(temp));
 
-                        error_lenght = Convert.ToInt32(buildStringVersion.ToString());
+                        length = Convert.ToInt32(buildStringVersion.ToString());
                     }
                     else
                     {
@@ -1621,7 +1621,7 @@ namespace CalvaRa
 
                         if (temp == '?')
                         {
-                            errorDelCr = true;
+                            hasErrors = true;
 
                             buildStringVersion.Length = 0;
                             temp = reader.Read();
@@ -1631,10 +1631,10 @@ namespace CalvaRa
                                 temp = reader.Read();
                             } while (!Delimiter.IS_DELIMITER(temp));
 
-                            error_lenght = Convert.ToInt32(buildStringVersion.ToString());
+                            length = Convert.ToInt32(buildStringVersion.ToString());
 
                             buildStringVersion.Length = 0;
-                            for (int i = 0; i < error_lenght; i++)
+                            for (int i = 0; i < length; i++)
                             {
                                 temp = reader.Read();
                                 buildStringVersion.Append((char)temp);
@@ -1656,14 +1656,14 @@ namespace CalvaRa
                     {
                         buildStringVersion.Length = 0;
                         temp = reader.Read();
-                        error_lenght = 0;
+                        length = 0;
                         do
                         {
                             buildStringVersion.Append((char)temp);
                             temp = reader.Read();
                         } while (!Delimiter.IS_DELIMITER(temp));
 
-                        error_lenght = Convert.ToInt32(buildStringVersion.ToString());
+                        length = Convert.ToInt32(buildStringVersion.ToString());
                     }
                     else
                     {
@@ -1672,12 +1672,12 @@ namespace CalvaRa
                     }
                     #endregion
 
-                    if (errorDelCr && inCludeError == true || !errorDelCr)
+                    if (hasErrors && inCludeError == true || !hasErrors)
                     {
                         if (version != null) versionList.Add(version);
                     }
 
-                    reader.Read(new char[error_lenght], 0, error_lenght);
+                    reader.Read(new char[length], 0, length);
                 } while (temp != -1);
             }
             error = Errors.None;
