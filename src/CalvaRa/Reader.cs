@@ -1096,7 +1096,7 @@ namespace CalvaRa
 
                 StringBuilder buildStringVersion = new StringBuilder();
                 string string_version;
-                Int32 i_version;
+                Int32 entryLength;
 
                 int temp;
                 do
@@ -1132,7 +1132,7 @@ namespace CalvaRa
                             temp = reader.Read();
                         } while (!Delimiter.IS_DELIMITER(temp));
 
-                        i_version = Convert.ToInt32(buildStringVersion.ToString());
+                        entryLength = Convert.ToInt32(buildStringVersion.ToString());
                     }
                     else
                     {
@@ -1145,7 +1145,7 @@ namespace CalvaRa
 
                     if (!string_version.Equals(VersionName))
                     {
-                        reader.Read(new char[i_version], 0, i_version);
+                        reader.Read(new char[entryLength], 0, entryLength);
                         temp = reader.Peek();
                         continue;
                     }
