@@ -1699,9 +1699,9 @@ namespace CalvaRa
             FileStream stream = null;
             try
             {
-                string foldUnitFile = SP.LocationOfFileVersionFiles;
+                string fileVersionFolder = SP.LocationOfFileVersionFiles;
 
-                if (!ZlpIOHelper.FileExists(foldUnitFile + Path.DirectorySeparatorChar + Fui.id.ToString()))
+                if (!ZlpIOHelper.FileExists(fileVersionFolder + Path.DirectorySeparatorChar + Fui.id.ToString()))
                 {
                     error = Errors.None;
                     return null;
@@ -1710,13 +1710,12 @@ namespace CalvaRa
                 ulong id = Fui.id;
                 List<ChangeInstruction> list = new List<ChangeInstruction>();
 
-                lock (string.Intern(foldUnitFile + Path.DirectorySeparatorChar + id.ToString()))
+                lock (string.Intern(fileVersionFolder + Path.DirectorySeparatorChar + id.ToString()))
                 {
 
                     try
                     {
-                        string s = (foldUnitFile + Path.DirectorySeparatorChar + id.ToString());
-                        stream = Win32File.Open(s, FileMode.Open, FileAccess.Read, FileShare.Read);
+                        stream = Win32File.Open(fileVersionFolder + Path.DirectorySeparatorChar + id.ToString(), FileMode.Open, FileAccess.Read, FileShare.Read);
                     }
                     catch (FileNotFoundException e)
                     {
@@ -1844,8 +1843,7 @@ namespace CalvaRa
                                 Next = reader.Read();
                             } while (!Delimiter.IS_DELIMITER(Next));
 
-                            string version = buildString.ToString();
-                            change.folderUnit.firstMGVersion = version;
+                            change.folderUnit.firstMGVersion = buildString.ToString();
                         }
                         else
                         {
@@ -1895,8 +1893,7 @@ namespace CalvaRa
                                 Next = reader.Read();
                             } while (!Delimiter.IS_DELIMITER(Next));
 
-                            string s = buildString.ToString();
-                            change.folderUnit.externalLocation = s;
+                            change.folderUnit.externalLocation = buildString.ToString();
 
                         }
                         else
@@ -2028,8 +2025,7 @@ namespace CalvaRa
                 FileStream stream = null;
                 try
                 {
-                    string s = LocationOfFileVersionFiles + Path.DirectorySeparatorChar + id.ToString();
-                    stream = Win32File.Open(s, FileMode.Open, FileAccess.Read, FileShare.Read);
+                    stream = Win32File.Open(LocationOfFileVersionFiles + Path.DirectorySeparatorChar + id.ToString(), FileMode.Open, FileAccess.Read, FileShare.Read);
                 }
                 catch (FileNotFoundException)
                 {
