@@ -1854,7 +1854,7 @@ namespace CalvaRa
 
                         #endregion
 
-                        #region Sprint 3
+                        #region time
                         if (Next == '?')
                         {
                             buildString.Length = 0;
@@ -1879,7 +1879,7 @@ namespace CalvaRa
                         }
                         #endregion
 
-                        #region Sprint4
+                        #region externalLocation and change
                         //extLoc
 
                         if (Next == '|')
