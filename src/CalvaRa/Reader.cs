@@ -2388,9 +2388,7 @@ namespace CalvaRa
 
             if (Next == '?')
             {
-                int p = reader.Peek();
-                char chr = (char)p;
-                if (!Char.IsDigit(chr))
+                if (!Char.IsDigit((char)reader.Peek()))
                 {
                     buildString.Length = 0;
                     Next = reader.Read();
@@ -2470,9 +2468,7 @@ namespace CalvaRa
                 using (FileStream fileStream = Win32File.Open(SP.LocationOfUserVersionFile, FileMode.Open, FileAccess.Read, FileShare.Read))
                 {
                     System.Runtime.Serialization.Formatters.Binary.BinaryFormatter bformatter = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
-                    UserVersion user = (UserVersion)bformatter.Deserialize(fileStream);
-
-                    return user;
+                    return (UserVersion)bformatter.Deserialize(fileStream);
                 }
             }
             catch (Exception e)
@@ -2496,8 +2492,7 @@ namespace CalvaRa
                     System.Runtime.Serialization.Formatters.Binary.BinaryFormatter bformatter = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
                     try
                     {
-                        Filter filter = (Filter)bformatter.Deserialize(fileStream);
-                        return filter;
+                        return (Filter)bformatter.Deserialize(fileStream);
                     }
                     catch
                     { return null; }
@@ -2523,8 +2518,7 @@ namespace CalvaRa
                     System.Runtime.Serialization.Formatters.Binary.BinaryFormatter bformatter = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
                     try
                     {
-                        MGProperties props = (MGProperties)bformatter.Deserialize(fileStream);
-                        return props;
+                        return (MGProperties)bformatter.Deserialize(fileStream);
                     }
                     catch
                     { return null; }
@@ -2626,9 +2620,7 @@ namespace CalvaRa
                 {
                     buildString.Append((char)reader.Read());
                 }
-                string infoString = buildString.ToString();
-
-                dict[key] = infoString;
+                dict[key] = buildString.ToString();
 
                 Next = reader.Peek();
             } while (Next != -1);
