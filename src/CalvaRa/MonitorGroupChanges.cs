@@ -34,7 +34,7 @@ namespace CalvaRa{
 		private Dictionary<FileSystemEventArgs, FolderUnit> m_FileCopies = new Dictionary<FileSystemEventArgs, FolderUnit>();
 		private Dictionary<FileSystemEventArgs, List<FolderUnit>> m_FolderCopies = new Dictionary<FileSystemEventArgs, List<FolderUnit>>();
 		private Dictionary<FileSystemEventArgs, bool> m_ChangeReady = new Dictionary<FileSystemEventArgs, bool>();
-		private Dictionary<int, ChangeInstruction> ChangFromTyeNum = new Dictionary<int, ChangeInstruction>();
+		private Dictionary<int, ChangeInstruction> ChangFromCallerNum = new Dictionary<int, ChangeInstruction>();
 		private List<object> m_FileSystemWatcherEvents = new List<object>();
 
 		///<summary>
@@ -248,9 +248,9 @@ namespace CalvaRa{
 			group.AddCaller (tc);
 			FolderUnit fu = new FolderUnit ();
 			fu.externalLocation = externalLocation;
-			lock (ChangFromTyeNum) {
-				ChangFromTyeNum [tc.TyesNumber] = new ChangeInstruction (fu, ChangeType.Delete);
-				tc.obj = tc.TyesNumber;
+			lock (ChangFromCallerNum) {
+				ChangFromCallerNum [tc.CallerNumber] = new ChangeInstruction (fu, ChangeType.Delete);
+				tc.obj = tc.CallerNumber;
 			}
 			tc = new TaskCaller();
 			tc.call = this;
@@ -1286,12 +1286,12 @@ namespace CalvaRa{
 					}
 					tc.text = "Track " + newp + " untill " + monitorLocation + " appears on system ";
 					monitorNewPath.AddCaller (tc);
-					tc.obj = tc.TyesNumber;
+					tc.obj = tc.CallerNumber;
 					FolderUnit fu = new FolderUnit ();
 					fu.externalLocation = newp;
 					fu.oldLocation = old;
-					lock (ChangFromTyeNum) {
-						ChangFromTyeNum [tc.TyesNumber] = new ChangeInstruction (fu, ChangeType.Rename);
+					lock (ChangFromCallerNum) {
+						ChangFromCallerNum [tc.CallerNumber] = new ChangeInstruction (fu, ChangeType.Rename);
 					}
 					tc = new TaskCaller ();
 					tc.call = this;
@@ -1677,10 +1677,10 @@ namespace CalvaRa{
 			} else  if(ob is int){
 				int num = (int)ob;
 				ChangeInstruction ci;
-				lock (ChangFromTyeNum) {
-					if (ChangFromTyeNum.TryGetValue (num, out ci)) {
+				lock (ChangFromCallerNum) {
+					if (ChangFromCallerNum.TryGetValue (num, out ci)) {
 						new Thread (ReMonitoring).Start (ci);
-						ChangFromTyeNum.Remove(num);
+						ChangFromCallerNum.Remove(num);
 					}
 				}
 			}

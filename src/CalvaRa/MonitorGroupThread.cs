@@ -381,7 +381,7 @@ namespace CalvaRa
                 // and thought to be new, this part will fix that problem
                 if (!SP.DontMonitor)
                 {
-                    FolderUnit duplicate = CurFolderUnitList.DetectIsBetArr(null);
+                    FolderUnit duplicate = CurFolderUnitList.FindDuplicateLocation(null);
                     if (duplicate != null)
                     {
                         FolderUnitList listCopy = CurFolderUnitList.GetCopy();
@@ -393,7 +393,7 @@ namespace CalvaRa
                                 differences.Add(new ChangeInstruction(duplicate, ChangeType.Remove));
                                 listCopy.RemoveByIdOn(duplicate.id);
                             }
-                            duplicate = listCopy.DetectIsBetArr(null);
+                            duplicate = listCopy.FindDuplicateLocation(null);
                         }
                         if (differences.Count > 0)
                         {

@@ -259,7 +259,7 @@ namespace CalvaRa
 
                         while (true)
                         {
-                            fu = versionInfo.CurrentVersionInfo.DetectIsBetArr(moveUp);
+                            fu = versionInfo.CurrentVersionInfo.FindDuplicateLocation(moveUp);
 
                             if (fu == null)
                             {

@@ -10,12 +10,12 @@ namespace CalvaRa
     class TaskManager
     {
         private static int TaskGroupNumber = 0;
-        private static int TyeCallNumber = 0;
+        private static int LastCallerNumber = 0;
 
-        private static Dictionary<TaskGroup, List<int>> TyeNumsFromGroup = new Dictionary<TaskGroup, List<int>>();
-        private static Dictionary<int, TaskGroup> GroupFromTyeNum = new Dictionary<int, TaskGroup>();
+        private static Dictionary<TaskGroup, List<int>> CallerNumsFromGroup = new Dictionary<TaskGroup, List<int>>();
+        private static Dictionary<int, TaskGroup> GroupFromCallerNum = new Dictionary<int, TaskGroup>();
         private static Dictionary<int, TaskGroup> GroupFromNumber = new Dictionary<int, TaskGroup>();
-        private static Dictionary<int, TaskCaller> CallerFromTyeNum = new Dictionary<int, TaskCaller>();
+        private static Dictionary<int, TaskCaller> CallerFromNum = new Dictionary<int, TaskCaller>();
 
         public static CalvaRaCallBack callback = null;
 
@@ -42,33 +42,33 @@ namespace CalvaRa
             return null;
         }
 
-        public static void Call(int TyeNum)
+        public static void Call(int CallerNum)
         {
-            new Thread(TaskManager.CallThread).Start(TyeNum);
+            new Thread(TaskManager.CallThread).Start(CallerNum);
         }
 
         [MethodImpl(MethodImplOptions.Synchronized)]
-        private static void CallThread(object TyeNumO)
+        private static void CallThread(object CallerNumO)
         {
-            int TyeNum = (int)TyeNumO;
+            int CallerNum = (int)CallerNumO;
             TaskCaller tc;
             TaskGroup tg;
-            if (GroupFromTyeNum.TryGetValue(TyeNum, out tg))
+            if (GroupFromCallerNum.TryGetValue(CallerNum, out tg))
             {
                 tg.Status = TaskGroup.COMPLETE;
-                if (CallerFromTyeNum.TryGetValue(TyeNum, out tc))
+                if (CallerFromNum.TryGetValue(CallerNum, out tc))
                 {
                     tc.MakeCall();
                 }
                 List<int> toRemove;
-                if (TyeNumsFromGroup.TryGetValue(tg, out toRemove))
+                if (CallerNumsFromGroup.TryGetValue(tg, out toRemove))
                 {
                     foreach (int i in toRemove)
                     {
-                        CallerFromTyeNum.Remove(i);
-                        GroupFromTyeNum.Remove(i);
+                        CallerFromNum.Remove(i);
+                        GroupFromCallerNum.Remove(i);
                     }
-                    TyeNumsFromGroup.Remove(tg);
+                    CallerNumsFromGroup.Remove(tg);
                 }
             }
          }
@@ -76,19 +76,19 @@ namespace CalvaRa
         [MethodImpl(MethodImplOptions.Synchronized)]
         public static void AddTaskCaller(TaskGroup group, TaskCaller caller)
         {
-            TyeCallNumber++;
-            caller.TyesNumber = TyeCallNumber;
-            GroupFromTyeNum[caller.TyesNumber] = group;
-            CallerFromTyeNum[caller.TyesNumber] = caller;
+            LastCallerNumber++;
+            caller.CallerNumber = LastCallerNumber;
+            GroupFromCallerNum[caller.CallerNumber] = group;
+            CallerFromNum[caller.CallerNumber] = caller;
             List<int> nums;
-            if (TyeNumsFromGroup.TryGetValue(group, out nums))
+            if (CallerNumsFromGroup.TryGetValue(group, out nums))
             {
-                nums.Add(caller.TyesNumber);
+                nums.Add(caller.CallerNumber);
             }
             else
             {
-                TyeNumsFromGroup[group] = new List<int>();
-                TyeNumsFromGroup[group].Add(caller.TyesNumber);
+                CallerNumsFromGroup[group] = new List<int>();
+                CallerNumsFromGroup[group].Add(caller.CallerNumber);
             }
         }
 

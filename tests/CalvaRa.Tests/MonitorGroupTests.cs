@@ -233,7 +233,7 @@ namespace CalvaRa.Tests
                     stop = service.Callback.Tasks.Where(g => g.caller != null).SelectMany(g => g.caller).FirstOrDefault(c => c.text == "Stop tracking " + name);
                 return stop != null;
             });
-            service.Client.TaskAnswer(stop.TyesNumber);
+            service.Client.TaskAnswer(stop.CallerNumber);
             Service.WaitFor(() => service.Callback.Saw("DontMonitor " + name));
             Assert.True(service.Client.DontMonitor(name));
         }

@@ -43,7 +43,7 @@ namespace CalvaRa.Types
 
         }
 
-        public FolderUnit DetectIsBetArr(List<FolderUnit> allreadyFound) {
+        public FolderUnit FindDuplicateLocation(List<FolderUnit> allreadyFound) {
 
             Dictionary<String, FolderUnit> foundList=new Dictionary<string,FolderUnit>();
 

@@ -78,7 +78,7 @@ namespace CalvaRa.Types
 
         //this is a number representing types.  
         [DataMember(Name = "TyesNumber")]
-        public int TyesNumber;
+        public int CallerNumber;
 
         public void MakeCall() {
             call.CallTask(obj);
