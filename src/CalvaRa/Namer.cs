@@ -631,7 +631,7 @@ namespace CalvaRa
                 {
                     internalPath = Util.removeVersion(internalPath);
                     iKeyIndex = internalPath.LastIndexOf(Convert.ToString(attemptNum - 1));
-                    if (iKeyIndex > 0)
+                    if (attemptNum > 0 && iKeyIndex > 0)
                     {
                         internalPath = internalPath.Substring(0, iKeyIndex);
                     }

@@ -206,16 +206,18 @@ namespace CalvaRa.Tests
             string folder = NewFolder();
             string file = Path.Combine(folder, "one.txt");
             Write(file, "one");
-            string name = "g" + Path.GetFileName(folder);
+            // "-1" in the store path: the search for a free store name once cut the path there.
+            string name = "g" + Path.GetFileName(folder) + "-1";
             service.Client.NewMonitorGroup(name, new List<string> { file }, null);
             Service.WaitFor(() => service.Client.ready(name) == ReadyStates.READY);
             Assert.Equal(new[] { "0" }, service.Client.GetMonitorGroupVersions(name));
             File.Delete(file);
-            Service.WaitFor(() => service.Callback.Saw("NewVersion " + name + " 1"));
+            Service.WaitFor(() => service.Client.GetMonitorGroupVersions(name).Contains("1"));
             Write(file, "made again");
-            Service.WaitFor(() => service.Callback.Saw("NewVersion " + name + " 2"));
+            Service.WaitFor(() => service.Client.GetMonitorGroupVersions(name).Contains("2"));
             Assert.Equal(new[] { "0", "1", "2" }, service.Client.GetMonitorGroupVersions(name));
             Assert.Contains(file, Locations(name));
+            Assert.Contains("made again", Stored(name));
             Write(file, "edited");
             Service.WaitFor(() => Stored(name).Contains("edited"));
         }
