@@ -220,6 +220,8 @@ namespace CalvaRa.Tests
             Assert.Contains("made again", Stored(name));
             Write(file, "edited");
             Service.WaitFor(() => Stored(name).Contains("edited"));
+            // The "Deleted" task group waits for an answer and keeps task updates going; a new start ends them.
+            service.Restart();
         }
 
         [Fact]
