@@ -11,6 +11,7 @@ namespace CalvaRa
     {
         private static int TaskGroupNumber = 0;
         private static int LastCallerNumber = 0;
+        private static int UpdateLoopRunning = 0;
 
         private static Dictionary<TaskGroup, List<int>> CallerNumsFromGroup = new Dictionary<TaskGroup, List<int>>();
         private static Dictionary<int, TaskGroup> GroupFromCallerNum = new Dictionary<int, TaskGroup>();
@@ -28,7 +29,10 @@ namespace CalvaRa
                 GroupFromNumber.Add(number, tg);
             }
             tg.Status = TaskGroup.NOT_STARTED;
-            new Thread(TaskManager.SendUpdate).Start();
+            if (Interlocked.Exchange(ref UpdateLoopRunning, 1) == 0)
+            {
+                new Thread(TaskManager.SendUpdate).Start();
+            }
             return tg;
         }
 
@@ -96,6 +100,7 @@ namespace CalvaRa
         {
             if (callback == null)
             {
+                UpdateLoopRunning = 0;
                 return;
             }
             Thread.Sleep(1000 * 2);
@@ -157,6 +162,7 @@ namespace CalvaRa
                     catch (Exception)
                     {
                     }
+                    UpdateLoopRunning = 0;
                     return;
                 }
 

@@ -220,8 +220,6 @@ namespace CalvaRa.Tests
             Assert.Contains("made again", Stored(name));
             Write(file, "edited");
             Service.WaitFor(() => Stored(name).Contains("edited"));
-            // The "Deleted" task group waits for an answer and keeps task updates going; a new start ends them.
-            service.Restart();
         }
 
         [Fact]
@@ -230,16 +228,41 @@ namespace CalvaRa.Tests
             string folder;
             string name = NewGroup(service, out folder);
             Directory.Delete(folder, true);
-            TaskCaller stop = null;
-            Service.WaitFor(() =>
-            {
-                lock (service.Callback.Calls)
-                    stop = service.Callback.Tasks.Where(g => g.caller != null).SelectMany(g => g.caller).FirstOrDefault(c => c.text == "Stop tracking " + name);
-                return stop != null;
-            });
-            service.Client.TaskAnswer(stop.CallerNumber);
+            Service.WaitFor(() => StopTracking(name) != null);
+            service.Client.TaskAnswer(StopTracking(name).CallerNumber);
             Service.WaitFor(() => service.Callback.Saw("DontMonitor " + name));
             Assert.True(service.Client.DontMonitor(name));
+        }
+
+        // The caller, sent in a task update, that stops tracking a group whose location is gone.
+        TaskCaller StopTracking(string name)
+        {
+            lock (service.Callback.Calls)
+                return service.Callback.Tasks.Where(g => g.caller != null).SelectMany(g => g.caller).FirstOrDefault(c => c.text == "Stop tracking " + name);
+        }
+
+        [Fact]
+        public void OpenQuestionKeepsOneTaskUpdateLoop()
+        {
+            string folder;
+            string name = NewGroup(service, out folder);
+            string gone;
+            string asking = NewGroup(service, out gone);
+            Directory.Delete(gone, true);
+            Service.WaitFor(() => StopTracking(asking) != null);
+            for (int i = 1; i <= 10; i++)
+            {
+                Write(Path.Combine(folder, "a.txt"), "edit " + i);
+                Service.WaitFor(() => service.Client.GetMonitorGroupVersions(name).Contains(i.ToString()));
+            }
+            lock (service.Callback.Calls) service.Callback.Tasks.Clear();
+            int before = service.Callback.Updates;
+            Thread.Sleep(10000);
+            // One loop sends the open groups every 2 s.
+            Assert.InRange(service.Callback.Updates - before, 3, 7);
+            Assert.NotNull(StopTracking(asking));
+            service.Client.TaskAnswer(StopTracking(asking).CallerNumber);
+            Service.WaitFor(() => service.Callback.Saw("DontMonitor " + asking));
         }
 
         [Fact]

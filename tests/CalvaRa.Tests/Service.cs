@@ -20,6 +20,7 @@ namespace CalvaRa.Tests
         public readonly List<string> Calls = new List<string>();
         public readonly List<VersionInfo> Versions = new List<VersionInfo>();
         public readonly List<TaskGroup> Tasks = new List<TaskGroup>();
+        public int Updates;
 
         void Note(string call, VersionInfo version = null)
         {
@@ -51,6 +52,7 @@ namespace CalvaRa.Tests
         public void NewVersionInformation(string group, List<VersionInfo> versions) { Note("NewVersionInformation " + group + " " + versions.Count); }
         public void TaskUpdate(TaskGroup[] groups)
         {
+            Interlocked.Increment(ref Updates);
             if (groups == null) return;
             lock (Calls) Tasks.AddRange(groups);
         }
