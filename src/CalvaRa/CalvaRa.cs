@@ -246,7 +246,7 @@ namespace CalvaRa
             
             TaskGroup tg = TaskManager.NewTaskGroup("New Monitor Group");
             int taskNoFold = tg.AddTask("Setting up monitoring of " + nameOfMonitorGroup);
-            if(nameOfMonitorGroup != null && IsGroupFolderName(nameOfMonitorGroup) && !MonitorGroupExist(nameOfMonitorGroup))
+            if(nameOfMonitorGroup != null && IsGroupFolderName(nameOfMonitorGroup) && !MonitorGroupExist(nameOfMonitorGroup) && !ZetaLongPaths.ZlpIOHelper.DirectoryExists(calvaraR + nameOfMonitorGroup))
             {
                 // Removes common error
                 FixMoniGr fixl = IdentifyDoubleMon(MonitorLocations);
@@ -278,7 +278,10 @@ namespace CalvaRa
                     changesGroup.Status = TaskGroup.FAILED;
                 }
                 StoreParameters storeParameters = AddMonitorGroup(nameOfMonitorGroup, fixl.FinStr); // add the monitorGroup with the new store parameters
-                monitorGroupDictionary[nameOfMonitorGroup] = storeParameters;
+                lock (NewGroupWorking)
+                {
+                    monitorGroupDictionary[nameOfMonitorGroup] = storeParameters;
+                }
 
                 Thread thread = new Thread(new MonitorGroupThread().NewMonitorGroup);
                 TaskPlusObject taskPlusOb = new TaskPlusObject();
@@ -291,7 +294,7 @@ namespace CalvaRa
                 taskPlusOb.fil = filter;
                 thread.Start(taskPlusOb);
             }
-            else if (MonitorGroupExist(nameOfMonitorGroup))
+            else if (MonitorGroupExist(nameOfMonitorGroup) || (nameOfMonitorGroup != null && IsGroupFolderName(nameOfMonitorGroup) && ZetaLongPaths.ZlpIOHelper.DirectoryExists(calvaraR + nameOfMonitorGroup)))
             {
                 tg.UpDateTask(taskNoFold, Task.ERROR, "The name " + nameOfMonitorGroup + " is allready in use");
                 tg.UpDateTask(taskNoFold, Task.STATUS, Task.FAILED);
@@ -414,7 +417,12 @@ namespace CalvaRa
         /// <param name="nameOfMonitorGroup"></param>
         public void DeleteNewMonitorGroup(String nameOfMonitorGroup)
         {
-            monitorGroupDictionary.Remove(nameOfMonitorGroup);
+            lock (NewGroupWorking)
+            {
+                Dictionary<string, StoreParameters> groups = new Dictionary<string, StoreParameters>(monitorGroupDictionary);
+                groups.Remove(nameOfMonitorGroup);
+                monitorGroupDictionary = groups;
+            }
         }
 
         /// <summary>
@@ -541,7 +549,7 @@ namespace CalvaRa
                 {
                     monitorGroupDictionary[nameOfMonitorGroup].monitorGroup.DeleteMonitoringGroup();
                 }
-                monitorGroupDictionary.Remove(nameOfMonitorGroup);
+                DeleteNewMonitorGroup(nameOfMonitorGroup);
                 String locationOfName = calvaraR + nameOfMonitor;
                 try
                 {

@@ -82,8 +82,9 @@ namespace CalvaRa{
             int lastIndex = pat.LastIndexOf(System.IO.Path.DirectorySeparatorChar);
             if(lastIndex < 0){
                 lastIndex = 0;
+            } else {
+                ++lastIndex;
             }
-            ++lastIndex;
             if(lastIndex < pat.Length){
                 string endPat=pat.Substring(lastIndex,pat.Length - lastIndex);
                 endPat=endPat.Replace('*',' ');
@@ -112,6 +113,7 @@ namespace CalvaRa{
                 if(TestIndex == -1){
                     return false;
                 }
+                TestIndex += patt.Length;
             }
             
             return true;

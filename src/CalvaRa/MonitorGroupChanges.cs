@@ -109,16 +109,22 @@ namespace CalvaRa{
 							}
 							if(ci.change == ChangeType.Change){
 								ChangeType changeType = ChangeType.Change;
-								if (NotAChange (ci.externalLocation, ChangeType.Change, out changeType, "none", out notChangeStr))
+								if (NotAChange (ci.externalLocation, ChangeType.Change, out changeType, "none", out notChangeStr)) {
+									if (ZlpIOHelper.FileExists (TempStore))
+										ZlpIOHelper.DeleteFile (TempStore);
 									continue;
+								}
 								
 								fileid = OnChanged (new FolderUnit (ci.externalLocation, TempStore, FolderUnit.IS_A_FILE), false);
 								ci.folderUnit = m_MGCInfo.FolderUnitFromID (fileid);
 								PrevPro.Add (ci.folderUnit.externalLocation);
 							} else {
 								ChangeType changeType = ChangeType.Add;
-								if (NotAChange (ci.externalLocation, ChangeType.Add, out changeType, null, out notChangeStr))
+								if (NotAChange (ci.externalLocation, ChangeType.Add, out changeType, null, out notChangeStr)) {
+									if (ZlpIOHelper.FileExists (TempStore))
+										ZlpIOHelper.DeleteFile (TempStore);
 									continue;
+								}
 
 								fileid = OnCreated (new FolderUnit (ci.externalLocation, TempStore, FolderUnit.IS_A_FILE), false);
 								ci.folderUnit = m_MGCInfo.FolderUnitFromID (fileid);
@@ -353,7 +359,9 @@ namespace CalvaRa{
 		}
 
 		public void StopMonitoring(){
-			MissingMonitorLocations.Clear ();
+			lock (MissingMonitorLocations) {
+				MissingMonitorLocations.Clear ();
+			}
 			foreach(KeyValuePair<string,List<FileSystemWatcher>> keyVal in FileWatchFromStrin){
 				foreach (FileSystemWatcher localW in keyVal.Value) {
 					localW.EnableRaisingEvents = false;
@@ -905,6 +913,8 @@ namespace CalvaRa{
 							if (m_FileCopies.TryGetValue (fe, out fu)) {
 								ChangeType typee = ChangeType.Add;
 								if (NotAChange (fu.externalLocation, ChangeType.Add, out typee, null, out notChangeStr)) {
+									if (ZlpIOHelper.FileExists (fu.internalLocation))
+										ZlpIOHelper.DeleteFile (fu.internalLocation);
 									break;
 								}
 								if (typee == ChangeType.Add) {

@@ -690,7 +690,11 @@ namespace CalvaRa
          
             }
             catch (Exception g)
-            { }
+            {
+                TaskGroup taskGroup = TaskManager.NewTaskGroup("Error on saving stop monitoring");
+                taskGroup.AddTask("Error", "", -1, g.ToString());
+                taskGroup.Status = TaskGroup.FAILED;
+            }
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

@@ -2426,6 +2426,7 @@ namespace CalvaRa
                     }
                     catch (Exception)
                     {
+                        error = Errors.InvalidFileFormat; return null;
                     }
                     buildString.Length = 0;
                     for (long i = 0; i < length; i++)

@@ -39,9 +39,12 @@ namespace CalvaRa
         public static TaskGroup GetTaskGroup(int number)
         {
             TaskGroup tg;
-            if (GroupFromNumber.TryGetValue(number, out tg))
+            lock (GroupFromNumber)
             {
-                return tg;
+                if (GroupFromNumber.TryGetValue(number, out tg))
+                {
+                    return tg;
+                }
             }
             return null;
         }

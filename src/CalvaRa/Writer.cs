@@ -113,8 +113,6 @@ namespace CalvaRa
 						Console.WriteLine(fu.externalLocation + " appears twice");
 						Console.WriteLine(fu.externalLocation + " appears twice");
 						Console.WriteLine(fu.externalLocation + " appears twice");
-						Thread.Sleep(100000);
-						Thread.Sleep(5000);
 					}
 					else
 					{
@@ -139,6 +137,7 @@ namespace CalvaRa
 			{
 				if (changeInstruction.change == ChangeType.Delete || changeInstruction.change == ChangeType.Rename)
 				{
+					inLastFullWrite = false;
 					foreach (FolderUnit folderUnit in SP.LastFullWrite)
 					{
 						if (folderUnit.id == changeInstruction.folderUnit.id)
@@ -615,8 +614,11 @@ namespace CalvaRa
 					fileStream.Close();
 				}
 			}
-			catch (Exception)
+			catch (Exception e)
 			{
+				TaskGroup taskGroup = TaskManager.NewTaskGroup("Error on saving user versions");
+				taskGroup.AddTask("Error", "", -1, e.ToString());
+				taskGroup.Status = TaskGroup.FAILED;
 			}
 		}
 
@@ -638,8 +640,11 @@ namespace CalvaRa
 					fileStream.Close();
 				}
 			}
-			catch (Exception)
+			catch (Exception e)
 			{
+				TaskGroup taskGroup = TaskManager.NewTaskGroup("Error on saving filters");
+				taskGroup.AddTask("Error", "", -1, e.ToString());
+				taskGroup.Status = TaskGroup.FAILED;
 			}
 		}
 
@@ -661,8 +666,11 @@ namespace CalvaRa
 					fileStream.Close();
 				}
 			}
-			catch (Exception)
+			catch (Exception e)
 			{
+				TaskGroup taskGroup = TaskManager.NewTaskGroup("Error on saving properties");
+				taskGroup.AddTask("Error", "", -1, e.ToString());
+				taskGroup.Status = TaskGroup.FAILED;
 			}
 		}
 

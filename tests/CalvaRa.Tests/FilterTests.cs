@@ -36,20 +36,22 @@ namespace CalvaRa.Tests
 
             FilterChangeOb add = new FilterChangeOb();
             add.addFilfer.Add("*.log");
+            add.addFilfer.Add("*.bak*.bak");
             service.Client.SetFilter(name, add);
             Service.WaitFor(() => !Current(name).Contains(log));
-            Assert.Equal(new[] { "*.log" }, service.Client.GetFilters(name));
+            Assert.Equal(new[] { "*.log", "*.bak*.bak" }, service.Client.GetFilters(name));
             MonitorGroupTests.Write(Path.Combine(folder, "y.log"), "log");
-            MonitorGroupTests.Write(Path.Combine(folder, "z.txt"), "text");
-            Service.WaitFor(() => Current(name).Contains(Path.Combine(folder, "z.txt")));
+            MonitorGroupTests.Write(Path.Combine(folder, "z.bak"), "text");
+            Service.WaitFor(() => Current(name).Contains(Path.Combine(folder, "z.bak")));
             Assert.DoesNotContain(Path.Combine(folder, "y.log"), Current(name));
 
             service.Restart();
             Service.WaitFor(() => service.Client.ready(name) == ReadyStates.READY);
-            Assert.Equal(new[] { "*.log" }, service.Client.GetFilters(name));
+            Assert.Equal(new[] { "*.log", "*.bak*.bak" }, service.Client.GetFilters(name));
 
             FilterChangeOb remove = new FilterChangeOb();
             remove.removeFilter.Add("*.log");
+            remove.removeFilter.Add("*.bak*.bak");
             service.Client.SetFilter(name, remove);
             Service.WaitFor(() => Current(name).Contains(log) && Current(name).Contains(Path.Combine(folder, "y.log")));
             Assert.Empty(service.Client.GetFilters(name));

@@ -20,6 +20,7 @@ namespace CalvaRa.Tests
             Information info = service.Client.GetInfo();
             Assert.Equal("94", info.Build);
             Assert.Equal("Brandi", info.ReleaseName);
+            Assert.Contains("Starting CalvaRa build# 94", File.ReadAllText(Path.Combine(Service.DataRoot, "ServiceDebug.txt"), System.Text.Encoding.Unicode));
         }
 
         [Fact]

@@ -27,7 +27,7 @@ namespace CalvaRa.Types
         public ChangeInstruction(ChangeInstruction ci)
         {
             change = ci.change;
-            folderUnit = new FolderUnit(ci.folderUnit);
+            folderUnit = ci.folderUnit == null ? null : new FolderUnit(ci.folderUnit);
             if (ci.FilteredList != null)
             {
                 FilteredList = new List<string>();

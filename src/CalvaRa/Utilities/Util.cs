@@ -114,7 +114,7 @@ namespace CalvaRa.Utilities
             int lastIndex = f.LastIndexOf('.');
             lastIndex++;
             string version = null;
-            if (lastIndex >= 0)
+            if (lastIndex > 0)
             {
                 version = f.Substring(lastIndex, f.Length - lastIndex);
             }
@@ -178,6 +178,10 @@ namespace CalvaRa.Utilities
                         retVal.Append(".");
                     }
                 }
+            }
+            if (retVal[retVal.Length - 1] == '.')
+            {
+                retVal.Length--;
             }
 
             return retVal.ToString();
@@ -517,12 +521,14 @@ namespace CalvaRa.Utilities
                 }
                 if (ZlpIOHelper.DirectoryExists(folder))
                 {
+                    List<string> added = new List<string>();
                     do
                     {
                         try
                         {
                             List<string> direcandfil = GetDirectoriesAndFile(folder);
                             direcandfil.Remove(folder);
+                            direcandfil.RemoveAll(added.Contains);
                             foreach (string record in direcandfil)
                             {
                                 if (!filter.isFiltered(record))
@@ -557,6 +563,7 @@ namespace CalvaRa.Utilities
                                             {
                                                 tcsi.newChanges.Add(cIns);
                                             }
+                                            added.Add(record);
                                         }
                                     }
                                     else if (ZlpIOHelper.DirectoryExists(record))
@@ -577,6 +584,7 @@ namespace CalvaRa.Utilities
                                             {
                                                 tcsi.newChanges.Add(cIns);
                                             }
+                                            added.Add(record);
                                         }
                                     }
                                 }
@@ -943,6 +951,9 @@ namespace CalvaRa.Utilities
                 catch (IOException e)
                 {
                     Console.WriteLine(e.Message);
+                    fs1.Close();
+                    fs2.Close();
+                    return ioExF;
                 }
 
                 // Close the files.
@@ -956,6 +967,10 @@ namespace CalvaRa.Utilities
                 }
 
                 return matchF;
+            }
+            catch (FileNotFoundException)
+            {
+                return file_noF;
             }
             catch (Exception)
             {
@@ -978,7 +993,7 @@ namespace CalvaRa.Utilities
                     {
                         ZlpIOHelper.CreateDirectory(LocOfFiles);
                     }
-                    FileStream fs = Win32File.OpenReadAppend(Environment.CurrentDirectory + Path.DirectorySeparatorChar + "ServiceDebug.txt");
+                    FileStream fs = Win32File.OpenReadAppend(LocOfFiles + "ServiceDebug.txt");
                     StreamWriter m_streamWriter = new StreamWriter(fs, Encoding.Unicode);
                     m_streamWriter.WriteLine(location + " " + DateTime.Now + " : " + text);
                     m_streamWriter.Flush();
