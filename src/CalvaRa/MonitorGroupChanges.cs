@@ -1107,8 +1107,10 @@ namespace CalvaRa{
 		}
 
 		public void Record(){
+			lock (m_MGCInfo.LockMonitorGroupChanges ()) {
 			m_MGCInfo.WriteVersion (ChangesInVersion);
 			ChangesInVersion.Clear ();
+			}
 		}
 
 		private Dictionary<string, ulong> OnCreated(List<FolderUnit> inFus, bool record){//called onCreated

@@ -1109,6 +1109,9 @@ namespace CalvaRa
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void DeleteMonitoringGroup()
         {
+            // waits for a version that is still being written
+            lock (m_LockMonitorGroupChanges)
+            {
             if (m_MGChanges != null)
             {
                 m_MGChanges.StopMonitoring();
@@ -1122,6 +1125,7 @@ namespace CalvaRa
             {
                 SP.VersionListFileStream.Close();
                 SP.VersionListFileStream.Dispose();
+            }
             }
         }
 

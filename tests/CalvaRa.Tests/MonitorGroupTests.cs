@@ -198,6 +198,14 @@ namespace CalvaRa.Tests
             Assert.Equal(new[] { first, second }, service.Client.GetLocationsInMonitorGroup(two));
             Service.WaitFor(() => service.Client.GetMonitorGroupVersions(two).Contains("1"));
             Assert.Contains("added while down", Stored(two));
+
+            // Deleted at once, while the start may still be writing version 1: the service goes on and the store stays gone.
+            service.Client.DeleteMonitoringGroup(two);
+            Service.WaitFor(() => !service.Client.MonitorGroupExist(two));
+            Thread.Sleep(2000);
+            Assert.False(service.Process.HasExited);
+            Assert.False(Directory.Exists(Path.Combine(Service.DataRoot, two)));
+            Assert.Equal(ReadyStates.READY, service.Client.ready(name));
         }
 
         [Fact]
